@@ -130,7 +130,7 @@ namespace TorreDex
             url = clave = null;
             string mcp = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "MELVIVIO-BIM", "ia", "mcp.json");
+                "PRIRONIX", "ia", "mcp.json");
             if (!File.Exists(mcp)) return false;
 
             string texto = File.ReadAllText(mcp, Utf8);
