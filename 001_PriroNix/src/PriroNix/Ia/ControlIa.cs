@@ -26,11 +26,11 @@ namespace PriroNix.Ia
 
         private static bool ConfirmarInstalacion(Motor m)
         {
-            string origen = m.Clase == Proveedor.Claude ? "el instalador oficial de Anthropic (claude.ai/install.ps1)"
+            string origen = m.Clase == ClaseMotor.Claude ? "el instalador oficial de Anthropic (claude.ai/install.ps1)"
                 : $"el registro oficial de npm (paquete {m.Paquete}), versión publicada hace {7} días o más";
             var respuesta = MaqAviso.Info("ECOS-IA", "Instalar " + m.Nombre)
                 .ConMensaje($"ECOS-IA va a instalar {m.Nombre} desde {origen}, solo para tu usuario y sin permisos de administrador."
-                    + (m.Clase != Proveedor.Claude && Motores.Node() == null ? "\n\nTambién descargará Node.js oficial (nodejs.org), verificado con su firma SHA-256." : "")
+                    + (m.Clase != ClaseMotor.Claude && Motores.Node() == null ? "\n\nTambién descargará Node.js oficial (nodejs.org), verificado con su firma SHA-256." : "")
                     + "\n\nLuego iniciarás sesión con tu propia cuenta de " + m.Nombre + ". Lo que la IA lea de tu modelo se envía a su empresa.")
                 .ConBoton("Instalar", "si", true)
                 .ConBoton("Cancelar", "no", false)

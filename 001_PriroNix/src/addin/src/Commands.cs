@@ -23,7 +23,7 @@ public class CmdFamilias : IExternalCommand
             {
                 var aviso = MaqAviso.Advertencia("Familias", "Falta Microsoft Edge WebView2")
                     .ConMensaje(detalle)
-                    .ConBoton("Descargar WebView2", "bajar", predeterminado: true)
+                    .ConBoton("Descargar WebView2", "bajar", primario: true)
                     .ConBoton("Cerrar", "ok");
                 if (aviso.Ver(App.VentanaRevit) == "bajar")
                     Rutas.Abrir("https://go.microsoft.com/fwlink/p/?LinkId=2124703");
@@ -54,7 +54,7 @@ public class CmdEcosIa : IExternalCommand
             {
                 var aviso = MaqAviso.Advertencia("ECOS-IA", "Falta Microsoft Edge WebView2")
                     .ConMensaje(detalle)
-                    .ConBoton("Descargar WebView2", "bajar", predeterminado: true)
+                    .ConBoton("Descargar WebView2", "bajar", primario: true)
                     .ConBoton("Cerrar", "ok");
                 if (aviso.Ver(App.VentanaRevit) == "bajar")
                     Rutas.Abrir("https://go.microsoft.com/fwlink/p/?LinkId=2124703");
@@ -94,7 +94,7 @@ public class CmdTopografia : IExternalCommand
             {
                 var aviso = MaqAviso.Advertencia("Topografía", "Falta Microsoft Edge WebView2")
                     .ConMensaje(detalle)
-                    .ConBoton("Descargar WebView2", "bajar", predeterminado: true)
+                    .ConBoton("Descargar WebView2", "bajar", primario: true)
                     .ConBoton("Cerrar", "ok");
                 if (aviso.Ver(App.VentanaRevit) == "bajar")
                     Rutas.Abrir("https://go.microsoft.com/fwlink/p/?LinkId=2124703");
