@@ -58,7 +58,7 @@ internal static class IaHost
             _servidor = new PriroNix.Ia.Mcp.McpServer(_puenteRevit, 8770);
             _servidor.Clave = ClaveNueva();
             _servidor.WriteEnabled = Escritura;
-            _servidor.AprobarEscritura = (h, a) => (!Confirmar && !EsDestructiva(h)) || ControlIa.PedirAprobacion(h, a.ToString(PriroNix.Ia.Arbol.Formatting.None));
+            _servidor.AprobarEscritura = (h, a) => (!Confirmar && !EsDestructiva(h)) || ControlIa.PedirAprobacion(h, a.ToString(Formatting.None));
             _servidor.Log += m => Log.Escribir("[ECOS-IA] " + m);
 
             for (int p = 8770; p < 8790 && !_servidor.IsRunning; p++)
