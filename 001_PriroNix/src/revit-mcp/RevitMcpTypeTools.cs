@@ -186,7 +186,7 @@ namespace PriroNix.Ia.Mcp
 
         // ---------------------------------------------------------- list_type_categories
 
-        private static object ListTypeCategories(UIApplication app, PriroNix.Ia.Arbol.JObject a)
+        private static object ListTypeCategories(UIApplication app, JObject a)
         {
             var doc = Doc(app);
             RequireProject(doc);
@@ -257,7 +257,7 @@ namespace PriroNix.Ia.Mcp
 
         // -------------------------------------------------------------- list_types
 
-        private static object ListTypes(UIApplication app, PriroNix.Ia.Arbol.JObject a)
+        private static object ListTypes(UIApplication app, JObject a)
         {
             var doc = Doc(app);
             RequireProject(doc);
@@ -323,7 +323,7 @@ namespace PriroNix.Ia.Mcp
 
         // -------------------------------------------------------------- duplicate_type
 
-        private static object DuplicateType(UIApplication app, PriroNix.Ia.Arbol.JObject a)
+        private static object DuplicateType(UIApplication app, JObject a)
         {
             var doc = Doc(app);
             RequireProject(doc);
@@ -397,7 +397,7 @@ namespace PriroNix.Ia.Mcp
 
         // --------------------------------------------------------- list_type_parameters
 
-        private static object ListTypeParameters(UIApplication app, PriroNix.Ia.Arbol.JObject a)
+        private static object ListTypeParameters(UIApplication app, JObject a)
         {
             var doc = Doc(app);
             var tipo = ResolverTipo(doc, a);
@@ -470,14 +470,14 @@ namespace PriroNix.Ia.Mcp
 
         // --------------------------------------------------------------- set_type_parameters
 
-        private static object SetTypeParameters(UIApplication app, PriroNix.Ia.Arbol.JObject a)
+        private static object SetTypeParameters(UIApplication app, JObject a)
         {
             var doc = Doc(app);
             var tipo = ResolverTipo(doc, a);
             if (tipo == null)
                 throw new ArgumentException("Falta 'typeId': el Id del tipo a rellenar.");
 
-            var valores = a?["values"] as PriroNix.Ia.Arbol.JObject;
+            var valores = a?["values"] as JObject;
             var nuevoNombre = StrArg(a, "newName");
             if ((valores == null || !valores.Properties().Any()) && string.IsNullOrWhiteSpace(nuevoNombre))
                 throw new ArgumentException("Falta 'values': un objeto {\"parámetro\": valor, …} con lo que hay que rellenar.");
@@ -502,7 +502,7 @@ namespace PriroNix.Ia.Mcp
                 }
 
                 // 2) cada parámetro
-                foreach (var prop in valores?.Properties() ?? Enumerable.Empty<PriroNix.Ia.Arbol.JProperty>())
+                foreach (var prop in valores?.Properties() ?? Enumerable.Empty<JProperty>())
                 {
                     var nombre = prop.Name;
                     var p = BuscarParametro(tipo, nombre);
@@ -549,7 +549,7 @@ namespace PriroNix.Ia.Mcp
 
         // ------------------------------------------------- get_ / set_compound_structure
 
-        private static object GetCompoundStructure(UIApplication app, PriroNix.Ia.Arbol.JObject a)
+        private static object GetCompoundStructure(UIApplication app, JObject a)
         {
             var doc = Doc(app);
             var tipo = ResolverTipo(doc, a);
@@ -567,7 +567,7 @@ namespace PriroNix.Ia.Mcp
             };
         }
 
-        private static object SetCompoundStructure(UIApplication app, PriroNix.Ia.Arbol.JObject a)
+        private static object SetCompoundStructure(UIApplication app, JObject a)
         {
             var doc = Doc(app);
             RequireProject(doc);
@@ -579,7 +579,7 @@ namespace PriroNix.Ia.Mcp
                 throw new InvalidOperationException($"«{SafeName(tipo)}» no tiene estructura por capas: no se le puede fijar el espesor por aquí.");
 
             var dryRun = BoolArg(a, "dryRun", false);
-            var layersArg = a?["layers"] as PriroNix.Ia.Arbol.JArray;
+            var layersArg = a?["layers"] as JArray;
             double totalM = DblArg(a, "totalWidth", double.NaN);
             if ((layersArg == null || layersArg.Count == 0) && double.IsNaN(totalM))
                 throw new ArgumentException("Indica 'totalWidth' (metros) o 'layers'.");
@@ -591,7 +591,7 @@ namespace PriroNix.Ia.Mcp
             {
                 // rehacer la estructura capa a capa
                 var nuevas = new List<CompoundStructureLayer>();
-                foreach (var o in layersArg.OfType<PriroNix.Ia.Arbol.JObject>())
+                foreach (var o in layersArg.OfType<JObject>())
                 {
                     double esp = DblArg(o, "thickness", double.NaN);
                     if (double.IsNaN(esp) || esp <= 0)
@@ -635,7 +635,7 @@ namespace PriroNix.Ia.Mcp
             };
         }
 
-        private static object ListMaterials(UIApplication app, PriroNix.Ia.Arbol.JObject a)
+        private static object ListMaterials(UIApplication app, JObject a)
         {
             var doc = Doc(app);
             var filtro = StrArg(a, "filter");
@@ -756,7 +756,7 @@ namespace PriroNix.Ia.Mcp
             }
         }
 
-        private static ElementId ResolverMaterial(Document doc, PriroNix.Ia.Arbol.JObject t)
+        private static ElementId ResolverMaterial(Document doc, JObject t)
         {
             long id = LongArg(t, "materialId", -1);
             if (id > 0) return new ElementId(id);
@@ -772,7 +772,7 @@ namespace PriroNix.Ia.Mcp
         }
 
         /// <summary>El tipo indicado: por Id, o por nombre dentro de una categoría.</summary>
-        private static Element ResolverTipo(Document doc, PriroNix.Ia.Arbol.JObject a)
+        private static Element ResolverTipo(Document doc, JObject a)
         {
             long id = LongArg(a, "typeId", -1);
             if (id <= 0) id = LongArg(a, "id", -1);
@@ -888,9 +888,9 @@ namespace PriroNix.Ia.Mcp
         /// números se interpretan con las unidades del proyecto («0.20», «20 cm»), los Sí/No
         /// admiten true/false y «sí/no», y los de material aceptan el Id o el nombre.
         /// </summary>
-        internal static void ApplyValue(Document doc, Parameter p, PriroNix.Ia.Arbol.JToken value)
+        internal static void ApplyValue(Document doc, Parameter p, JToken value)
         {
-            var txt = value.Type == PriroNix.Ia.Arbol.JTokenType.Boolean ? ((bool)value ? "true" : "false") : value.ToString();
+            var txt = value.Type == JTokenType.Boolean ? ((bool)value ? "true" : "false") : value.ToString();
 
             switch (p.StorageType)
             {
@@ -926,7 +926,7 @@ namespace PriroNix.Ia.Mcp
                 {
                     long id;
                     if (long.TryParse(txt, out id)) { p.Set(new ElementId(id)); return; }
-                    var mat = ResolverMaterial(doc, new PriroNix.Ia.Arbol.JObject { ["material"] = txt });
+                    var mat = ResolverMaterial(doc, new JObject { ["material"] = txt });
                     if (mat == null) throw new ArgumentException($"Para este parámetro esperaba un Id o el nombre de un material; recibí «{txt}».");
                     p.Set(mat);
                     return;
@@ -978,54 +978,54 @@ namespace PriroNix.Ia.Mcp
                 throw new InvalidOperationException("Esto solo funciona en un proyecto, no dentro del editor de familias.");
         }
 
-        internal static string StrArg(PriroNix.Ia.Arbol.JObject a, string key)
+        internal static string StrArg(JObject a, string key)
         {
             var t = a?[key];
-            return t == null || t.Type == PriroNix.Ia.Arbol.JTokenType.Null ? null : t.ToString();
+            return t == null || t.Type == JTokenType.Null ? null : t.ToString();
         }
 
-        private static long LongArg(PriroNix.Ia.Arbol.JObject a, string key, long def)
+        private static long LongArg(JObject a, string key, long def)
         {
             var t = a?[key];
-            if (t == null || t.Type == PriroNix.Ia.Arbol.JTokenType.Null) return def;
+            if (t == null || t.Type == JTokenType.Null) return def;
             try { return (long)t; } catch { return long.TryParse(t.ToString(), out var v) ? v : def; }
         }
-        private static double DblArg(PriroNix.Ia.Arbol.JObject a, string key, double def)
+        private static double DblArg(JObject a, string key, double def)
         {
             var t = a?[key];
-            if (t == null || t.Type == PriroNix.Ia.Arbol.JTokenType.Null) return def;
+            if (t == null || t.Type == JTokenType.Null) return def;
             try { return (double)t; } catch { return double.TryParse(t.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out var v) ? v : def; }
         }
-        private static bool BoolArg(PriroNix.Ia.Arbol.JObject a, string key, bool def)
+        private static bool BoolArg(JObject a, string key, bool def)
         {
             var t = a?[key];
-            if (t == null || t.Type == PriroNix.Ia.Arbol.JTokenType.Null) return def;
-            if (t.Type == PriroNix.Ia.Arbol.JTokenType.Boolean) return (bool)t;
+            if (t == null || t.Type == JTokenType.Null) return def;
+            if (t.Type == JTokenType.Boolean) return (bool)t;
             return bool.TryParse(t.ToString(), out var v) ? v : def;
         }
 
         // ---------------------------------------------------------------- esquema de las tools
 
-        private static PriroNix.Ia.Arbol.JProperty Prop(string name, string type, string description) =>
-            new PriroNix.Ia.Arbol.JProperty(name, new PriroNix.Ia.Arbol.JObject { ["type"] = type, ["description"] = description });
+        private static JProperty Prop(string name, string type, string description) =>
+            new JProperty(name, new JObject { ["type"] = type, ["description"] = description });
 
-        private static PriroNix.Ia.Arbol.JProperty PropArr(string name, string itemType, string description) =>
-            new PriroNix.Ia.Arbol.JProperty(name, new PriroNix.Ia.Arbol.JObject
+        private static JProperty PropArr(string name, string itemType, string description) =>
+            new JProperty(name, new JObject
             {
                 ["type"] = "array",
-                ["items"] = new PriroNix.Ia.Arbol.JObject { ["type"] = itemType },
+                ["items"] = new JObject { ["type"] = itemType },
                 ["description"] = description
             });
 
-        private static PriroNix.Ia.Arbol.JObject Schema(params PriroNix.Ia.Arbol.JProperty[] props) => Schema(null, props);
+        private static JObject Schema(params JProperty[] props) => Schema(null, props);
 
-        private static PriroNix.Ia.Arbol.JObject Schema(string[] required, params PriroNix.Ia.Arbol.JProperty[] props)
+        private static JObject Schema(string[] required, params JProperty[] props)
         {
-            var props_ = new PriroNix.Ia.Arbol.JObject();
+            var props_ = new JObject();
             foreach (var p in props) props_.Add(p);
-            var obj = new PriroNix.Ia.Arbol.JObject { ["type"] = "object", ["properties"] = props_ };
+            var obj = new JObject { ["type"] = "object", ["properties"] = props_ };
             if (required != null && required.Length > 0)
-                obj["required"] = new PriroNix.Ia.Arbol.JArray(required);
+                obj["required"] = new JArray(required);
             return obj;
         }
     }
