@@ -209,7 +209,7 @@ namespace PriroNix.Ia.Mcp
                 ancho_m = R(b.Ancho * FT_TO_M, 3),
                 alto_m  = R(b.Alto * FT_TO_M, 3),
                 centro  = Punto(b.Centro),
-                familiaSugerida = (SugerirFamilia(doc, b) is FamilySymbol sug ? SymbolExt.let_Nombre(sug) : null)
+                familiaSugerida = (SugerirFamilia(doc, b) is FamilySymbol sug ? SymbolExt.Nombre(sug) : null)
                     ?? "(ninguna cargada de esa categoría)"
             }).ToList();
 
