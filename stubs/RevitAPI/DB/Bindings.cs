@@ -141,7 +141,7 @@ public class DefinitionBindingMapIterator
 
 public partial class Element
 {
-    internal readonly Dictionary<Definition, object> ValoresDeProyecto = new();
+    internal Dictionary<Definition, object> ValoresDeProyecto = new();
 }
 
 public partial class Document

@@ -14,7 +14,7 @@ public partial class Element
 
     string _nombre;
     List<Parameter> _parametros;
-    internal readonly Dictionary<BuiltInParameter, object> Valores = new();
+    internal Dictionary<BuiltInParameter, object> Valores = new();
     internal BuiltInCategory Bic = BuiltInCategory.INVALID;
     internal ElementId TipoId = ElementId.InvalidElementId;
 
@@ -126,8 +126,8 @@ public partial class Element
         c._parametros = null;
         c.Id = ElementId.InvalidElementId;
         c.Document = null;
-        c.Valores.Clear();
-        foreach (var kv in Valores) c.Valores[kv.Key] = kv.Value;
+        c.Valores = new Dictionary<BuiltInParameter, object>(Valores);
+        c.ValoresDeProyecto = new Dictionary<Definition, object>(ValoresDeProyecto);
         return c;
     }
 }
