@@ -187,9 +187,18 @@ public class FamilyManager
     public void Set(FamilyParameter p, double valor) => Poner(p, valor);
     public void Set(FamilyParameter p, ElementId valor) => Poner(p, valor);
 
+    /// <summary>La fórmula que da el valor del parámetro en todos los tipos; null o vacía la quita.</summary>
+    public void SetFormula(FamilyParameter p, string formula)
+    {
+        var antes = p.Formula;
+        _doc.Cambio(() => p.Formula = antes);
+        p.Formula = string.IsNullOrWhiteSpace(formula) ? null : formula;
+    }
+
     void Poner(FamilyParameter p, object valor)
     {
         if (_actual == null) throw new InvalidOperationException("La familia no tiene tipo actual.");
+        if (p.IsDeterminedByFormula) throw new InvalidOperationException("El valor de «" + p.Definition.Name + "» lo da una fórmula.");
         var t = _actual;
         bool habia = t.Valores.TryGetValue(p, out var antes);
         _doc.Cambio(() => { if (habia) t.Valores[p] = antes; else t.Valores.Remove(p); });
@@ -203,8 +212,8 @@ public class FamilyParameter
 
     public Definition Definition { get; }
     public bool IsInstance { get; }
-    public string Formula => null;
-    public bool IsDeterminedByFormula => false;
+    public string Formula { get; internal set; }
+    public bool IsDeterminedByFormula => Formula != null;
 
     public StorageType StorageType => Parametros.Almacen(Definition.GetDataType());
 }

@@ -21,6 +21,7 @@ public class HostObjAttributes : ElementType
 
     public void SetCompoundStructure(CompoundStructure cs)
     {
+        cs?.Validar();
         var antes = Estructura;
         Registrar(() => Estructura = antes);
         Estructura = cs?.Copia();
@@ -264,7 +265,18 @@ public class CompoundStructure
     public void SetLayerWidth(int i, double ancho)
     {
         if (ancho < 0) throw new ArgumentException("El espesor no puede ser negativo.");
+        if (_capas[i].Function == MaterialFunctionAssignment.Membrane && ancho != 0)
+            throw new ArgumentException("Una capa de membrana no tiene espesor.");
         _capas[i].Width = ancho;
+    }
+
+    /// <summary>Lo que Revit exige al guardar las capas en un tipo: las membranas sin espesor y las demás con él.</summary>
+    internal void Validar()
+    {
+        for (int i = 0; i < _capas.Count; i++)
+            if ((_capas[i].Function == MaterialFunctionAssignment.Membrane) != (_capas[i].Width <= 0))
+                throw new ArgumentException("La estructura por capas no es válida: la capa " + (i + 1) +
+                    (_capas[i].Width <= 0 ? " no tiene espesor." : " es una membrana y las membranas no tienen espesor."));
     }
 
     public void SetLayers(IList<CompoundStructureLayer> capas)
