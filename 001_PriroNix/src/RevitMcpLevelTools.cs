@@ -495,7 +495,7 @@ namespace PriroNix.Ia.Mcp
 
             foreach (var trozo in trozos)
             {
-                string s = (trozo ?? "").Trim().Replace("m", "").Replace("−", "-").Trim();
+                string s = (trozo ?? "").Trim().Replace("m", "").Replace("−", "-").Replace(",", ".").Trim();
                 if (s.Length == 0) continue;
                 if (!double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out double m)) continue;
                 if (salida.Any(x => Math.Abs(x - m) <= TOL)) continue;

@@ -63,7 +63,7 @@ public class HerramientasEdicionTests
         Assert.Equal(new[] { plantilla.Id.Value }, opciones["viewTemplates"].Select(v => (long)v["id"]));
         Assert.Equal(new[] { "Nivel 1", "Nivel 2" }, Textos(opciones["levels"], "nombre"));
 
-        var r = s.Llamar("create_levels", $$"""{"elevations":[-1.5, 4, 7.25],"viewTemplateId":{{plantilla.Id}}}""");
+        var r = s.Llamar("create_levels", $$"""{"elevations":[-1.5, 4, "7,25"],"viewTemplateId":{{plantilla.Id}}}""");
         Assert.Equal((2, 1, 2, 2), ((int)r["niveles"], (int)r["renombrados"], (int)r["vistasCreadas"], (int)r["plantillasAplicadas"]));
         Assert.Equal(new[] { "N.P.T. -1.50m", "Nivel 1", "N.P.T. +4.00m", "N.P.T. +7.25m" },
             Todos<Level>(s.Doc).OrderBy(l => l.Elevation).Select(l => l.Name));
