@@ -33,7 +33,9 @@ public class HerramientasEdicionTests
         Assert.Equal(new[] { puerta.Id }, muro.FindInserts(true, false, false, false));
         var ventana = s.El<FamilyInstance>(s.Llamar("place_family_instance",
             """{"symbolName":"0915 x 1220 mm","familyName":"Ventana fija","levelName":"Nivel 2","location":{"x":1,"y":1,"z":0}}""")["id"]);
-        Assert.Equal((s.Nivel("Nivel 2").Id, ElementId.InvalidElementId), (ventana.LevelId, ventana.Host?.Id ?? ElementId.InvalidElementId));
+        Assert.Equal((s.Nivel("Nivel 2").Id, null), (ventana.LevelId, ventana.Host));
+        var suelta = s.El<FamilyInstance>(s.Llamar("place_family_instance", $$"""{"location":{"x":1,"y":3,"z":0.5},"symbolId":{{puertas[0]["id"]}}}""")["id"]);
+        Assert.Equal((ElementId.InvalidElementId, 3.0), (suelta.LevelId, Math.Round(((LocationPoint)suelta.Location).Point.Y * FT, 6)));
 
         // Cada elemento responde por su cuenta: cambiado, sin ese parámetro o inexistente; y el de solo lectura no se toca.
         var cambio = s.Llamar("set_parameter", $$"""{"ids":[{{muro.Id}},{{puerta.Id}},1],"parameter":"Desfase de base","value":"0.5 m"}""");
@@ -99,6 +101,11 @@ public class HerramientasEdicionTests
         var copia = s.Llamar("duplicate_type", $$"""{"typeId":{{original["id"]}},"newName":"Muro 250"}""");
         var tipo = s.El<WallType>(copia["typeId"]);
         Assert.Equal(("Muro 250", "Muro básico"), (tipo.Name, tipo.FamilyName));
+        var choque = s.Llamar("duplicate_type", """{"typeName":"Genérico - 200 mm","category":"Muros","newName":"muro 250"}""");
+        Assert.Equal((false, tipo.Id.Value), ((bool)choque["ok"], (long)choque["existingTypeId"]));
+        var seguir = s.Llamar("duplicate_type", """{"typeName":"Genérico - 200 mm","newName":"Muro 250","useExisting":true}""");
+        Assert.Equal((true, tipo.Id.Value), ((bool)seguir["reused"], (long)seguir["typeId"]));
+        Assert.Equal(2, Todos<WallType>(s.Doc).Count);
 
         var parametros = s.Llamar("list_type_parameters", $$"""{"typeId":{{tipo.Id}}}""");
         Assert.Equal(new[] { "Comentarios de tipo" }, Textos(parametros["carpetas"].Single(c => (string)c["carpeta"] == "Datos de identidad")["parametros"], "name"));
