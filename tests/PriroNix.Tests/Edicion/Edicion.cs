@@ -39,4 +39,9 @@ internal static class Edicion
     /// <summary>Un archivo de parámetros compartidos que todavía no existe, en una carpeta temporal propia.</summary>
     public static string ArchivoCompartidosNuevo() =>
         Path.Combine(Path.GetTempPath(), "prironix-edicion-" + Guid.NewGuid().ToString("N"), "compartidos.txt");
+
+    public static void BorrarCarpetaDe(string archivo)
+    {
+        if (Directory.Exists(Path.GetDirectoryName(archivo))) Directory.Delete(Path.GetDirectoryName(archivo), true);
+    }
 }

@@ -150,7 +150,7 @@ public class ReglasEdicionTests
             Assert.Equal((120.0, "Peso", 2), ((double)kilos["total"], (string)kilos["source"], (int)kilos["notMeasurable"]));
             Assert.Equal("2 elemento(s) no tienen kg: no entran en el total.", (string)kilos["warning"]);
         }
-        finally { Directory.Delete(Path.GetDirectoryName(ruta), true); }
+        finally { BorrarCarpetaDe(ruta); }
     }
 
     [Fact]
@@ -188,6 +188,6 @@ public class ReglasEdicionTests
             Assert.False((bool)s.Llamar("create_project_parameter", """{"name":"Especialidad","dataType":"text","categories":["Vistas"]}""")["creado"]);
             Assert.Equal((string)lista["guid"], (string)s.Llamar("list_project_parameters")["parametros"].Single()["guid"]);
         }
-        finally { Directory.Delete(Path.GetDirectoryName(ruta), true); }
+        finally { BorrarCarpetaDe(ruta); }
     }
 }
