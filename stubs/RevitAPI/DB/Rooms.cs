@@ -25,12 +25,18 @@ namespace Autodesk.Revit.DB
             set => Escribir(BuiltInParameter.ROOM_NUMBER, value);
         }
 
-        /// <summary>Los lazos del contorno (el exterior y luego los huecos), a la cota del nivel.</summary>
+        /// <summary>
+        /// Los lazos del contorno (el exterior y luego los huecos), a la cota del nivel: por la cara
+        /// de los muros o, medido por el centro, por sus ejes (si los ejes no cierran, por la cara).
+        /// </summary>
         public IList<IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions opciones)
         {
             if (Recinto == null) return new List<IList<BoundarySegment>>();
             double z = Level?.Elevation ?? 0;
-            return new[] { Recinto.ExteriorRing }.Concat(Recinto.InteriorRings)
+            var recinto = opciones?.SpatialElementBoundaryLocation is SpatialElementBoundaryLocation.Center or SpatialElementBoundaryLocation.CoreCenter
+                ? Recintos.De(Document, Level, porEjes: true).FirstOrDefault(p => Recintos.Contiene(p, _punto.Point)) ?? Recinto
+                : Recinto;
+            return new[] { recinto.ExteriorRing }.Concat(recinto.InteriorRings)
                 .Select(anillo => (IList<BoundarySegment>)anillo.Coordinates.Zip(anillo.Coordinates.Skip(1),
                         (a, b) => new XYZ(a.X, a.Y, z).DistanceTo(new XYZ(b.X, b.Y, z)) < Curve.TolCorta ? null
                             : new BoundarySegment(Line.CreateBound(new XYZ(a.X, a.Y, z), new XYZ(b.X, b.Y, z))))
@@ -89,27 +95,31 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>
-    /// Los recintos cerrados de un nivel: los huecos de la unión de las huellas de sus muros
-    /// (el eje más y menos medio espesor) y de sus líneas de separación de habitación.
+    /// Los recintos cerrados de un nivel: lo que encierra la unión de las huellas de sus muros
+    /// (el eje más y menos medio espesor, o solo el eje para medir por el centro) y de sus líneas
+    /// de separación de habitación.
     /// </summary>
     internal static class Recintos
     {
         static readonly GeometryFactory Fabrica = new GeometryFactory();
 
-        internal static List<NtsPoligono> De(Document doc, Level nivel)
+        internal static List<NtsPoligono> De(Document doc, Level nivel, bool porEjes = false)
         {
             var plano = new BufferParameters { EndCapStyle = EndCapStyle.Flat, JoinStyle = JoinStyle.Mitre };
             var huellas = new List<Geometry>();
             foreach (var w in doc.Elementos.OfType<Wall>().Where(w => w.LevelId == nivel.Id && w.Width > 0))
-                huellas.Add(Traza(((LocationCurve)w.Location).Curve).Buffer(w.Width / 2, plano));
+                huellas.Add(Traza(((LocationCurve)w.Location).Curve).Buffer(porEjes ? 1e-5 : w.Width / 2, plano));
             foreach (var l in doc.Elementos.OfType<ModelCurve>().Where(l => l.LevelId == nivel.Id && l.Category?.BuiltInCategory == BuiltInCategory.OST_RoomSeparationLines))
                 huellas.Add(Traza(l.GeometryCurve).Buffer(1e-3, plano));
             if (huellas.Count == 0) return new List<NtsPoligono>();
             var union = Fabrica.BuildGeometry(huellas).Union();
-            return Poligonos(union)
-                .SelectMany(p => p.InteriorRings)
-                .SelectMany(hueco => Poligonos(Fabrica.CreatePolygon(hueco.Coordinates).Difference(union)))
-                .Where(p => p.Area > 1e-6)
+            // Lo que queda dentro de un marco y fuera de las huellas, menos lo que toca el marco: así
+            // también cierran dos muros que solo se tocan en una esquina.
+            var caja = new Envelope(union.EnvelopeInternal);
+            caja.ExpandBy(1);
+            var marco = Fabrica.ToGeometry(caja);
+            return Poligonos(marco.Difference(union))
+                .Where(p => p.Area > 1e-6 && !p.Intersects(marco.Boundary))
                 .ToList();
         }
 
