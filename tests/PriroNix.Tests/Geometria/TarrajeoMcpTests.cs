@@ -1,0 +1,92 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
+using PriroNix.Tests.Mcp;
+using Newtonsoft.Json.Linq;
+
+namespace PriroNix.Tests.Geometria;
+
+/// <summary>list_tarrajeo_targets, create_tarrajeo_walls y delete_tarrajeo_walls sobre muros hechos con la API del sustituto.</summary>
+[Collection("Revit")]
+public class TarrajeoMcpTests
+{
+    const double Pie = 0.3048;
+    static List<T> Todos<T>(Document d) => new FilteredElementCollector(d).OfClass(typeof(T)).Cast<T>().ToList();
+
+    /// <summary>
+    /// En Nivel 1, un rectángulo de 6 x 4 m a ejes (horario: la cara exterior mira fuera) partido por
+    /// un tabique en x = 3, con una puerta en el muro de abajo (x = 1.5) y un muro curvo aparte; un
+    /// muro más en Nivel 2; y el tipo «Tarrajeo 15 mm».
+    /// </summary>
+    static Wall Modelo(ServidorMcpPrueba s) => s.Modelar(d =>
+    {
+        var n1 = s.Nivel("Nivel 1");
+        s.Muro(n1, 0, 0, 0, 4); s.Muro(n1, 0, 4, 6, 4); s.Muro(n1, 6, 4, 6, 0); s.Muro(n1, 3, 0, 3, 4);
+        var abajo = s.Muro(n1, 6, 0, 0, 0);
+        var tipo = Todos<WallType>(d)[0];
+        Wall.Create(d, Arc.Create(new XYZ(8 / Pie, 0, 0), new XYZ(12 / Pie, 0, 0), new XYZ(10 / Pie, 2 / Pie, 0)), tipo.Id, n1.Id, 3 / Pie, 0, false, false);
+        s.Muro(s.Nivel("Nivel 2"), 0, 0, 6, 0);
+        var puerta = Todos<FamilySymbol>(d).Single(t => t.Category.BuiltInCategory == BuiltInCategory.OST_Doors);
+        puerta.Activate();
+        d.Create.NewFamilyInstance(new XYZ(1.5 / Pie, 0, 0), puerta, abajo, n1, StructuralType.NonStructural);
+        var tarrajeo = (WallType)tipo.Duplicate("Tarrajeo 15 mm");
+        var capas = tarrajeo.GetCompoundStructure();
+        capas.SetLayerWidth(0, 0.015 / Pie);
+        tarrajeo.SetCompoundStructure(capas);
+        return abajo;
+    });
+
+    /// <summary>Dónde quedó un tarrajeo en planta (m): su eje a lo largo y la cota de su centro a lo ancho.</summary>
+    static string Traza(Wall w)
+    {
+        var c = ((LocationCurve)w.Location).Curve;
+        var centro = ((Solid)w.get_Geometry(new Options()).First()).ComputeCentroid();
+        bool horizontal = Math.Abs(c.GetEndPoint(1).X - c.GetEndPoint(0).X) > 1e-6;
+        var tramo = new[] { c.GetEndPoint(0), c.GetEndPoint(1) }.Select(p => Math.Round((horizontal ? p.X : p.Y) * Pie, 4)).Order().ToArray();
+        return horizontal ? $"y={Math.Round(centro.Y * Pie, 4)} x={tramo[0]}..{tramo[1]}" : $"x={Math.Round(centro.X * Pie, 4)} y={tramo[0]}..{tramo[1]}";
+    }
+
+    [Fact]
+    public void ListarCrearYBorrarTarrajeos()
+    {
+        using var s = new ServidorMcpPrueba();
+        s.Servidor.WriteEnabled = true;
+        var abajo = Modelo(s);
+
+        var objetivos = s.Llamar("list_tarrajeo_targets", "{\"hostWallType\":\"genérico\"}");
+        Assert.Equal("6 1 30.28 1", $"{objetivos["hostSummary"]["count"]} {objetivos["hostSummary"]["curvedCount"]} {objetivos["hostSummary"]["lengthM"]} {objetivos["hostSummary"]["vanos"]}");
+        Assert.Equal("Genérico - 200 mm 6", objetivos["wallTypes"][0]["name"] + " " + objetivos["wallTypes"][0]["placedInLevel"]);
+
+        var hecho = s.Llamar("create_tarrajeo_walls", "{\"hostWallType\":\"Genérico\",\"interiorTypeName\":\"Tarrajeo\",\"exteriorTypeName\":\"Tarrajeo\"}");
+        Assert.True((bool)hecho["committed"]);
+        Assert.Equal("12 7 5 2", $"{hecho["wallsCreated"]} {hecho["interiorWallsCreated"]} {hecho["exteriorWallsCreated"]} {hecho["openingsCut"]}");
+        Assert.Equal(new[] { "muro " + Todos<Wall>(s.Doc).Single(w => w.Location is LocationCurve { Curve: Arc }).Id.Value + ": es curvo, lo dejo fuera." },
+            hecho["problems"].Select(p => (string)p));
+
+        // Pegados a la cara y creciendo hacia fuera; partidos por el tabique; en las esquinas pasan los
+        // horizontales hasta la cara del otro tarrajeo y los verticales se quedan en la suya.
+        var tarrajeos = Todos<Wall>(s.Doc).Where(w => w.Name == "Tarrajeo 15 mm").ToList();
+        Assert.Equal(hecho["createdTramoIds"].Select(i => (long)i), tarrajeos.Select(w => w.Id.Value));
+        Assert.Subset(tarrajeos.Select(Traza).ToHashSet(), new HashSet<string>
+        {
+            "y=0.1075 x=0.1..2.885", "y=0.1075 x=3.1..5.9", "y=-0.1075 x=-0.115..6.115",
+            "x=0.1075 y=0.115..3.885", "x=-0.1075 y=-0.1..4.1",
+        });
+
+        // El vano de la puerta (0.915 x 2.134 m) se abre en los dos tarrajeos del muro de abajo que pasan por x = 1.5.
+        var huecos = new FilteredElementCollector(s.Doc).OfClass(typeof(Opening)).Cast<Opening>().ToList();
+        Assert.Equal(new[] { "y=-0.1075 x=-0.115..6.115", "y=0.1075 x=0.1..2.885" }, huecos.Select(h => Traza((Wall)h.Host)).Order());
+        Assert.All(huecos, h => Assert.Equal("1.5 0.915 2.134", string.Join(" ", new[] { (h.BoundaryRect[0].X + h.BoundaryRect[1].X) / 2,
+            Math.Abs(h.BoundaryRect[1].X - h.BoundaryRect[0].X), h.BoundaryRect[1].Z - h.BoundaryRect[0].Z }.Select(v => Math.Round(v * Pie, 4)))));
+
+        // Borrar: por ids (solo muros: la puerta se queda) o por tipo en un nivel; nunca a ciegas.
+        long puerta = abajo.FindInserts(false, false, false, false).Single().Value;
+        var ids = new JArray(tarrajeos[0].Id.Value, tarrajeos[1].Id.Value, puerta);
+        Assert.Equal(2, (int)s.Llamar("delete_tarrajeo_walls", new JObject { ["ids"] = ids }.ToString())["deleted"]);
+        Assert.Contains("No borro muros a ciegas", s.Error("delete_tarrajeo_walls", "{\"levelName\":\"Nivel 1\"}"));
+        Assert.Equal(10, (int)s.Llamar("delete_tarrajeo_walls", "{\"levelName\":\"Nivel 1\",\"typeNames\":[\"tarrajeo\"]}")["deleted"]);
+        Assert.Equal("No había nada que quitar.", (string)s.Llamar("delete_tarrajeo_walls", "{\"typeNames\":[\"Tarrajeo\"]}")["note"]);
+        Assert.Equal(7, Todos<Wall>(s.Doc).Count);
+        Assert.Empty(Todos<Opening>(s.Doc));
+        Assert.NotNull(s.Doc.GetElement(new ElementId(puerta)));
+    }
+}
