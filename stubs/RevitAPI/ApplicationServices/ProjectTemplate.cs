@@ -5,8 +5,9 @@ namespace Autodesk.Revit.ApplicationServices;
 
 /// <summary>
 /// Lo justo de una plantilla métrica en español: información de proyecto, dos fases, «Nivel 1» (0)
-/// y «Nivel 2» (4000 mm) con sus plantas, tipos de vista, un muro básico y un suelo con capas, un
-/// tipo de texto y una puerta, una ventana y una etiqueta de habitación.
+/// y «Nivel 2» (4000 mm) con sus plantas, tipos de vista (planta, techo y 3D), un muro básico, un
+/// suelo y un sólido topográfico con capas, un tipo de texto y una puerta, una ventana y una
+/// etiqueta de habitación.
 /// </summary>
 internal static class PlantillaDeProyecto
 {
@@ -29,6 +30,7 @@ internal static class PlantillaDeProyecto
 
             var planta = doc.Agregar(new ViewFamilyType(ViewFamily.FloorPlan, "Planta de planta"));
             doc.Agregar(new ViewFamilyType(ViewFamily.CeilingPlan, "Plano de techo"));
+            doc.Agregar(new ViewFamilyType(ViewFamily.ThreeDimensional, "Vista 3D"));
             foreach (var (nombre, cota) in new[] { ("Nivel 1", 0.0), ("Nivel 2", 4000 * MM) })
             {
                 var nivel = doc.Agregar(new Level(cota) { Name = nombre });
@@ -38,6 +40,7 @@ internal static class PlantillaDeProyecto
 
             doc.Agregar(new WallType(WallKind.Basic, Capa(200)) { Name = "Genérico - 200 mm" });
             doc.Agregar(new FloorType(Capa(300)) { Name = "Genérico - 300 mm" });
+            doc.Agregar(new ToposolidType(Capa(1000)) { Name = "Genérico - 1000 mm" });
             doc.Agregar(new TextNoteType { Name = "2.5 mm Arial" });
 
             var puerta = doc.Agregar(new Family("Puerta sencilla", BuiltInCategory.OST_Doors));

@@ -6,7 +6,7 @@ using Doc = Autodesk.Revit.DB.Document;
 
 namespace Autodesk.Revit.Creation;
 
-public class Document
+public partial class Document
 {
     readonly Doc _doc;
     internal Document(Doc doc) { _doc = doc; }

@@ -24,6 +24,7 @@ public partial class Document
     {
         Application = app; Title = titulo; IsFamilyDocument = esFamilia;
         Settings = new Settings(new Categories(CategoriasDeFabrica()));
+        Settings.Categories.Documento = this;
         Create = new Creation.Document(this);
         ParameterBindings = new BindingMap(this);
         if (esFamilia)
@@ -154,6 +155,8 @@ public partial class Document
         return new List<Category>
         {
             C(BuiltInCategory.OST_Walls, "Muros", m), C(BuiltInCategory.OST_Floors, "Suelos", m),
+            C(BuiltInCategory.OST_Lines, "Líneas", m, false), C(BuiltInCategory.OST_Toposolid, "Sólido topográfico", m), C(BuiltInCategory.OST_Topography, "Topografía", m),
+            C(BuiltInCategory.OST_Mass, "Masa", m), C(BuiltInCategory.OST_Roads, "Carreteras", m), C(BuiltInCategory.OST_Planting, "Plantas", m),
             C(BuiltInCategory.OST_Doors, "Puertas", m), C(BuiltInCategory.OST_Windows, "Ventanas", m),
             C(BuiltInCategory.OST_Rooms, "Habitaciones", m), C(BuiltInCategory.OST_Ceilings, "Techos", m),
             C(BuiltInCategory.OST_Roofs, "Cubiertas", m), C(BuiltInCategory.OST_Columns, "Pilares", m),
@@ -179,6 +182,7 @@ public class FailureMessage
     readonly List<ElementId> _ids;
     internal FailureMessage(string texto, IEnumerable<ElementId> ids) { _texto = texto; _ids = ids.ToList(); }
     public string GetDescriptionText() => _texto;
+    public FailureSeverity GetSeverity() => FailureSeverity.Warning;
     public ICollection<ElementId> GetFailingElements() => _ids.ToList();
 }
 

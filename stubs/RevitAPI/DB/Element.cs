@@ -175,13 +175,13 @@ public partial class Category
     public CategoryType CategoryType { get; }
     public bool AllowsBoundParameters { get; }
     public BuiltInCategory BuiltInCategory { get; }
-    public Category Parent => null;
+    public Category Parent => Padre;
 
     public static Category GetCategory(Document doc, ElementId id) => doc.Settings.Categories.FirstOrDefault(c => c.Id == id);
     public static Category GetCategory(Document doc, BuiltInCategory bic) => doc.Categoria(bic);
 }
 
-public class Categories : ColeccionRevit<Category>
+public partial class Categories : ColeccionRevit<Category>
 {
     internal Categories(List<Category> lista) : base(lista) { }
     public Category get_Item(BuiltInCategory bic) => Lista.FirstOrDefault(c => c.BuiltInCategory == bic);

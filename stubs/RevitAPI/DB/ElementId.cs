@@ -44,6 +44,7 @@ public enum ImportUnit { Default, Meter, Decimeter, Centimeter, Millimeter, Foot
 public enum BuiltInCategory : long
 {
     INVALID = -1,
+    OST_Lines = -2000051, OST_Roads = -2001220, OST_Topography = -2001340, OST_Toposolid = -2001352, OST_Planting = -2001360, OST_Mass = -2003400,
     OST_Walls = -2000011, OST_Windows = -2000014, OST_Doors = -2000023, OST_Floors = -2000032,
     OST_Roofs = -2000035, OST_Ceilings = -2000038, OST_RoomSeparationLines = -2000066,
     OST_CLines = -2000083, OST_Columns = -2000100, OST_GenericModel = -2000151, OST_Rooms = -2000160,
@@ -57,6 +58,7 @@ public enum BuiltInCategory : long
 public enum BuiltInParameter : long
 {
     INVALID = -1,
+    STRUCTURAL_MATERIAL_PARAM = -1001712,
     ALL_MODEL_INSTANCE_COMMENTS = -1010106, ALL_MODEL_MARK = -1001203, ALL_MODEL_TYPE_COMMENTS = -1010103,
     SYMBOL_FAMILY_NAME_PARAM = -1002002, SYMBOL_NAME_PARAM = -1002001,
     CURVE_ELEM_LENGTH = -1004005, HOST_AREA_COMPUTED = -1012805, HOST_VOLUME_COMPUTED = -1012806,

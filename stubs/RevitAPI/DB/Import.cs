@@ -1,6 +1,6 @@
 // Parte del sustituto de la API de Revit: CAD vinculado o importado.
 // Ningún paquete servido lee DWG: aquí Link e Import leen el archivo como DXF ASCII (LINE,
-// LWPOLYLINE y ARC, con sus capas) sea cual sea su extensión.
+// LWPOLYLINE y ARC, con sus capas) sea cual sea su extensión; Export (Export.cs) escribe DXF ASCII.
 using System.Globalization;
 
 namespace Autodesk.Revit.DB;
@@ -42,7 +42,7 @@ public partial class Document
     {
         id = ElementId.InvalidElementId;
         List<(string capa, Curve curva)> dibujo;
-        try { dibujo = Dxf.Leer(archivo); }
+        try { dibujo = Dxf.Leer(archivo, opciones?.Unit ?? ImportUnit.Default); }
         catch (Exception) { return false; }
         if (dibujo.Count == 0) return false;
 
@@ -67,13 +67,12 @@ public partial class Document
     }
 }
 
-/// <summary>Lector mínimo de DXF ASCII: parejas código/valor; unidades del dibujo en milímetros.</summary>
+/// <summary>Lector mínimo de DXF ASCII: parejas código/valor; el dibujo en la unidad pedida (milímetros por defecto).</summary>
 internal static class Dxf
 {
-    const double MM = 1 / 304.8;
-
-    internal static List<(string, Curve)> Leer(string archivo)
+    internal static List<(string, Curve)> Leer(string archivo, ImportUnit unidad)
     {
+        double escala = Unidades.Pies(unidad);
         var l = File.ReadAllLines(archivo);
         var salida = new List<(string, Curve)>();
         for (int i = 0; i + 1 < l.Length; i += 2)
@@ -89,13 +88,13 @@ internal static class Dxf
                 if (c == 8) capa = l[j + 1].Trim(); else cod.Add((c, l[j + 1].Trim()));
             }
             double V(int c) => double.Parse(cod.First(x => x.Item1 == c).Item2, CultureInfo.InvariantCulture);
-            XYZ P(double x, double y) => new XYZ(x * MM, y * MM, 0);
+            XYZ P(double x, double y) => new XYZ(x * escala, y * escala, 0);
             if (tipo == "LINE") salida.Add((capa, Line.CreateBound(P(V(10), V(20)), P(V(11), V(21)))));
             else if (tipo == "ARC")
             {
                 double a0 = V(50) * Math.PI / 180, a1 = V(51) * Math.PI / 180;
                 if (a1 <= a0) a1 += 2 * Math.PI;
-                salida.Add((capa, Arc.Create(P(V(10), V(20)), V(40) * MM, a0, a1, XYZ.BasisX, XYZ.BasisY)));
+                salida.Add((capa, Arc.Create(P(V(10), V(20)), V(40) * escala, a0, a1, XYZ.BasisX, XYZ.BasisY)));
             }
             else
             {

@@ -39,7 +39,7 @@ public class Phase : Element
     internal override IEnumerable<ElementId> Dependencias() => Enumerable.Empty<ElementId>();
 }
 
-public class Material : Element
+public partial class Material : Element
 {
     Material() { Bic = BuiltInCategory.OST_Materials; }
 

@@ -70,7 +70,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>Línea de modelo; las de separación de habitación parten recintos en su nivel.</summary>
-    public class ModelCurve : Element
+    public class ModelCurve : CurveElement
     {
         ElementId _nivel;
         internal ModelCurve(Curve curva, SketchPlane plano, BuiltInCategory categoria, ElementId nivel)

@@ -96,4 +96,7 @@ public class FailuresAccessor
     internal FailuresAccessor(IEnumerable<FailureMessage> mensajes) { _mensajes = mensajes.ToList(); }
     public IList<FailureMessage> GetFailureMessages() => _mensajes.ToList();
     public void DeleteAllWarnings() => _mensajes.Clear();
+    public void DeleteWarning(FailureMessage mensaje) => _mensajes.Remove(mensaje);
 }
+
+public enum FailureSeverity { None, Warning, Error, DocumentCorruption }

@@ -166,6 +166,8 @@ public class TextNote : Element
 
     public override string Name { get => Document?.GetElement(TipoId)?.Name; set => throw new InvalidOperationException("Una nota de texto no tiene nombre propio."); }
 
+    public static TextNote Create(Document doc, ElementId viewId, XYZ posicion, string texto, TextNoteOptions opciones) => Create(doc, viewId, posicion, texto, opciones.TypeId);
+
     public static TextNote Create(Document doc, ElementId viewId, XYZ posicion, string texto, ElementId typeId)
     {
         if (doc.GetElement(viewId) is not View v || v.IsTemplate) throw new ArgumentException("viewId no es una vista.");

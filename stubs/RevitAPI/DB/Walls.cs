@@ -241,7 +241,7 @@ public class CompoundStructureLayer
 }
 
 /// <summary>Capas de un tipo: todas forman el núcleo en una estructura sencilla.</summary>
-public class CompoundStructure
+public partial class CompoundStructure
 {
     List<CompoundStructureLayer> _capas = new();
     int _nucleo0, _nucleo1;
