@@ -13,7 +13,8 @@ public class App : IExternalApplication
     public static string VersionRevit { get; private set; } = "";
     /// <summary>La ventana principal de Revit, dueña de los avisos y de la ventana de topografía.</summary>
     public static IntPtr VentanaRevit { get; private set; }
-    public static DockablePaneId PanelId { get; } = new(new Guid("6C3E2B0A-51D4-4F7E-9A38-2F1B7C5D9E41"));
+    /// <summary>El panel acoplable de PRIRONIX (Familias y ECOS-IA).</summary>
+    public static DockablePaneId PanelId { get; private set; }
     internal static Puente Puente { get; private set; }
 
     private const string Pestana = "PRIRONIX";
@@ -25,6 +26,7 @@ public class App : IExternalApplication
             VersionRevit = app.ControlledApplication.VersionNumber;
             VentanaRevit = app.MainWindowHandle;
             Puente = new Puente(VersionRevit);
+            PanelId = new DockablePaneId(new Guid("6C3E2B0A-51D4-4F7E-9A38-2F1B7C5D9E41"));
             app.RegisterDockablePane(PanelId, "PRIRONIX · Familias", new PanelFamilias(Puente));
 
             app.CreateRibbonTab(Pestana);
