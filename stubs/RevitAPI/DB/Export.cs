@@ -68,7 +68,7 @@ namespace Autodesk.Revit.DB
             if (views == null || views.Count == 0 || views.Any(v => GetElement(v) is not View)) throw new ArgumentException("views tiene que nombrar vistas.");
             if (!Directory.Exists(folder)) return false;
             double k = 1 / Unidades.Pies(options.TargetUnit);
-            string N(double v) => (v * k).ToString("R", CultureInfo.InvariantCulture);
+            string N(double v) => Math.Round(v * k, 6).ToString("R", CultureInfo.InvariantCulture);
             var dxf = new StringBuilder();
             void G(object codigo, object valor) => dxf.Append(codigo).Append('\n').Append(valor).Append('\n');
             G(0, "SECTION"); G(2, "HEADER");
@@ -82,7 +82,7 @@ namespace Autodesk.Revit.DB
                     XYZ p0 = c.GetEndPoint(0), p1 = c.GetEndPoint(1);
                     if (c is Arc a)
                     {
-                        double Ang(XYZ p) => (Math.Atan2(p.Y - a.Center.Y, p.X - a.Center.X) * 180 / Math.PI + 360) % 360;
+                        double Ang(XYZ p) => Math.Round((Math.Atan2(p.Y - a.Center.Y, p.X - a.Center.X) * 180 / Math.PI + 360) % 360, 6);
                         (double ini, double fin) = a.Normal.Z >= 0 ? (Ang(p0), Ang(p1)) : (Ang(p1), Ang(p0));
                         G(0, "ARC"); G(8, capa); G(10, N(a.Center.X)); G(20, N(a.Center.Y)); G(40, N(a.Radius));
                         G(50, ini.ToString("R", CultureInfo.InvariantCulture)); G(51, fin.ToString("R", CultureInfo.InvariantCulture));
