@@ -10,7 +10,7 @@ namespace PriroNix;
 public class App : IExternalApplication
 {
     /// <summary>"2025", "2026"…: la versión de Revit en que corre el complemento.</summary>
-    public static string VersionRevit { get; private set; } = "";
+    public static string VersionRevit { get; internal set; } = "";
     /// <summary>La ventana principal de Revit, dueña de los avisos y de la ventana de topografía.</summary>
     public static IntPtr VentanaRevit { get; private set; }
     /// <summary>El panel acoplable de PRIRONIX (Familias y ECOS-IA).</summary>

@@ -118,7 +118,7 @@ namespace TorreDex
                 Console.Error.WriteLine("Sin respuesta.");
                 return 2;
             }
-            int herramientas = Regex.Matches(respuesta, "\"name\"\\s*:").Count;
+            int herramientas = Regex.Matches(respuesta, "\"name\"\\s*:\\s*\"").Count;   // el nombre de cada herramienta, no las propiedades "name" de sus esquemas
             Console.WriteLine(respuesta.Contains("\"error\"")
                 ? respuesta
                 : "OK · " + herramientas + " herramientas de Revit disponibles.");

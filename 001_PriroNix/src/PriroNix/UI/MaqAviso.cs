@@ -105,6 +105,9 @@ namespace PriroNix.UI
             return _resultado;
         }
 
+        /// <summary>Ver modal sin ventana dueña (el instalador): centrado en la pantalla.</summary>
+        public string Ver() => Ver(null as Window);
+
         /// <summary>Ver modal usando el HWND de la ventana de Revit (cuando no hay WPF Window owner).</summary>
         public string Ver(IntPtr ownerHwnd)
         {
