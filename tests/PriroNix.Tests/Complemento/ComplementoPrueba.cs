@@ -60,14 +60,7 @@ internal sealed class ComplementoPrueba : IDisposable
 
     public static Dictionary<string, object> Mensaje(string json) => (Dictionary<string, object>)Json.Leer(json);
 
-    public T Modelar<T>(Func<Document, T> cambios)
-    {
-        using var t = new Transaction(Doc, "Prueba");
-        t.Start();
-        var r = cambios(Doc);
-        t.Commit();
-        return r;
-    }
+    public T Modelar<T>(Func<Document, T> cambios) => Mcp.ServidorMcpPrueba.Modelar(Doc, cambios);
 
     public List<T> De<T>() where T : Element => new FilteredElementCollector(Doc).OfClass(typeof(T)).Cast<T>().ToList();
 

@@ -39,11 +39,13 @@ internal sealed class ServidorMcpPrueba : IDisposable
     }
 
     /// <summary>Cambia el modelo dentro de una transacción, como haría un comando.</summary>
-    public T Modelar<T>(Func<Document, T> cambios)
+    public T Modelar<T>(Func<Document, T> cambios) => Modelar(Doc, cambios);
+
+    public static T Modelar<T>(Document doc, Func<Document, T> cambios)
     {
-        using var t = new Transaction(Doc, "Prueba");
+        using var t = new Transaction(doc, "Prueba");
         t.Start();
-        var r = cambios(Doc);
+        var r = cambios(doc);
         t.Commit();
         return r;
     }
