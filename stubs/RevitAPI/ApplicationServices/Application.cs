@@ -15,9 +15,6 @@ public partial class Application
 
     public DocumentSet Documents => new DocumentSet(_documentos);
     public string VersionNumber => "2026";
-    public string VersionName => "Autodesk Revit 2026";
-    public string VersionBuild => "26.0.0.0";
-    public string Username => Environment.UserName;
     public double ShortCurveTolerance => Curve.TolCorta;
     public Creation.Application Create { get; } = new Creation.Application();
     public string SharedParametersFilename { get; set; } = "";

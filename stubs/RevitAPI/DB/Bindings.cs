@@ -157,7 +157,6 @@ public class ExternalDefinitionCreationOptions
     public string Description { get; set; } = "";
     public Guid GUID { get; set; } = Guid.NewGuid();
     public bool Visible { get; set; } = true;
-    public bool UserModifiable { get; set; } = true;
 }
 
 public class ExternalDefinition : Definition

@@ -23,13 +23,11 @@ public class FilteredElementCollector : IEnumerable<Element>
     public FilteredElementCollector OfCategoryId(ElementId id) => Con(e => e.Category?.Id == id);
     public FilteredElementCollector WhereElementIsElementType() => Con(e => e is ElementType);
     public FilteredElementCollector WhereElementIsNotElementType() => Con(e => e is not ElementType);
-    public FilteredElementCollector Excluding(ICollection<ElementId> ids) => Con(e => !ids.Contains(e.Id));
 
     public int GetElementCount() => this.Count();
     public IList<Element> ToElements() => this.ToList();
     public ICollection<ElementId> ToElementIds() => this.Select(e => e.Id).ToList();
     public Element FirstElement() => this.FirstOrDefault();
-    public ElementId FirstElementId() => FirstElement()?.Id ?? ElementId.InvalidElementId;
 
     public IEnumerator<Element> GetEnumerator() =>
         _doc.Elementos.Where(e => _filtros.All(f => f(e))).ToList().GetEnumerator();
@@ -53,7 +51,6 @@ public class Workset
     public string Name { get; }
     public WorksetKind Kind { get; }
     public bool IsOpen => true;
-    public bool IsEditable => true;
 }
 
 public class FilteredWorksetCollector : IEnumerable<Workset>
@@ -63,7 +60,6 @@ public class FilteredWorksetCollector : IEnumerable<Workset>
 
     public FilteredWorksetCollector(Document doc) { _doc = doc; }
     public FilteredWorksetCollector OfKind(WorksetKind tipo) { _tipo = tipo; return this; }
-    public IList<Workset> ToWorksets() => this.ToList();
 
     public IEnumerator<Workset> GetEnumerator() =>
         _doc.Worksets.Where(w => _tipo == null || w.Kind == _tipo).ToList().GetEnumerator();

@@ -15,8 +15,6 @@ public class Level : Element
         set => Escribir(BuiltInParameter.LEVEL_ELEV, value);
     }
 
-    public double ProjectElevation => Elevation;
-
     /// <summary>Un nivel nuevo a esa cota (pies), con el siguiente nombre libre «Nivel N».</summary>
     public static Level Create(Document doc, double elevacion)
     {
@@ -41,7 +39,6 @@ public class Grid : Element
     internal Grid(Curve curva) { Curve = curva; Bic = BuiltInCategory.OST_Grids; }
 
     public Curve Curve { get; }
-    public bool IsCurved => Curve is not Line;
 
     /// <summary>Una rejilla recta con el siguiente número libre («1», «2»...).</summary>
     public static Grid Create(Document doc, Line linea)

@@ -122,5 +122,4 @@ public class Mesh : GeometryObject
 {
     internal Mesh(List<TessellatedFace> caras) { Caras = caras.ToList(); }
     internal List<TessellatedFace> Caras { get; }
-    public int NumTriangles => Caras.Count;
 }

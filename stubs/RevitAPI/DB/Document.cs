@@ -41,7 +41,6 @@ public partial class Document
     public bool IsWorkshared => Worksets.Count > 0;
     public bool IsLinked { get; internal set; }
     public bool IsReadOnly => false;
-    public bool IsModifiable => Abierta != null;
     public Settings Settings { get; }
     public Creation.Document Create { get; }
     public Creation.FamilyItemFactory FamilyCreate { get; }
@@ -183,7 +182,6 @@ public class FailureMessage
     internal FailureMessage(string texto, IEnumerable<ElementId> ids) { _texto = texto; _ids = ids.ToList(); }
     public string GetDescriptionText() => _texto;
     public FailureSeverity GetSeverity() => FailureSeverity.Warning;
-    public ICollection<ElementId> GetFailingElements() => _ids.ToList();
 }
 
 public class PhaseArray : ColeccionRevit<Phase>

@@ -175,7 +175,6 @@ public partial class Category
     public CategoryType CategoryType { get; }
     public bool AllowsBoundParameters { get; }
     public BuiltInCategory BuiltInCategory { get; }
-    public Category Parent => Padre;
 
     public static Category GetCategory(Document doc, ElementId id) => doc.Settings.Categories.FirstOrDefault(c => c.Id == id);
     public static Category GetCategory(Document doc, BuiltInCategory bic) => doc.Categoria(bic);
@@ -193,7 +192,6 @@ public class CategorySet : ColeccionRevit<Category>
 {
     public bool Contains(Category c) => c != null && Lista.Any(x => x.Id == c.Id);
     public bool Insert(Category c) { if (Contains(c)) return false; Lista.Add(c); return true; }
-    public int Erase(Category c) => Lista.RemoveAll(x => x.Id == c?.Id);
 }
 
 public class Settings

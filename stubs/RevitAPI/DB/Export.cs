@@ -22,8 +22,6 @@ namespace Autodesk.Revit.DB
     {
         View3D() : base(ViewType.ThreeD) { }
 
-        public bool IsPerspective => false;
-
         /// <summary>Una vista 3D isométrica nueva, «Vista 3D N».</summary>
         public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
         {

@@ -70,8 +70,6 @@ public class FamilyInstance : Element
     public override Category Category => Symbol?.Category;
     public override ElementId LevelId => Leer<ElementId>(BuiltInParameter.FAMILY_LEVEL_PARAM) ?? ElementId.InvalidElementId;
     public override string Name { get => Symbol?.Name; set => throw new InvalidOperationException("El nombre es el de su tipo."); }
-    public bool FacingFlipped => _miraVolteada;
-    public bool HandFlipped => _manoVolteada;
     public XYZ FacingOrientation => _miraVolteada ? _mira.Negate() : _mira;
     public XYZ HandOrientation => _manoVolteada ? _mano.Negate() : _mano;
 
@@ -136,7 +134,6 @@ public class Extrusion : Element
     internal Extrusion(bool solido, CurveArrArray perfil, SketchPlane plano, double fin) { IsSolid = solido; Perfil = perfil; SketchPlane = plano; EndOffset = fin; }
     public bool IsSolid { get; }
     public SketchPlane SketchPlane { get; }
-    public double StartOffset => 0;
     public double EndOffset { get; }
     internal CurveArrArray Perfil { get; }
 }

@@ -30,7 +30,6 @@ public class XYZ
     public double DistanceTo(XYZ o) => Subtract(o).GetLength();
     public bool IsZeroLength() => GetLength() < 1e-9;
     public bool IsAlmostEqualTo(XYZ o, double tol = 1e-9) => DistanceTo(o) <= tol;
-    public double AngleTo(XYZ o) => Math.Acos(Math.Clamp(Normalize().DotProduct(o.Normalize()), -1, 1));
 
     public XYZ Normalize()
     {
@@ -63,21 +62,10 @@ public class Transform
     public static Transform Identity => new Transform(XYZ.Zero, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
     public static Transform CreateTranslation(XYZ v) => new Transform(v, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
 
-    /// <summary>Giro de <paramref name="angulo"/> radianes alrededor de un eje que pasa por un punto.</summary>
-    public static Transform CreateRotationAtPoint(XYZ eje, double angulo, XYZ punto)
-    {
-        var k = eje.Normalize();
-        XYZ Girar(XYZ v) => v * Math.Cos(angulo) + k.CrossProduct(v) * Math.Sin(angulo) + k * (k.DotProduct(v) * (1 - Math.Cos(angulo)));
-        var x = Girar(XYZ.BasisX); var y = Girar(XYZ.BasisY); var z = Girar(XYZ.BasisZ);
-        var giro = new Transform(XYZ.Zero, x, y, z);
-        return new Transform(punto - giro.OfVector(punto), x, y, z);
-    }
-
     public XYZ Origin { get; }
     public XYZ BasisX { get; }
     public XYZ BasisY { get; }
     public XYZ BasisZ { get; }
-    public bool IsIdentity => Origin.IsZeroLength() && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY);
 
     public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
     public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
@@ -87,7 +75,6 @@ public class Transform
 public abstract class GeometryObject
 {
     public ElementId GraphicsStyleId { get; internal set; } = ElementId.InvalidElementId;
-    public bool IsElementGeometry => true;
 }
 
 public abstract class Curve : GeometryObject
@@ -97,8 +84,6 @@ public abstract class Curve : GeometryObject
 
     public abstract XYZ GetEndPoint(int indice);
     public abstract double Length { get; }
-    public bool IsBound => true;
-    public double ApproximateLength => Length;
 
     /// <summary>El punto en el parámetro dado (normalizado de 0 a 1, o en longitud desde el inicio).</summary>
     public XYZ Evaluate(double parametro, bool normalizado) => En(normalizado ? parametro : parametro / Length);
@@ -217,7 +202,6 @@ public class CurveLoop : IEnumerable<Curve>
 
     public int NumberOfCurves() => _curvas.Count;
     public bool IsOpen() => _curvas.Count == 0 || _curvas[^1].GetEndPoint(1).DistanceTo(_curvas[0].GetEndPoint(0)) > 1e-6;
-    public double GetExactLength() => _curvas.Sum(c => c.Length);
     public IEnumerator<Curve> GetEnumerator() => _curvas.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
@@ -256,7 +240,6 @@ public class PolyLine : GeometryObject
     readonly List<XYZ> _puntos;
     PolyLine(IEnumerable<XYZ> puntos) { _puntos = puntos.ToList(); }
     public static PolyLine Create(IList<XYZ> puntos) => new PolyLine(puntos);
-    public int NumberOfCoordinates => _puntos.Count;
     public IList<XYZ> GetCoordinates() => _puntos.ToList();
 }
 
@@ -274,7 +257,6 @@ public class GeometryInstance : GeometryObject
     readonly GeometryElement _simbolo;
     internal GeometryInstance(GeometryElement simbolo, Transform t) { _simbolo = simbolo; Transform = t; }
     public Transform Transform { get; }
-    public GeometryElement GetSymbolGeometry() => _simbolo;
 
     public GeometryElement GetInstanceGeometry() => new GeometryElement(_simbolo.Select(o => o switch
     {
@@ -334,8 +316,6 @@ public class PlanarFace : Face
 
     public XYZ Origin { get; }
     public XYZ FaceNormal { get; }
-    public XYZ XVector => _ladoX.Normalize();
-    public XYZ YVector => _ladoY.Normalize();
     public override double Area => _ladoX.GetLength() * _ladoY.GetLength();
 
     public override EdgeArrayArray EdgeLoops
@@ -374,7 +354,6 @@ public class Solid : GeometryObject
 
     public FaceArray Faces { get; }
     public double Volume => Math.Abs(_l.CrossProduct(_a).DotProduct(_h));
-    public double SurfaceArea => Faces.Sum(f => f.Area);
     public XYZ ComputeCentroid() => _o + (_l + _a + _h) * 0.5;
     internal Face Cara(XYZ normal) => Faces.OfType<PlanarFace>().First(f => f.FaceNormal.IsAlmostEqualTo(normal.Normalize(), 1e-6));
 }

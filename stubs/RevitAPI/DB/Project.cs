@@ -63,7 +63,6 @@ public class SharedParameterElement : Element
 {
     internal SharedParameterElement(string nombre, Guid guid) { Name = nombre; GuidValue = guid; }
     public Guid GuidValue { get; }
-    public InternalDefinition GetDefinition() => Document.ParameterBindings.Interna(this);
 }
 
 /// <summary>Estilo de línea: en un CAD, cada capa es una subcategoría con su nombre.</summary>

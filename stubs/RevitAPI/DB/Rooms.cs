@@ -64,15 +64,12 @@ namespace Autodesk.Revit.DB
     public class SpatialElementBoundaryOptions
     {
         public SpatialElementBoundaryLocation SpatialElementBoundaryLocation { get; set; } = SpatialElementBoundaryLocation.Finish;
-        public bool StoreFreeBoundaryFaces { get; set; }
     }
 
     public class LinkElementId
     {
         public LinkElementId(ElementId id) { HostElementId = id; }
         public ElementId HostElementId { get; }
-        public ElementId LinkInstanceId => ElementId.InvalidElementId;
-        public ElementId LinkedElementId => ElementId.InvalidElementId;
     }
 
     /// <summary>Línea de modelo; las de separación de habitación parten recintos en su nivel.</summary>

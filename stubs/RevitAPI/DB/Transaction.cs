@@ -22,7 +22,6 @@ public class Transaction : IDisposable
 
     public bool IsValidObject => true;
     public string GetName() => _nombre;
-    public void SetName(string nombre) => _nombre = nombre;
     public TransactionStatus GetStatus() => _estado;
     public bool HasStarted() => _estado != TransactionStatus.Uninitialized;
     public bool HasEnded() => _estado == TransactionStatus.Committed || _estado == TransactionStatus.RolledBack;
@@ -82,7 +81,6 @@ public class FailureHandlingOptions
 {
     internal IFailuresPreprocessor Preprocesador;
     public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor p) { Preprocesador = p; return this; }
-    public FailureHandlingOptions SetClearAfterRollback(bool limpiar) => this;
 }
 
 public interface IFailuresPreprocessor

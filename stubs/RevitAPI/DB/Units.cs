@@ -107,8 +107,6 @@ public static class LabelUtils
 {
     public static string GetLabelForSpec(ForgeTypeId spec) => Etiqueta(spec);
     public static string GetLabelForGroup(ForgeTypeId grupo) => Etiqueta(grupo);
-    public static string GetLabelForUnit(ForgeTypeId unidad) => Etiqueta(unidad);
-    public static string GetLabelFor(BuiltInParameter bip) => Parametros.Nombre(bip);
 
     static string Etiqueta(ForgeTypeId id) =>
         id?.Etiqueta ?? throw new ArgumentException("No es un identificador válido: " + id);

@@ -59,8 +59,6 @@ public class FloorType : HostObjAttributes
 {
     internal FloorType(CompoundStructure cs) { Estructura = cs; Bic = BuiltInCategory.OST_Floors; Familia = "Suelo"; }
 
-    public bool IsFoundationSlab => false;
-
     internal override void DefinirParametros(List<Parameter> p)
     {
         base.DefinirParametros(p);
@@ -79,7 +77,6 @@ public class Wall : HostObject
     public override Location Location => _eje;
     public WallType WallType => Document?.GetElement(TipoId) as WallType;
     public double Width => WallType?.Width ?? 0;
-    public bool Flipped => _volteado;
     public override ElementId LevelId => Leer<ElementId>(BuiltInParameter.WALL_BASE_CONSTRAINT) ?? ElementId.InvalidElementId;
 
     /// <summary>Hacia dónde mira la cara exterior: a la izquierda del eje (o a la derecha si está volteado).</summary>
@@ -223,7 +220,6 @@ public class Opening : Element
     internal Opening(Element anfitrion, XYZ esquina0, XYZ esquina1) { Host = anfitrion; BoundaryRect = new List<XYZ> { esquina0, esquina1 }; }
     public Element Host { get; }
     public IList<XYZ> BoundaryRect { get; }
-    public bool IsRectBoundary => true;
     internal override IEnumerable<ElementId> Dependencias() => new[] { Host.Id };
 }
 
@@ -254,11 +250,9 @@ public partial class CompoundStructure
         return cs;
     }
 
-    public int LayerCount => _capas.Count;
     public int StructuralMaterialIndex { get; set; } = -1;
     public IList<CompoundStructureLayer> GetLayers() => _capas.Select(c => c.Copia()).ToList();
     public double GetWidth() => _capas.Sum(c => c.Width);
-    public double GetLayerWidth(int i) => _capas[i].Width;
     public int GetFirstCoreLayerIndex() => _nucleo0;
     public int GetLastCoreLayerIndex() => _nucleo1;
 
@@ -299,8 +293,6 @@ public partial class CompoundStructure
 public static class WallUtils
 {
     public static void DisallowWallJoinAtEnd(Wall muro, int extremo) => Unir(muro, extremo, false);
-    public static void AllowWallJoinAtEnd(Wall muro, int extremo) => Unir(muro, extremo, true);
-    public static bool IsWallJoinAllowedAtEnd(Wall muro, int extremo) => muro.Uniones[extremo];
 
     static void Unir(Wall muro, int extremo, bool si)
     {

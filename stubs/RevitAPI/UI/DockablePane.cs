@@ -47,9 +47,7 @@ namespace Autodesk.Revit.UI
 
         public DockablePaneId Id { get; }
         internal string Titulo { get; }
-        public bool IsShown() => _visible;
         public void Show() => _visible = true;
-        public void Hide() => _visible = false;
 
         internal static void Registrar(DockablePaneId id, string titulo, IDockablePaneProvider proveedor)
         {

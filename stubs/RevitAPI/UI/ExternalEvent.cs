@@ -32,8 +32,6 @@ public class ExternalEvent : IDisposable
     public static ExternalEvent Create(IExternalEventHandler manejador) =>
         new ExternalEvent(manejador ?? throw new ArgumentNullException(nameof(manejador)), UIApplication.EnMarcha);
 
-    public bool IsPending => Volatile.Read(ref _pendientes) > 0;
-
     public ExternalEventRequest Raise()
     {
         if (_desechado) return ExternalEventRequest.Denied;

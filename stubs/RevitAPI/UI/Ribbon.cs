@@ -118,8 +118,6 @@ namespace Autodesk.Revit.UI.Events
     public class ViewActivatedEventArgs : EventArgs
     {
         public Document Document { get; }
-        public View CurrentActiveView { get; }
-        public View PreviousActiveView { get; }
     }
 }
 
@@ -155,7 +153,6 @@ namespace Autodesk.Revit.DB.Events
 
     public class DocumentClosedEventArgs : EventArgs
     {
-        public int DocumentId { get; }
     }
 }
 

@@ -44,7 +44,6 @@ namespace Autodesk.Revit.UI
             }
         }
 
-        public void RefreshActiveView() { }
     }
 }
 
