@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.IO.Compression;
-using System.Net;
 using System.Runtime.CompilerServices;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
@@ -69,29 +68,12 @@ internal sealed class ComplementoPrueba : IDisposable
     public void Dispose() => _publicados.Dispose();
 }
 
-/// <summary>Un servidor HTTP en loopback que sirve archivos en memoria por su nombre (404 si no lo tiene).</summary>
-internal sealed class ServidorArchivos : IDisposable
+/// <summary>Los zips que sirve un endpoint de prueba: archivos en memoria por su nombre.</summary>
+internal static class Archivos
 {
-    readonly HttpListener _http = new();
-    public readonly string Url = "http://127.0.0.1:" + Puente.TorreDexPrueba.PuertoLibre() + "/";
-
-    public ServidorArchivos(Dictionary<string, byte[]> archivos)
-    {
-        _http.Prefixes.Add(Url);
-        _http.Start();
-        Task.Run(async () =>
-        {
-            while (_http.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = await _http.GetContextAsync(); } catch { return; }
-                var datos = archivos.GetValueOrDefault(ctx.Request.Url!.AbsolutePath.TrimStart('/'));
-                ctx.Response.StatusCode = datos == null ? 404 : 200;
-                ctx.Response.OutputStream.Write(datos ?? Array.Empty<byte>());
-                ctx.Response.Close();
-            }
-        });
-    }
+    /// <summary>Un endpoint en loopback que sirve esos archivos por su nombre (404 si no lo tiene).</summary>
+    public static Puente.EndpointPrueba Servir(Dictionary<string, byte[]> archivos) =>
+        new((ruta, _) => archivos.TryGetValue(ruta, out var datos) ? (200, datos) : (404, Array.Empty<byte>()));
 
     /// <summary>Un zip con esas entradas (su contenido no importa: se lo nombra).</summary>
     public static byte[] Zip(params string[] entradas)
@@ -102,6 +84,4 @@ internal sealed class ServidorArchivos : IDisposable
                 using (var w = new StreamWriter(zip.CreateEntry(e).Open())) w.Write("contenido de " + e);
         return ms.ToArray();
     }
-
-    public void Dispose() => _http.Close();
 }

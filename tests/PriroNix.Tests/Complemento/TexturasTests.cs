@@ -8,12 +8,12 @@ namespace PriroNix.Tests.Complemento;
 [Collection("Revit")]
 public class TexturasTests
 {
-    static readonly ServidorArchivos Web = new(new Dictionary<string, byte[]>
+    static readonly Puente.EndpointPrueba Web = Archivos.Servir(new Dictionary<string, byte[]>
     {
-        ["piedra.zip"] = ServidorArchivos.Zip("Piedra/piedra_col.jpg", "Piedra/piedra_rough.jpg", "Piedra/piedra_nor_gl.png", "Piedra/leeme.txt"),
-        ["ladrillo.zip"] = ServidorArchivos.Zip("Ladrillo_Diff.PNG", "ladrillo_disp.png", "ladrillo_bump.jpg", "ladrillo_ao.jpg", "notas.txt"),
-        ["foto.zip"] = ServidorArchivos.Zip("foto.jpg"),
-        ["vacia.zip"] = ServidorArchivos.Zip("leeme.txt"),
+        ["piedra.zip"] = Archivos.Zip("Piedra/piedra_col.jpg", "Piedra/piedra_rough.jpg", "Piedra/piedra_nor_gl.png", "Piedra/leeme.txt"),
+        ["ladrillo.zip"] = Archivos.Zip("Ladrillo_Diff.PNG", "ladrillo_disp.png", "ladrillo_bump.jpg", "ladrillo_ao.jpg", "notas.txt"),
+        ["foto.zip"] = Archivos.Zip("foto.jpg"),
+        ["vacia.zip"] = Archivos.Zip("leeme.txt"),
     });
 
     static async Task<Dictionary<string, object>> Aplicar(ComplementoPrueba s, string nombre, string url, string respuesta = "textura-aplicada")

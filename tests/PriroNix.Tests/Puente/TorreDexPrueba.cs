@@ -63,9 +63,15 @@ internal sealed class EndpointPrueba : IDisposable
     public readonly int Puerto = TorreDexPrueba.PuertoLibre();
     public readonly List<(string Autorizacion, string Cuerpo)> Recibido = new();
 
+    public string Url => "http://127.0.0.1:" + Puerto + "/";
+
     public EndpointPrueba(Func<string, (int Codigo, string Cuerpo)> responder)
+        : this((_, cuerpo) => { var (codigo, texto) = responder(cuerpo); return (codigo, Encoding.UTF8.GetBytes(texto ?? "")); }) { }
+
+    /// <summary>Contesta según la ruta pedida (sin la barra inicial) y el cuerpo recibido.</summary>
+    public EndpointPrueba(Func<string, string, (int Codigo, byte[] Datos)> responder)
     {
-        _http.Prefixes.Add("http://127.0.0.1:" + Puerto + "/");
+        _http.Prefixes.Add(Url);
         _http.Start();
         Task.Run(async () =>
         {
@@ -75,9 +81,8 @@ internal sealed class EndpointPrueba : IDisposable
                 try { ctx = await _http.GetContextAsync(); } catch { return; }
                 string cuerpo = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd();
                 lock (Recibido) Recibido.Add((ctx.Request.Headers["Authorization"], cuerpo));
-                var (codigo, respuesta) = responder(cuerpo);
+                var (codigo, datos) = responder(ctx.Request.Url!.AbsolutePath.TrimStart('/'), cuerpo);
                 ctx.Response.StatusCode = codigo;
-                var datos = Encoding.UTF8.GetBytes(respuesta ?? "");
                 ctx.Response.ContentLength64 = datos.Length;
                 ctx.Response.OutputStream.Write(datos);
                 ctx.Response.Close();
