@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PriroNix.Ia.Mcp;
@@ -11,14 +10,7 @@ public class RevitHostTests
 {
     private static Process ArrancarRevit(TorreDexPrueba torre)
     {
-        var psi = new ProcessStartInfo("dotnet")
-        {
-            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-            StandardOutputEncoding = Encoding.UTF8,
-        };
-        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "RevitHost.dll"));
-        psi.Environment["HOME"] = torre.Home;
-        var revit = Process.Start(psi)!;
+        var revit = torre.Arrancar("RevitHost");
         Assert.StartsWith("ECOS-IA listo en http://127.0.0.1:", revit.StandardOutput.ReadLine());
         return revit;
     }

@@ -21,17 +21,23 @@ internal sealed class TorreDexPrueba : IDisposable
             "{\"url\":\"http://127.0.0.1:" + puerto + "/mcp\",\"clave\":\"" + clave + "\",\"pid\":1,\"revit\":\"2026\"}");
     }
 
-    public (int Salida, string[] Lineas, string Error) Correr(string entrada, params string[] args)
+    /// <summary>Arranca uno de los programas compilados junto a las pruebas, con este HOME y la E/S redirigida.</summary>
+    public Process Arrancar(string programa, params string[] args)
     {
         var psi = new ProcessStartInfo("dotnet")
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
             StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8,
         };
-        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "TorreDex.dll"));
+        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, programa + ".dll"));
         foreach (var a in args) psi.ArgumentList.Add(a);
         psi.Environment["HOME"] = Home;
-        using var p = Process.Start(psi)!;
+        return Process.Start(psi)!;
+    }
+
+    public (int Salida, string[] Lineas, string Error) Correr(string entrada, params string[] args)
+    {
+        using var p = Arrancar("TorreDex", args);
         var salida = p.StandardOutput.ReadToEndAsync();
         var error = p.StandardError.ReadToEndAsync();
         p.StandardInput.Write(entrada);
