@@ -149,8 +149,13 @@ namespace TorreDex
         /// <summary>id del mensaje entrante, como token JSON listo para reutilizar en la respuesta.</summary>
         private static string IdDe(string json)
         {
-            var m = Regex.Match(json, "\"id\"\\s*:\\s*(\"(?:[^\"\\\\]|\\\\.)*\"|-?\\d+(?:\\.\\d+)?|null)");
-            return m.Success ? m.Groups[1].Value : null;
+            try
+            {
+                // El id de la petición misma, no el primer "id" que aparezca (los argumentos también los llevan).
+                using var doc = System.Text.Json.JsonDocument.Parse(json);
+                return doc.RootElement.TryGetProperty("id", out var id) ? id.GetRawText() : null;
+            }
+            catch { return null; }
         }
 
         private static string Error(string id, string mensaje)

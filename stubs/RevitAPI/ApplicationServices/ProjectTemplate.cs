@@ -6,8 +6,8 @@ namespace Autodesk.Revit.ApplicationServices;
 /// <summary>
 /// Lo justo de una plantilla métrica en español: información de proyecto, dos fases, «Nivel 1» (0)
 /// y «Nivel 2» (4000 mm) con sus plantas, tipos de vista (planta, techo y 3D), un muro básico, un
-/// suelo y un sólido topográfico con capas, un tipo de texto y una puerta, una ventana y una
-/// etiqueta de habitación.
+/// suelo y un sólido topográfico con capas, un tipo de texto y una puerta, una ventana, un pilar y
+/// una etiqueta de habitación.
 /// </summary>
 internal static class PlantillaDeProyecto
 {
@@ -47,6 +47,8 @@ internal static class PlantillaDeProyecto
             doc.Agregar(new FamilySymbol(puerta, "0915 x 2134 mm", (BuiltInParameter.DOOR_WIDTH, 915 * MM), (BuiltInParameter.DOOR_HEIGHT, 2134 * MM)));
             var ventana = doc.Agregar(new Family("Ventana fija", BuiltInCategory.OST_Windows));
             doc.Agregar(new FamilySymbol(ventana, "0915 x 1220 mm", (BuiltInParameter.WINDOW_WIDTH, 915 * MM), (BuiltInParameter.WINDOW_HEIGHT, 1220 * MM)));
+            var pilar = doc.Agregar(new Family("Pilar rectangular", BuiltInCategory.OST_Columns));
+            doc.Agregar(new FamilySymbol(pilar, "457 x 457 mm", (BuiltInParameter.GENERIC_WIDTH, 457 * MM), (BuiltInParameter.GENERIC_DEPTH, 457 * MM)));
             var etiqueta = doc.Agregar(new Family("Etiqueta de habitación", BuiltInCategory.OST_RoomTags));
             doc.Agregar(new FamilySymbol(etiqueta, "Etiqueta de habitación"));
         }

@@ -101,6 +101,16 @@ public class FamilyInstance : Element
         return doc.Agregar(fi);
     }
 
+    /// <summary>Un pilar es la caja de la sección de su tipo (anchura por profundidad) centrada en su punto, 3 m sobre su nivel.</summary>
+    public override GeometryElement get_Geometry(Options opciones)
+    {
+        if (Category?.BuiltInCategory is not (BuiltInCategory.OST_Columns or BuiltInCategory.OST_StructuralColumns)) return null;
+        var ancho = HandOrientation * Symbol.Leer<double>(BuiltInParameter.GENERIC_WIDTH);
+        var fondo = FacingOrientation * Symbol.Leer<double>(BuiltInParameter.GENERIC_DEPTH);
+        var origen = new XYZ(_punto.Point.X, _punto.Point.Y, (Document.GetElement(LevelId) as Level)?.Elevation ?? 0) - (ancho + fondo) * 0.5;
+        return new GeometryElement(new[] { new Solid(origen, ancho, fondo, XYZ.BasisZ * (3 / 0.3048), Id) });
+    }
+
     internal override IEnumerable<ElementId> Dependencias() => base.Dependencias().Append(HostId);
 
     internal override void DefinirParametros(List<Parameter> p)

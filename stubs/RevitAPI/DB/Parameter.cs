@@ -154,6 +154,8 @@ internal static class Parametros
         Largo(BuiltInParameter.DOOR_HEIGHT, "Altura", cot);
         Largo(BuiltInParameter.WINDOW_WIDTH, "Anchura", cot);
         Largo(BuiltInParameter.WINDOW_HEIGHT, "Altura", cot);
+        Largo(BuiltInParameter.GENERIC_WIDTH, "Anchura", cot);
+        Largo(BuiltInParameter.GENERIC_DEPTH, "Profundidad", cot);
         Largo(BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM, "Altura de antepecho", res);
         Texto(BuiltInParameter.VIEW_NAME, "Nombre de vista", id);
         F(BuiltInParameter.VIEW_SCALE, "Escala de vista", StorageType.Integer, SpecTypeId.Int.Integer, GroupTypeId.Graphics);

@@ -94,7 +94,7 @@ public class HerramientasEdicionTests
         s.Modelar(d => { Material.Create(d, "Hormigón"); return s.Muro(s.Nivel("Nivel 1"), 0, 0, 5, 0); });
         var categorias = s.Llamar("list_type_categories")["categorias"];
         Assert.Equal(("Muros", 1), ((string)categorias[0]["name"], (int)categorias[0]["elementosColocados"]));
-        Assert.Equal(new[] { "Muros", "Puertas", "Sólido topográfico", "Suelos", "Ventanas" }, Textos(categorias, "name"));
+        Assert.Equal(new[] { "Muros", "Pilares", "Puertas", "Sólido topográfico", "Suelos", "Ventanas" }, Textos(categorias, "name"));
         var original = s.Llamar("list_types", """{"category":"OST_Walls"}""")["tipos_relleno"].Single();
         Assert.True((bool)original["esElMasUsado"] && (bool)original["tieneCapas"]);
 

@@ -49,7 +49,7 @@ public class CadMcpTests
         Assert.Equal(7, (int)plan["muros"]["total"]);
         Assert.All(plan["muros"]["lista"], m => Assert.Equal("15 soga (hay que duplicarlo)", m["dibujo_cm"] + " " + m["aparejo"] + " " + m["tipoEnModelo"]));
         Assert.Equal(new[] { "puerta 0.9 4 1.45 Puerta sencilla · 0915 x 2134 mm", "ventana 1.2 2.1 0.075 Ventana fija · 0915 x 1220 mm",
-                             "pilar 0.3 7.65 4.65 (ninguna cargada de esa categoría)" },
+                             "pilar 0.3 7.65 4.65 Pilar rectangular · 457 x 457 mm" },
             plan["bloques"].Select(b => $"{b["rol"]} {b["ancho_m"]} {b["centro"]["x"]} {b["centro"]["y"]} {b["familiaSugerida"]}"));
         Assert.Equal(1, (int)plan["divisiones"]["lineas_divisorias"]);
 
@@ -58,7 +58,8 @@ public class CadMcpTests
         Assert.Equal(3, (int)hecho["habitaciones"]["creadas"]);
         Assert.Equal(3, (int)hecho["suelos"]);
         Assert.Equal(JTokenType.Null, hecho["avisos"].Type);
-        Assert.Equal(new[] { "puerta 90 cm (CAD) duplicado de '0915 x 2134 mm' a 90 cm", "ventana 120 cm (CAD) duplicado de '0915 x 1220 mm' a 120 cm" },
+        Assert.Equal(new[] { "puerta 90 cm (CAD) duplicado de '0915 x 2134 mm' a 90 cm", "ventana 120 cm (CAD) duplicado de '0915 x 1220 mm' a 120 cm",
+                             "pilar 30 cm (CAD) duplicado de '457 x 457 mm' a 30 cm" },
             hecho["familias"].Select(f => $"{f["rol"]} {f["tipo"]} {f["como"]}"));
 
         // Los muros caen con su cara sobre las líneas: tipo de 15 cm y ejes entre las dos caras.

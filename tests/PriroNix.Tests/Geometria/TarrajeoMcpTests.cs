@@ -89,4 +89,34 @@ public class TarrajeoMcpTests
         Assert.Empty(Todos<Opening>(s.Doc));
         Assert.NotNull(s.Doc.GetElement(new ElementId(puerta)));
     }
+
+    [Fact]
+    public void UnPilarSeRevisteEnSusCuatroCaras()
+    {
+        using var s = new ServidorMcpPrueba();
+        s.Servidor.WriteEnabled = true;
+        s.Modelar(d =>
+        {
+            var tarrajeo = (WallType)Todos<WallType>(d)[0].Duplicate("Tarrajeo 15 mm");
+            var capas = tarrajeo.GetCompoundStructure();
+            capas.SetLayerWidth(0, 0.015 / Pie);
+            tarrajeo.SetCompoundStructure(capas);
+            return tarrajeo;
+        });
+        long pilar = (long)s.Llamar("place_family_instance", "{\"symbolName\":\"457 x 457 mm\",\"location\":{\"x\":2,\"y\":1,\"z\":0},\"levelName\":\"Nivel 1\"}")["id"];
+
+        // Sin anfitrión muro: 3 m de alto, pegados a cada cara del pilar de 45.7 cm centrado en (2, 1).
+        var hecho = s.Llamar("create_tarrajeo_walls", "{\"category\":\"Pilares\",\"exteriorTypeName\":\"Tarrajeo\"}");
+        Assert.True((bool)hecho["committed"]);
+        Assert.Empty(hecho["problems"]);
+        var tarrajeos = Todos<Wall>(s.Doc);
+        Assert.All(tarrajeos, w => Assert.Equal(3, w.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble() * Pie, 9));
+        Assert.Equal(new[] { "x=1.764 y=0.7715..1.2285", "x=2.236 y=0.7715..1.2285", "y=0.764 x=1.7565..2.2435", "y=1.236 x=1.7565..2.2435" },
+            tarrajeos.Select(Traza).Order());
+
+        Assert.Equal(4, (int)s.Llamar("list_tarrajeo_targets")["wallTypes"].Single(t => (string)t["name"] == "Tarrajeo 15 mm")["placedInLevel"]);
+        Assert.Equal(4, (int)s.Llamar("delete_tarrajeo_walls", new JObject { ["ids"] = hecho["createdTramoIds"] }.ToString())["deleted"]);
+        Assert.Empty(Todos<Wall>(s.Doc));
+        Assert.NotNull(s.Doc.GetElement(new ElementId(pilar)));
+    }
 }

@@ -105,7 +105,7 @@ public class LecturaMcpTests
         var salud = s.Llamar("model_health");
         Assert.Equal(1, (int)salud["warnings"]["count"]);
         Assert.Contains("se superponen", (string)salud["warnings"]["groups"][0]["warning"]);
-        Assert.Equal(3, (int)salud["counts"]["families"]);
+        Assert.Equal(4, (int)salud["counts"]["families"]);
         Assert.Equal(2, (int)salud["counts"]["views"]);
         Assert.Equal(0, (int)salud["counts"]["sheets"]);
     }

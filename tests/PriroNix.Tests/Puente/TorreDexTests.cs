@@ -26,7 +26,8 @@ public class TorreDexTests
     public void SusErroresLlevanElIdDeLaPeticion()
     {
         using var torre = new TorreDexPrueba();
-        const string peticion = "{\"jsonrpc\":\"2.0\",\"id\":\"a-1\",\"method\":\"tools/list\"}\n";
+        // Como la escribe Claude Code: el id de la petición al final, después de los de sus argumentos.
+        const string peticion = "{\"method\":\"tools/call\",\"params\":{\"name\":\"get_element\",\"arguments\":{\"id\":5}},\"jsonrpc\":\"2.0\",\"id\":\"a-1\"}\n";
         const string notificacion = "{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}\n";
 
         // Sin mcp.json: Revit no está abierto; a una notificación no se le contesta.

@@ -47,6 +47,12 @@ internal static class Motores
     private static string CarpetaDe(Motor m) => Path.Combine(IaHost.Carpeta, m.Id);
     private static string ExeClaude => Path.Combine(IaHost.Carpeta, "claude", ".local", "bin", "claude.exe");
     private static string ConfigClaude => Path.Combine(IaHost.Carpeta, "claude", ".claude");
+    // El codex.exe nativo que arranca el bin/codex.js de @openai/codex, del paquete de su plataforma (x64 o Arm).
+    private static readonly string[] ExesCodex =
+    {
+        Path.Combine("codex-win32-x64", "vendor", "x86_64-pc-windows-msvc", "bin", "codex.exe"),
+        Path.Combine("codex-win32-arm64", "vendor", "aarch64-pc-windows-msvc", "bin", "codex.exe"),
+    };
     private static string CodexHome => Path.Combine(IaHost.Carpeta, "codex", ".codex");
     private static string GeminiHome => Path.Combine(IaHost.Carpeta, "gemini");   // Gemini CLI guarda en gemini\.gemini
     private static string ArchivoClaveGemini => Path.Combine(IaHost.Carpeta, "gemini-clave.txt");
@@ -106,6 +112,8 @@ internal static class Motores
     {
         if (m.Clase == ClaseMotor.Claude)
             return Firma.De(ExeClaude, Firma.Anthropic) ? new Lanzador { Exe = ExeClaude } : null;
+        if (m.Clase == ClaseMotor.Codex && !ExesCodex.Any(exe => Firma.De(Path.Combine(CarpetaDe(m), "node_modules", "@openai", exe), Firma.OpenAI)))
+            return null;
         var node = Node();
         var script = node == null ? null : Script(m);
         return script == null ? null : new Lanzador { Exe = node, Previos = Q(script) };

@@ -177,6 +177,7 @@ namespace PriroNix
                     EnviarEstadoRevit();
                     break;
                 case "vista-ok":         VistaPendiente = null; break;
+                case "plugin-actualizar": Ia.ControlIa.Atender(msg, Publicar); break;
             }
         }
 

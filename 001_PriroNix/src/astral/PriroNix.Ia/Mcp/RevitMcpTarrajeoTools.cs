@@ -822,7 +822,7 @@ internal static partial class RevitMcpTarrajeoTools
     /// <summary>Altura sin restricciones del anfitrión; 3 m si no tiene.</summary>
     private static double AlturaDe(Wall host)
     {
-        var p = host.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM);
+        var p = host?.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM);
         double alto = p != null && p.HasValue ? p.AsDouble() : 0;
         return alto > 0.001 ? alto : 3 * M_TO_FT;
     }
@@ -833,7 +833,7 @@ internal static partial class RevitMcpTarrajeoTools
 
     private static double Leer(Element e, BuiltInParameter bip)
     {
-        var p = e.get_Parameter(bip);
+        var p = e?.get_Parameter(bip);
         if (p == null || !p.HasValue || p.StorageType != StorageType.Double) return 0;
         return p.AsDouble();
     }
