@@ -7,6 +7,5 @@ public enum TransactionMode { Manual = 1, ReadOnly = 2 }
 [AttributeUsage(AttributeTargets.Class)]
 public class TransactionAttribute : Attribute
 {
-    public TransactionAttribute(TransactionMode mode) { Mode = mode; }
-    public TransactionMode Mode { get; }
+    public TransactionAttribute(TransactionMode mode) { }
 }

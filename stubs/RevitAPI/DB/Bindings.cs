@@ -39,10 +39,7 @@ public class BindingMap : IEnumerable<Definition>
 
     internal BindingMap(Document doc) { _doc = doc; }
 
-    public int Size => _entradas.Count;
-    public bool IsEmpty => _entradas.Count == 0;
     public Binding this[Definition def] => Buscar(def)?.Vinculo;
-    public bool Contains(Definition def) => Buscar(def) != null;
     public bool Insert(Definition def, Binding vinculo) => Insert(def, vinculo, GroupTypeId.Data);
 
     /// <summary>Da de alta el parámetro para esas categorías; false si ya estaba o no hay categoría válida.</summary>
@@ -74,15 +71,6 @@ public class BindingMap : IEnumerable<Definition>
     }
 
     public bool ReInsert(Definition def, Binding vinculo) => ReInsert(def, vinculo, GroupTypeId.Data);
-
-    public bool Remove(Definition def)
-    {
-        var e = Buscar(def);
-        if (e == null) return false;
-        _doc.Cambio(() => _entradas.Add(e));
-        _entradas.Remove(e);
-        return true;
-    }
 
     public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(_entradas.ToList());
     public IEnumerator<Definition> GetEnumerator() => _entradas.Select(e => (Definition)e.Definicion).GetEnumerator();
@@ -134,7 +122,6 @@ public class DefinitionBindingMapIterator
     int _i = -1;
     internal DefinitionBindingMapIterator(List<BindingMap.Entrada> entradas) { _entradas = entradas; }
     public bool MoveNext() => ++_i < _entradas.Count;
-    public void Reset() => _i = -1;
     public Definition Key => _entradas[_i].Definicion;
     public object Current => _entradas[_i].Vinculo;
 }

@@ -27,7 +27,6 @@ public class FilteredElementCollector : IEnumerable<Element>
     public int GetElementCount() => this.Count();
     public IList<Element> ToElements() => this.ToList();
     public ICollection<ElementId> ToElementIds() => this.Select(e => e.Id).ToList();
-    public Element FirstElement() => this.FirstOrDefault();
 
     public IEnumerator<Element> GetEnumerator() =>
         _doc.Elementos.Where(e => _filtros.All(f => f(e))).ToList().GetEnumerator();
@@ -50,7 +49,6 @@ public class Workset
     public WorksetId Id { get; }
     public string Name { get; }
     public WorksetKind Kind { get; }
-    public bool IsOpen => true;
 }
 
 public class FilteredWorksetCollector : IEnumerable<Workset>

@@ -40,7 +40,6 @@ public partial class Document
     public bool IsFamilyDocument { get; }
     public bool IsWorkshared => Worksets.Count > 0;
     public bool IsLinked { get; internal set; }
-    public bool IsReadOnly => false;
     public Settings Settings { get; }
     public Creation.Document Create { get; }
     public Creation.FamilyItemFactory FamilyCreate { get; }

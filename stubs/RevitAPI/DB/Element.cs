@@ -185,7 +185,6 @@ public partial class Categories : ColeccionRevit<Category>
     internal Categories(List<Category> lista) : base(lista) { }
     public Category get_Item(BuiltInCategory bic) => Lista.FirstOrDefault(c => c.BuiltInCategory == bic);
     public Category get_Item(string nombre) => Lista.FirstOrDefault(c => c.Name == nombre);
-    public bool Contains(string nombre) => get_Item(nombre) != null;
 }
 
 public class CategorySet : ColeccionRevit<Category>
@@ -238,6 +237,5 @@ public class LocationPoint : Location
         set => _punto = Cambiar(_punto, value, v => _punto = v);
     }
 
-    public double Rotation => 0;
     public override bool Move(XYZ d) { Point = Point + d; return true; }
 }

@@ -11,7 +11,6 @@ public class ElementId : IEquatable<ElementId>, IComparable<ElementId>
     public ElementId(BuiltInParameter bip) : this((long)bip) { }
 
     public long Value { get; }
-    public int IntegerValue => (int)Value;
 
     public bool Equals(ElementId otro) => otro is not null && otro.Value == Value;
     public override bool Equals(object obj) => Equals(obj as ElementId);

@@ -9,7 +9,6 @@ public class Family : Element
     internal Family(string nombre, BuiltInCategory categoria) { Name = nombre; _categoria = categoria; }
 
     public Category FamilyCategory => Document?.Categoria(_categoria);
-    public bool IsEditable => true;
     public ISet<ElementId> GetFamilySymbolIds() =>
         Document.Elementos.OfType<FamilySymbol>().Where(s => s.FamiliaId == Id).Select(s => s.Id).ToHashSet();
 

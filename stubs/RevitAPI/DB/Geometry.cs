@@ -28,7 +28,6 @@ public class XYZ
     public XYZ CrossProduct(XYZ o) => new XYZ(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X);
     public double GetLength() => Math.Sqrt(DotProduct(this));
     public double DistanceTo(XYZ o) => Subtract(o).GetLength();
-    public bool IsZeroLength() => GetLength() < 1e-9;
     public bool IsAlmostEqualTo(XYZ o, double tol = 1e-9) => DistanceTo(o) <= tol;
 
     public XYZ Normalize()
@@ -186,13 +185,6 @@ public class CurveLoop : IEnumerable<Curve>
 {
     readonly List<Curve> _curvas = new();
 
-    public static CurveLoop Create(IList<Curve> curvas)
-    {
-        var l = new CurveLoop();
-        foreach (var c in curvas) l.Append(c);
-        return l;
-    }
-
     public void Append(Curve c)
     {
         if (_curvas.Count > 0 && _curvas[^1].GetEndPoint(1).DistanceTo(c.GetEndPoint(0)) > 1e-6)
@@ -284,7 +276,6 @@ public class Edge : GeometryObject
     readonly Curve _curva;
     internal Edge(Curve curva) { _curva = curva; }
     public Curve AsCurve() => _curva;
-    public double ApproximateLength => _curva.Length;
 }
 
 public class EdgeArray : ColeccionRevit<Edge>

@@ -46,7 +46,6 @@ public partial class Parameter
     public StorageType StorageType { get; }
     public bool IsReadOnly => _escribir == null;
     public bool IsShared { get; internal set; }
-    public bool UserModifiable => !IsReadOnly;
     public ElementId Id => (Definition as InternalDefinition)?.Id ?? ElementId.InvalidElementId;
     public bool HasValue => _leer() != null;
 

@@ -186,10 +186,9 @@ namespace Autodesk.Revit.DB.Architecture
 
     public class RoomTag : Element
     {
-        internal RoomTag(Room habitacion, UV punto) { RoomId = habitacion.Id; TagHeadPosition = new XYZ(punto.U, punto.V, 0); Bic = BuiltInCategory.OST_RoomTags; }
+        internal RoomTag(Room habitacion, UV punto) { RoomId = habitacion.Id; Bic = BuiltInCategory.OST_RoomTags; }
         internal ElementId RoomId { get; }
         public Room Room => Document?.GetElement(RoomId) as Room;
-        public XYZ TagHeadPosition { get; }
         public override string Name { get => Document?.GetElement(TipoId)?.Name; set => throw new InvalidOperationException("El nombre es el de su tipo."); }
         internal override IEnumerable<ElementId> Dependencias() => base.Dependencias().Append(RoomId);
     }

@@ -20,8 +20,6 @@ public class Transaction : IDisposable
         _nombre = nombre;
     }
 
-    public bool IsValidObject => true;
-    public string GetName() => _nombre;
     public TransactionStatus GetStatus() => _estado;
     public bool HasStarted() => _estado != TransactionStatus.Uninitialized;
     public bool HasEnded() => _estado == TransactionStatus.Committed || _estado == TransactionStatus.RolledBack;

@@ -156,8 +156,6 @@ public class TextNote : Element
 {
     internal TextNote() { Bic = BuiltInCategory.OST_TextNotes; }
 
-    public XYZ Coord { get; private set; }
-
     public string Text
     {
         get => Leer<string>(BuiltInParameter.TEXT_TEXT);
@@ -173,7 +171,7 @@ public class TextNote : Element
         if (doc.GetElement(viewId) is not View v || v.IsTemplate) throw new ArgumentException("viewId no es una vista.");
         if (doc.GetElement(typeId) is not TextNoteType) throw new ArgumentException("typeId no es un tipo de texto.");
         if (string.IsNullOrEmpty(texto)) throw new ArgumentException("El texto está vacío.");
-        var n = new TextNote { Coord = posicion, OwnerViewId = viewId, TipoId = typeId };
+        var n = new TextNote { OwnerViewId = viewId, TipoId = typeId };
         n.Valores[BuiltInParameter.TEXT_TEXT] = texto;
         return doc.Agregar(n);
     }

@@ -89,12 +89,10 @@ namespace Autodesk.Revit.UI
     {
         public PushButtonData(string name, string text, string assemblyName, string className) : base(name)
         {
-            Text = text; AssemblyName = assemblyName; ClassName = className;
+            Text = text;
         }
 
         public string Text { get; set; }
-        public string AssemblyName { get; }
-        public string ClassName { get; }
         public string AvailabilityClassName { get; set; }
         /// <summary>En Revit es un ImageSource de WPF; esta biblioteca sencilla no referencia WPF.</summary>
         public object LargeImage { get; set; }
