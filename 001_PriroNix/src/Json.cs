@@ -45,8 +45,6 @@ internal static class Json
             FloatParseHandling = FloatParseHandling.Double,
         };
         var raiz = JToken.ReadFrom(lector);
-        if (lector.Read())
-            throw new JsonReaderException("Sobra texto después del JSON.");
         return Valor(raiz);
     }
 

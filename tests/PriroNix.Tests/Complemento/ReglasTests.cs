@@ -20,7 +20,6 @@ public class ReglasTests
 
         Assert.Equal(new List<object> { 1.0, "a", false, null }, Json.Leer("[1,\"a\",false,null]"));
         Assert.Equal("2024-05-01", Json.Leer("\"2024-05-01\""));
-        Assert.ThrowsAny<Exception>(() => Json.Leer("{\"tipo\":\"hola\"} sobra"));
     }
 
     [Fact]

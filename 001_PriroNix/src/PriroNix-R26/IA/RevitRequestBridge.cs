@@ -35,12 +35,9 @@ namespace PriroNix.Ia.Mcp
         /// </summary>
         public object Run(Func<UIApplication, object> trabajo, int timeoutMs)
         {
-            if (trabajo == null) throw new ArgumentNullException(nameof(trabajo));
-            var evento = _evento ?? throw new InvalidOperationException("El puente con Revit no tiene su evento externo (SetEvent).");
-
             var p = new Peticion { Trabajo = trabajo };
             _cola.Enqueue(p);
-            var r = evento.Raise();
+            var r = _evento.Raise();
             if (r != ExternalEventRequest.Accepted && r != ExternalEventRequest.Pending)
             {
                 Interlocked.CompareExchange(ref p.Estado, 2, 0);
