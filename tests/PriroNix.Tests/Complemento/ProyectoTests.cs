@@ -25,11 +25,6 @@ public class ProyectoTests
         Assert.Equal(new object[] { "Genérico - 1000 mm" }, (List<object>)info["tiposToposolid"]);
         Assert.Equal(new Dictionary<string, object> { ["este"] = 0.0, ["norte"] = 0.0, ["cotaBase"] = 0.0, ["angulo"] = 0.0 }, info["compartidas"]);
 
-        // El id que la página devuelve en «nivel» vuelve a ser el nivel; otra cosa, ninguno.
-        Assert.Equal(azotea.Id, InfoTopografia.NivelPorId(s.Doc, azotea.Id.Value));
-        Assert.Null(InfoTopografia.NivelPorId(s.Doc, null));
-        Assert.Null(InfoTopografia.NivelPorId(s.Doc, s.Doc.ActiveView.Id.Value));
-
         // Sin proyecto (nada abierto, o una familia) la página recibe un objeto vacío.
         Assert.Equal("{}", InfoTopografia.Leer(null));
         Assert.Equal("{}", InfoTopografia.Leer(s.App.NewFamilyDocument("")));

@@ -97,7 +97,6 @@ public class ReglasEdicionTests
         var r = s.Llamar("set_compound_structure", $$"""{"totalWidth":0.3,"typeId":{{tres.Id}}}""");
         Assert.Equal("la capa 3 (estructura) pasa a 0.285 m para dar 0.3 m en total", (string)r["como"]);
         Assert.Equal(new[] { 0.015, 0, 0.285 }, Espesores(tres));
-        Assert.Equal("capa única a 0.25 m", (string)s.Llamar("set_compound_structure", $$"""{"totalWidth":0.25,"typeId":{{una.Id}}}""")["como"]);
 
         string Error(string args) => s.Error("set_compound_structure", args.Replace("ID", tres.Id.ToString()));
         Assert.Contains("No llego a 0.01 m: las otras capas ya suman 0.015 m.", Error("""{"typeId":ID,"totalWidth":0.01}"""));

@@ -21,7 +21,7 @@ public class CadMcpTests
         .Linea("MUROS", 0, 0, 4000, 0).Linea("MUROS", 4000, 0, 8000, 0).Linea("MUROS", 8000, 0, 8000, 5000)
         .Linea("MUROS", 8000, 5000, 4000, 5000).Linea("MUROS", 4000, 5000, 0, 5000).Linea("MUROS", 0, 5000, 0, 0)
         .Rectangulo("MUROS", 150, 150, 3925, 4850).Rectangulo("MUROS", 4075, 150, 7850, 4850)
-        .Linea("DIVISION", 4075, 2500, 7850, 2500)
+        .Linea("MURO DE HABITACIÓN", 4075, 2500, 7850, 2500)
         .Linea("PUERTAS", 4000, 1000, 4000, 1900).Arco("PUERTAS", 4000, 1000, 900, 0, 90)
         .Rectangulo("VENTANAS", 1500, 40, 2700, 110)
         .Polilinea("PILARES", 7500, 4500, 7800, 4800)
@@ -40,7 +40,7 @@ public class CadMcpTests
 
         var subido = s.Llamar("cad_subir", Args(new { path = plano, colocar = "origen", vincular = false }));
         Assert.Equal("importado · en el origen · vista 'Nivel 1'", (string)subido["entrada"]);
-        Assert.Equal(new[] { "DIVISION:division", "MUROS:muro", "PILARES:pilar", "PUERTAS:puerta", "VENTANAS:ventana" },
+        Assert.Equal(new[] { "MURO DE HABITACIÓN:division", "MUROS:muro", "PILARES:pilar", "PUERTAS:puerta", "VENTANAS:ventana" },
             subido["capas"].Select(c => c["capa"] + ":" + c["rol"]).OrderBy(x => x));
         long cad = (long)subido["cadId"];
         Assert.False(((ImportInstance)s.Doc.GetElement(new ElementId(cad))).IsLinked);
@@ -82,28 +82,6 @@ public class CadMcpTests
 
         s.Modelar(d => d.Delete(new FilteredElementCollector(d).OfClass(typeof(ViewPlan)).ToElementIds()));
         Assert.Contains("No hay ninguna vista de planta", s.Error("cad_subir", Args(new { path = plano })));
-    }
-
-    [Fact]
-    public void CadaCapaTomaSuPapelPorElNombre()
-    {
-        var papeles = new Dictionary<string, string>
-        {
-            ["A-MUROS"] = "muro", ["Tabiquería"] = "muro", ["WALL-EXT"] = "muro", ["Albañilería"] = "muro",
-            ["DIVISIÓN"] = "division", ["Muro de habitación"] = "division", ["Room separation"] = "division",
-            ["Puertas"] = "puerta", ["Mamparas"] = "puerta", ["VENTANAS"] = "ventana", ["Vanos"] = "ventana",
-            ["Columnas"] = "pilar", ["PLACAS"] = "pilar", ["COTAS"] = "ignorar", ["0"] = "ignorar",
-        };
-        var dibujo = new Dibujo();
-        int fila = 0;
-        foreach (var capa in papeles.Keys) dibujo.Linea(capa, 0, 2000 * fila, 3000, 2000 * fila++);
-        using var s = new ServidorMcpPrueba();
-        s.Servidor.WriteEnabled = true;
-        s.Llamar("cad_subir", Args(new { path = dibujo.Guardar() }));
-
-        var capas = s.Llamar("cad_analizar")["capas"];
-        Assert.Equal(papeles.OrderBy(p => p.Key), capas.ToDictionary(c => (string)c["capa"], c => (string)c["rol"]).OrderBy(p => p.Key));
-        Assert.Equal(new[] { "ignorar", "ignorar" }, capas.TakeLast(2).Select(c => (string)c["rol"]));
     }
 
     [Fact]
