@@ -1,6 +1,7 @@
 // Sustituto sencillo de Revit.exe (no es Revit): abre un proyecto nuevo en el sustituto de la API,
 // arranca el servicio MCP de ECOS-IA como lo arranca el complemento (IaHost.Registrar), atiende los
-// eventos externos en el hilo de la API hasta que se cierra su entrada estándar y lo apaga.
+// eventos externos en el hilo de la API y las aprobaciones del panel hasta que se cierra su entrada
+// estándar y lo apaga.
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.UI;
 using PriroNix.Ia;
@@ -18,8 +19,24 @@ if (!IaHost.Disponible)
 }
 Console.WriteLine("ECOS-IA listo en " + IaHost.Url + " · " + IaHost.Herramientas + " herramientas. Cierra la entrada (Ctrl+D) para salir.");
 
-// Los eventos externos corren en el hilo de la API del sustituto; aquí solo se espera el cierre.
-while (Console.In.ReadLine() != null) { }
+// Hace de panel para las aprobaciones: ControlIa publica cada «ia-confirmar» y aquí se contesta con «s» o «n».
+string pendiente = null;
+void Publicar(string json)
+{
+    var m = (Dictionary<string, object>)PriroNix.Json.Leer(json);
+    if (PriroNix.Json.Txt(m, "tipo") != "ia-confirmar") return;
+    pendiente = PriroNix.Json.Txt(m, "id");
+    Console.WriteLine("¿Apruebas " + PriroNix.Json.Txt(m, "herramienta") + " " + PriroNix.Json.Txt(m, "detalle") + "? (s/n)");
+}
+void Atender(params (string, object)[] campos) =>
+    ControlIa.Atender((Dictionary<string, object>)PriroNix.Json.Leer(PriroNix.Json.Objeto(campos)), Publicar);
+Atender(("tipo", "ia-estado"));   // el primer mensaje del panel: con él ControlIa toma su publicador
+
+// Los eventos externos corren en el hilo de la API del sustituto; aquí se leen las respuestas hasta el cierre.
+string linea;
+while ((linea = Console.In.ReadLine()) != null)
+    if (linea.Trim() is "s" or "n" && Interlocked.Exchange(ref pendiente, null) is string id)
+        Atender(("tipo", "ia-aprobar"), ("id", id), ("ok", linea.Trim() == "s"));
 
 IaHost.Apagar();
 return 0;

@@ -52,6 +52,19 @@ public class RevitHostTests
             var niveles = JToken.Parse((string)JObject.Parse(lineas[2])["result"]["content"][0]["text"]);
             Assert.Contains(niveles.SelectTokens("$..name").Select(n => (string)n), n => n == "Azotea");
             Assert.Contains("7.5", niveles.ToString(Formatting.None));
+
+            // Borrar pide aprobación: RevitHost hace de panel, la pregunta por su salida y la lee de su entrada.
+            long nivel2 = (long)niveles.SelectToken("$..[?(@.name == 'Nivel 2')].id");
+            JObject Borrar(string respuesta)
+            {
+                var llamada = Task.Run(() => torre.Correr(Llamar(4, "delete_levels", "{\"levelIds\":[" + nivel2 + "]}")).Lineas);
+                Assert.Equal("¿Apruebas delete_levels {\"levelIds\":[" + nivel2 + "]}? (s/n)", revit.StandardOutput.ReadLine());
+                revit.StandardInput.WriteLine(respuesta);
+                return (JObject)JObject.Parse(Assert.Single(llamada.Result))["result"];
+            }
+            Assert.Contains("El usuario NO aprobó este cambio", (string)Borrar("n")["content"][0]["text"]);
+            var borrado = JObject.Parse((string)Borrar("s")["content"][0]["text"]);
+            Assert.Equal((1, 2), ((int)borrado["borrados"], (int)borrado["elementosBorrados"]));   // el nivel y su planta
         }
         finally { Cerrar(revit); }
     }
