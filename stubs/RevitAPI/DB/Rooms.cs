@@ -99,6 +99,7 @@ namespace Autodesk.Revit.DB
     internal static class Recintos
     {
         static readonly GeometryFactory Fabrica = new GeometryFactory();
+        const double Cierre = 1 / 304.8;
 
         internal static List<NtsPoligono> De(Document doc, Level nivel, bool porEjes = false)
         {
@@ -109,7 +110,10 @@ namespace Autodesk.Revit.DB
             foreach (var l in doc.Elementos.OfType<ModelCurve>().Where(l => l.LevelId == nivel.Id && l.Category?.BuiltInCategory == BuiltInCategory.OST_RoomSeparationLines))
                 huellas.Add(Traza(l.GeometryCurve).Buffer(1e-3, plano));
             if (huellas.Count == 0) return new List<NtsPoligono>();
-            var union = Fabrica.BuildGeometry(huellas).Union();
+            // Como Revit, lo que queda a menos de un milímetro se da por cerrado: las huellas crecen
+            // medio milímetro y cada recinto lo recupera después.
+            var esquinas = new BufferParameters { JoinStyle = JoinStyle.Mitre };
+            var union = Fabrica.BuildGeometry(huellas).Union().Buffer(Cierre / 2, esquinas);
             // Lo que queda dentro de un marco y fuera de las huellas, menos lo que toca el marco: así
             // también cierran dos muros que solo se tocan en una esquina.
             var caja = new Envelope(union.EnvelopeInternal);
@@ -117,6 +121,7 @@ namespace Autodesk.Revit.DB
             var marco = Fabrica.ToGeometry(caja);
             return Poligonos(marco.Difference(union))
                 .Where(p => p.Area > 1e-6 && !p.Intersects(marco.Boundary))
+                .Select(p => (NtsPoligono)p.Buffer(Cierre / 2, esquinas))
                 .ToList();
         }
 

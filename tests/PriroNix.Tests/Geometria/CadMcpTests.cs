@@ -86,6 +86,24 @@ public class CadMcpTests
     }
 
     [Fact]
+    public void LosMurosQueSoloSeTocanEnLasEsquinasCierranSusHabitaciones()
+    {
+        // 6 x 4 m con muros de 25 cm, un tabique de 10 cm y una línea de separación: cada muro acaba
+        // en la cara del que encuentra, así que solo se tocan en las esquinas interiores.
+        var dibujo = new Dibujo().Rectangulo("MUROS", 0, 0, 6000, 4000).Rectangulo("MUROS", 250, 250, 5750, 3750)
+            .Linea("MUROS", 2950, 250, 2950, 3750).Linea("MUROS", 3050, 250, 3050, 3750)
+            .Linea("DIVISION", 3050, 2000, 5750, 2000);
+        using var s = new ServidorMcpPrueba();
+        s.Servidor.WriteEnabled = true;
+        long cad = (long)s.Llamar("cad_subir", Args(new { path = dibujo.Guardar(), colocar = "origen" }))["cadId"];
+
+        var hecho = s.Llamar("cad_modelar", Args(new { id = cad, floorTypeName = "Genérico", duplicarTiposMuro = true }));
+        Assert.Equal((5, 3, 3), ((int)hecho["muros"], (int)hecho["habitaciones"]["creadas"], (int)hecho["suelos"]));
+        var areas = new FilteredElementCollector(s.Doc).OfClass(typeof(SpatialElement)).Cast<Room>().Select(r => Math.Round(r.Area * Pie * Pie, 2)).Order();
+        Assert.Equal(new[] { 4.72, 4.72, 9.45 }, areas);
+    }
+
+    [Fact]
     public void LasLineasParalelasSeEmparejanEnEjesDeMuro()
     {
         double d = 150 / Math.Sqrt(2);
