@@ -6,27 +6,49 @@ namespace PriroNix.Tests.Setup;
 public class InstaladorTests
 {
     [Fact]
-    public void ElPaqueteTraeElComplementoParaRevit2025Y2026()
+    public void ElPaqueteTraeElComplementoParaRevit2025A2027()
     {
         using var flujo = typeof(Motor).Assembly.GetManifestResourceStream("paquete.zip");
         Assert.NotNull(flujo);
         using var zip = new ZipArchive(flujo, ZipArchiveMode.Read);
         var rutas = zip.Entries.Select(e => e.FullName.Replace('\\', '/')).ToList();
 
-        Assert.Contains("net8.0-windows/PriroNix.addin", rutas);
-        Assert.Contains("net8.0-windows/PRIRONIX/PriroNix.dll", rutas);
-        Assert.Contains("net8.0-windows/PRIRONIX/Newtonsoft.Json.dll", rutas);
-        Assert.Contains("net8.0-windows/PRIRONIX/TorreDex.exe", rutas);
+        var marcos = new[] { "net8.0-windows/", "net10.0-windows/" };
+        foreach (var marco in marcos)
+        {
+            Assert.Contains(marco + "PriroNix.addin", rutas);
+            Assert.Contains(marco + "PRIRONIX/PriroNix.dll", rutas);
+            Assert.Contains(marco + "PRIRONIX/Newtonsoft.Json.dll", rutas);
+            Assert.Contains(marco + "PRIRONIX/TorreDex.exe", rutas);
+        }
         Assert.DoesNotContain(rutas, r => r.Contains("RevitAPI"));
-        Assert.All(rutas, r => Assert.StartsWith("net8.0-windows/", r));
+        Assert.All(rutas, r => Assert.Contains(marcos, m => r.StartsWith(m)));
     }
 
     [Fact]
-    public void SinLosArchivosDeEseRevitLaInstalacionFalla()
+    public void InstalarLlevaCadaRevitASuCarpetaYFallaSinSusArchivos()
     {
-        var r = Assert.Single(Motor.Instalar(new[] { 2024 }, null));
-        Assert.Equal((2024, Estado.Error), (r.Anio, r.Estado));
-        Assert.Equal("El instalador no trae los archivos para Revit 2024.", r.Detalle);
+        var comun = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+        bool habiaAutodesk = Directory.Exists(Path.Combine(comun, "Autodesk"));
+        Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".config"));
+        var usuario = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        try
+        {
+            var r = Motor.Instalar(new[] { 2024, 2026, 2027 }, null);
+            Assert.Equal((2024, Estado.Error), (r[0].Anio, r[0].Estado));
+            Assert.Equal("El instalador no trae los archivos para Revit 2024.", r[0].Detalle);
+
+            // 2026 va a la carpeta del equipo y 2027 a la del usuario. Aquí el desbloqueo (kernel32)
+            // falla tras el primer archivo: basta con que el complemento empiece a salir en su sitio.
+            foreach (var (raiz, anio) in new[] { (comun, "2026"), (usuario, "2027") })
+                Assert.NotEmpty(Directory.GetFiles(Path.Combine(raiz, "Autodesk", "Revit", "Addins", anio, "PRIRONIX"),
+                    "*", SearchOption.AllDirectories));
+        }
+        finally
+        {
+            Motor.Desinstalar(soloProgramData: false, null);
+            if (!habiaAutodesk) try { Directory.Delete(Path.Combine(comun, "Autodesk"), true); } catch { }
+        }
     }
 
     [Fact]
