@@ -13,7 +13,8 @@ namespace PriroNixSetup;
 /// <summary>
 /// La ventana del instalador. Al instalar: las versiones de Revit del equipo, el aviso de
 /// WebView2, los Revit abiertos, el progreso y el resultado por año. Al desinstalar: el mismo
-/// trámite que <c>/uninstall /quiet</c>, con ventana. Cerrándola termina el programa.
+/// trámite que <c>/uninstall /quiet</c>, con ventana, y además borra los datos del usuario.
+/// Cerrándola termina el programa.
 /// </summary>
 internal sealed class VentanaSetup : Window
 {
@@ -137,7 +138,10 @@ internal sealed class VentanaSetup : Window
         if (!resultados.Any(r => r.Estado != Estado.Ok))
         {
             Motor.QuitarRegistro();
-            Motor.BorrarseAlSalir();
+            Motor.BorrarDatos();
+            // El borrado espera unos segundos a que el setup termine: se lanza al cerrar la ventana,
+            // no mientras el usuario lee el resultado.
+            Closed += (s, e) => Motor.BorrarseAlSalir();
         }
         Mostrar(resultados, "quitado");
     }

@@ -3,6 +3,8 @@ using PriroNixSetup;
 
 namespace PriroNix.Tests.Setup;
 
+// En la colección de Revit: BorrarDatos vacía la carpeta de datos que usan las pruebas del complemento.
+[Collection("Revit")]
 public class InstaladorTests
 {
     [Fact]
@@ -80,6 +82,12 @@ public class InstaladorTests
             var todo = Motor.Desinstalar(soloProgramData: false, null);
             Assert.Equal(2026, Assert.Single(todo).Anio);
             Assert.All(carpetas, c => Assert.Empty(Directory.GetFileSystemEntries(c)));
+
+            // Después, la ventana borra los datos del usuario: carpetas y archivos.
+            var ia = Directory.CreateDirectory(Path.Combine(Motor.CarpetaDatos, "ia")).FullName;
+            File.WriteAllText(Motor.ExeInstalado, "");
+            Motor.BorrarDatos();
+            Assert.False(Directory.Exists(ia) || File.Exists(Motor.ExeInstalado));
         }
         finally
         {
