@@ -47,7 +47,7 @@ public partial class Document
         if (_doc.GetElement(vista) is not View) throw new ArgumentException("No es una vista.");
         var tipo = _doc.Elementos.OfType<FamilySymbol>().FirstOrDefault(s => s.Category?.BuiltInCategory == BuiltInCategory.OST_RoomTags)
                    ?? throw new InvalidOperationException("No hay ningún tipo de etiqueta de habitación cargado.");
-        return _doc.Agregar(new RoomTag(r, punto) { OwnerViewId = vista, TipoId = tipo.Id });
+        return _doc.Agregar(new RoomTag(r) { OwnerViewId = vista, TipoId = tipo.Id });
     }
 
     /// <summary>Hueco rectangular en un muro entre dos esquinas opuestas.</summary>

@@ -191,7 +191,7 @@ namespace Autodesk.Revit.DB.Architecture
 
     public class RoomTag : Element
     {
-        internal RoomTag(Room habitacion, UV punto) { RoomId = habitacion.Id; Bic = BuiltInCategory.OST_RoomTags; }
+        internal RoomTag(Room habitacion) { RoomId = habitacion.Id; Bic = BuiltInCategory.OST_RoomTags; }
         internal ElementId RoomId { get; }
         public Room Room => Document?.GetElement(RoomId) as Room;
         public override string Name { get => Document?.GetElement(TipoId)?.Name; set => throw new InvalidOperationException("El nombre es el de su tipo."); }
