@@ -28,15 +28,13 @@ void Publicar(string json)
     pendiente = PriroNix.Json.Txt(m, "id");
     Console.WriteLine("¿Apruebas " + PriroNix.Json.Txt(m, "herramienta") + " " + PriroNix.Json.Txt(m, "detalle") + "? (s/n)");
 }
-void Atender(params (string, object)[] campos) =>
-    ControlIa.Atender((Dictionary<string, object>)PriroNix.Json.Leer(PriroNix.Json.Objeto(campos)), Publicar);
-Atender(("tipo", "ia-estado"));   // el primer mensaje del panel: con él ControlIa toma su publicador
+ControlIa.Atender(new() { ["tipo"] = "ia-estado" }, Publicar);   // el primer mensaje del panel: con él ControlIa toma su publicador
 
 // Los eventos externos corren en el hilo de la API del sustituto; aquí se leen las respuestas hasta el cierre.
 string linea;
 while ((linea = Console.In.ReadLine()) != null)
     if (linea.Trim() is "s" or "n" && Interlocked.Exchange(ref pendiente, null) is string id)
-        Atender(("tipo", "ia-aprobar"), ("id", id), ("ok", linea.Trim() == "s"));
+        ControlIa.Atender(new() { ["tipo"] = "ia-aprobar", ["id"] = id, ["ok"] = linea.Trim() == "s" }, Publicar);
 
 IaHost.Apagar();
 return 0;

@@ -28,12 +28,19 @@ public class TarrajeoMcpTests
         var puerta = Todos<FamilySymbol>(d).Single(t => t.Category.BuiltInCategory == BuiltInCategory.OST_Doors);
         puerta.Activate();
         d.Create.NewFamilyInstance(new XYZ(1.5 / Pie, 0, 0), puerta, abajo, n1, StructuralType.NonStructural);
-        var tarrajeo = (WallType)tipo.Duplicate("Tarrajeo 15 mm");
+        TipoTarrajeo(d);
+        return abajo;
+    });
+
+    /// <summary>«Tarrajeo 15 mm»: el muro de la plantilla con su capa a 15 mm.</summary>
+    static WallType TipoTarrajeo(Document d)
+    {
+        var tarrajeo = (WallType)Todos<WallType>(d)[0].Duplicate("Tarrajeo 15 mm");
         var capas = tarrajeo.GetCompoundStructure();
         capas.SetLayerWidth(0, 0.015 / Pie);
         tarrajeo.SetCompoundStructure(capas);
-        return abajo;
-    });
+        return tarrajeo;
+    }
 
     /// <summary>Dónde quedó un tarrajeo en planta (m): su eje a lo largo y la cota de su centro a lo ancho.</summary>
     static string Traza(Wall w)
@@ -95,14 +102,7 @@ public class TarrajeoMcpTests
     {
         using var s = new ServidorMcpPrueba();
         s.Servidor.WriteEnabled = true;
-        s.Modelar(d =>
-        {
-            var tarrajeo = (WallType)Todos<WallType>(d)[0].Duplicate("Tarrajeo 15 mm");
-            var capas = tarrajeo.GetCompoundStructure();
-            capas.SetLayerWidth(0, 0.015 / Pie);
-            tarrajeo.SetCompoundStructure(capas);
-            return tarrajeo;
-        });
+        s.Modelar(TipoTarrajeo);
         long pilar = (long)s.Llamar("place_family_instance", "{\"symbolName\":\"457 x 457 mm\",\"location\":{\"x\":2,\"y\":1,\"z\":0},\"levelName\":\"Nivel 1\"}")["id"];
 
         // Sin anfitrión muro: 3 m de alto, pegados a cada cara del pilar de 45.7 cm centrado en (2, 1).
