@@ -35,6 +35,7 @@ internal sealed class ConversorDwg : IExternalEventHandler
         var r = Evento.Raise();
         if (r != ExternalEventRequest.Accepted && r != ExternalEventRequest.Pending)
         {
+            _cola.Clear();   // sin un Execute pendiente nadie la atiende: que no la corra un pedido posterior
             Error(id, "Revit no aceptó la orden ahora (" + r + "). Termina el comando activo (Esc) y vuelve a intentarlo.");
             return;
         }
@@ -123,6 +124,7 @@ internal sealed class ConversorDwg : IExternalEventHandler
         {
             try { doc?.Close(false); } catch { }
             try { Directory.Delete(tmp, true); } catch { }
+            if (!_cola.IsEmpty) Execute(app);   // Revit junta los Raise pendientes en un solo Execute
         }
     }
 

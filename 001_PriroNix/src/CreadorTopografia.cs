@@ -26,6 +26,9 @@ internal sealed class CreadorTopografia : IExternalEventHandler
 
     public void Encolar(PedidoTopografia p) => _cola.Enqueue(p);
 
+    /// <summary>Revit no tomó la orden: sin un Execute pendiente, lo encolado no lo atiende nadie.</summary>
+    public void Vaciar() => _cola.Clear();
+
     public void Execute(UIApplication app)
     {
         if (!_cola.TryDequeue(out var p)) return;
@@ -40,6 +43,10 @@ internal sealed class CreadorTopografia : IExternalEventHandler
         {
             Log.Escribir("Topografía: " + ex);
             Error(p, "Revit no pudo crear la topografía: " + (ex.InnerException ?? ex).Message);
+        }
+        finally
+        {
+            if (!_cola.IsEmpty) Execute(app);   // Revit junta los Raise pendientes en un solo Execute
         }
     }
 
@@ -238,6 +245,8 @@ internal sealed class CreadorTopografia : IExternalEventHandler
         var pts = new List<XYZ>();
         for (int i = 0; i + 1 < xy.Length; i += 2)
             pts.Add(new XYZ(xy[i] / Pie, xy[i + 1] / Pie, 0));
+        // Un vértice pegado al siguiente se quita (no su tramo), para que el lazo siga cerrado.
+        pts = pts.Where((a, i) => a.DistanceTo(pts[(i + 1) % pts.Count]) > 0.01).ToList();
         var lazo = new CurveLoop();
         for (int i = 0; i < pts.Count; i++)
         {

@@ -59,6 +59,7 @@ internal sealed class VentanaTopografia : Window
         _creador.Encolar(pedido);
         var res = _evento.Raise();
         if (res != ExternalEventRequest.Accepted && res != ExternalEventRequest.Pending) {
+            _creador.Vaciar();
             publicar(Json.Objeto(("tipo", "error"), ("id", id),
                 ("mensaje", "Revit no aceptó la orden ahora (" + res + "). Termina el comando activo (Esc) y vuelve a intentarlo.")));
             return;

@@ -55,7 +55,9 @@ internal sealed class Conversacion
     public void Enviar(Motor m, string texto)
     {
         if (string.IsNullOrWhiteSpace(texto)) return;
-        if (Ocupada) { Fin(false, "La IA todavía está trabajando. Espera o pulsa Detener.", "ocupado"); return; }
+        // Sin pasar por Fin: la única respuesta del pedido que sigue en curso está por salir.
+        if (Ocupada) { Publicar(new JObject { ["tipo"] = "ia-fin", ["ok"] = false, ["mensaje"] = "La IA todavía está trabajando. Espera o pulsa Detener.", ["codigo"] = "ocupado" }); return; }
+        _terminoPublicado = false;   // un pedido nuevo: su respuesta todavía no salió
 
         var lanzador = Motores.Buscar(m);
         if (lanzador == null)
@@ -130,7 +132,6 @@ internal sealed class Conversacion
         Motores.Entorno(psi);
 
         var p = new Process { StartInfo = psi, EnableRaisingEvents = true };
-        _terminoPublicado = false;
         lock (_errores) _errores.Clear();
 
         p.OutputDataReceived += (s, e) => { if (e.Data != null) Linea(m, e.Data); };
@@ -153,6 +154,7 @@ internal sealed class Conversacion
         catch (Exception ex)
         {
             lock (_candado) _proceso = null;
+            p.Dispose();
             Fin(false, "No se pudo abrir " + m.Nombre + ": " + ex.Message, "instalar");
         }
     }
@@ -163,6 +165,7 @@ internal sealed class Conversacion
         int cod = -1; try { cod = p.ExitCode; } catch { }
 
         lock (_candado) { if (ReferenceEquals(_proceso, p)) _proceso = null; }
+        p.Dispose();
         if (m.Clase == ClaseMotor.Gemini && cod == 0) _geminiSigue = true;
 
         // Algunas fallas salen por stderr sin pasar por el protocolo del motor.
@@ -501,7 +504,7 @@ internal sealed class Conversacion
     {
         if (t == null || t.Type == JTokenType.Null) return null;
         if (t.Type == JTokenType.String) return (string)t;
-        if (t is JArray a) { var sb = new StringBuilder(); foreach (var x in a) sb.Append(x is JObject jb && jb["text"] != null ? (string)jb["text"] : (string)x).Append(' '); return sb.ToString().Trim(); }
+        if (t is JArray a) { var sb = new StringBuilder(); foreach (var x in a) sb.Append(x is JObject jb ? (string)jb["text"] : (string)x).Append(' '); return sb.ToString().Trim(); }
         return t.ToString(Formatting.None);
     }
 

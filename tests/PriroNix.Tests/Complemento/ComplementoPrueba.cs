@@ -68,6 +68,17 @@ internal sealed class ComplementoPrueba : IDisposable
     public void Dispose() => _publicados.Dispose();
 }
 
+/// <summary>
+/// Un evento que Revit aceptó y todavía no corre: los Raise que llegan mientras tanto se juntan, y la
+/// prueba llama una sola vez al Execute del manejador, como Revit.
+/// </summary>
+internal sealed class EventoPendiente : IExternalEventHandler
+{
+    public static ExternalEvent Crear() => ExternalEvent.Create(new EventoPendiente());
+    public void Execute(UIApplication app) { }
+    public string GetName() => "pendiente";
+}
+
 /// <summary>Los zips que sirve un endpoint de prueba: archivos en memoria por su nombre.</summary>
 internal static class Archivos
 {

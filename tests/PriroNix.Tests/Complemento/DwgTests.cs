@@ -41,5 +41,22 @@ public class DwgTests
         Pedir("d3", Dxf.Replace("EOF", "EO"));
         var error = s.Esperar("error");
         Assert.Equal(("d3", "El dibujo llegó incompleto. Vuelve a pulsar DWG."), (error["id"], error["mensaje"]));
+
+        // Dos pedidos con el evento aún pendiente: Revit corre un solo Execute y salen los dos.
+        conversor = new ConversorDwg(s.Publicar) { Evento = EventoPendiente.Crear() };
+        Pedir("d4", Dxf);
+        Pedir("d5", Dxf);
+        conversor.Execute(s.UiApp);
+        Assert.Equal(("d4", "d5"), (s.Esperar("dwg-listo", 1)["id"], s.Esperar("dwg-listo", 1)["id"]));
+
+        // Revit rechaza la orden: se avisa y no queda en cola para el pedido siguiente.
+        conversor = new ConversorDwg(s.Publicar);
+        conversor.Evento = ExternalEvent.Create(conversor);
+        conversor.Evento.Dispose();
+        Pedir("d6", Dxf);
+        Assert.Equal("d6", s.Esperar("error")["id"]);
+        conversor.Evento = ExternalEvent.Create(conversor);
+        Pedir("d7", Dxf);
+        Assert.Equal("d7", s.Esperar("dwg-listo")["id"]);
     }
 }

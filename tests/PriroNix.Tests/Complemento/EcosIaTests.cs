@@ -62,6 +62,8 @@ public class EcosIaTests
             Atender("{\"tipo\":\"ia-enviar\",\"motor\":\"gemini\",\"texto\":\"Hola\"}");
             var fin = s.Esperar("ia-fin");
             Assert.Equal(("instalar", "Gemini CLI no está instalado en esta PC."), (fin["codigo"], fin["mensaje"]));
+            Atender("{\"tipo\":\"ia-enviar\",\"motor\":\"codex\",\"texto\":\"Hola\"}");   // cada pedido tiene su respuesta
+            Assert.Equal("Codex no está instalado en esta PC.", s.Esperar("ia-fin", 5)["mensaje"]);
 
             // La foto de la vista: la planta activa y una vista 3D.
             ControlIa.Captura = null;
@@ -77,6 +79,24 @@ public class EcosIaTests
             Assert.Equal(new[] { "Nivel 1 2d", "Vista 3D 1 3d" }, imagenes.Select(i => i["vista"] + " " + i["tipo"]));
             var png = Convert.FromBase64String((string)imagenes[1]["png"]);
             Assert.Equal((0x89, 1200), (png[0], BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16))));
+
+            // Dos fotos con el evento aún pendiente: un solo Execute contesta las dos.
+            ControlIa.Captura = captura = new CapturaVista(s.Publicar) { Evento = EventoPendiente.Crear() };
+            Atender("{\"tipo\":\"ia-captura-vista\",\"id\":\"c2\"}");
+            Atender("{\"tipo\":\"ia-captura-vista\",\"id\":\"c3\"}");
+            captura.Execute(s.UiApp);
+            Assert.Equal(("c2", "c3"), (s.Esperar("ia-captura", 1)["id"], s.Esperar("ia-captura", 1)["id"]));
+            // Revit rechaza la orden: se contesta que no y el id no queda para la foto siguiente.
+            ControlIa.Captura = captura = new CapturaVista(s.Publicar);
+            captura.Evento = ExternalEvent.Create(captura);
+            captura.Evento.Dispose();
+            Atender("{\"tipo\":\"ia-captura-vista\",\"id\":\"c4\"}");
+            var rechazo = s.Esperar("ia-captura");
+            Assert.Equal(("c4", false), (rechazo["id"], (bool)rechazo["ok"]));
+            captura.Evento = ExternalEvent.Create(captura);
+            Atender("{\"tipo\":\"ia-captura-vista\",\"id\":\"c5\"}");
+            foto = s.Esperar("ia-captura");
+            Assert.Equal(("c5", true), (foto["id"], (bool)foto["ok"]));
 
             // La clave de Gemini se guarda aparte; vacía, se pide.
             Atender("{\"tipo\":\"ia-gemini-clave\",\"clave\":\"  AIza-prueba  \"}");

@@ -77,5 +77,12 @@ public class TexturasTests
         // Una sola imagen sin nombre de mapa hace de color.
         await Aplicar(s, "Foto", Web.Url + "foto.zip");
         Assert.Equal("foto.jpg", Mapa(s, "Foto", "generic_diffuse", "unifiedbitmap_Bitmap"));
+
+        // Dos texturas con el evento aún pendiente: un solo Execute aplica las dos.
+        var texturas = new CargadorTextura(s.Publicar) { Evento = EventoPendiente.Crear() };
+        foreach (var nombre in new[] { "Foto 2", "Piedra 2" })
+            await texturas.Preparar(new Dictionary<string, object> { ["tipo"] = "cargar-textura", ["id"] = "t-" + nombre, ["nombre"] = nombre, ["url"] = Web.Url + "foto.zip", ["resolucion"] = "2K" });
+        texturas.Execute(s.UiApp);
+        Assert.Equal(("t-Foto 2", "t-Piedra 2"), (s.Esperar("textura-aplicada", 1)["id"], s.Esperar("textura-aplicada", 1)["id"]));
     }
 }

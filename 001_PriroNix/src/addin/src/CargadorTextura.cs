@@ -128,7 +128,10 @@ internal sealed class CargadorTextura : IExternalEventHandler
             _cola.Enqueue(pedido);
             var r = Evento!.Raise();
             if (r != ExternalEventRequest.Accepted && r != ExternalEventRequest.Pending)
+            {
+                _cola.Clear();   // sin un Execute pendiente nadie lo atiende: que no lo corra un pedido posterior
                 Error(id, $"Revit no aceptó la orden ahora ({r}). Termina el comando activo (Esc) y vuelve a intentarlo.");
+            }
         }
         catch (Exception ex)
         {
@@ -194,6 +197,10 @@ internal sealed class CargadorTextura : IExternalEventHandler
         {
             Log.Escribir("Textura (Revit): " + ex);
             Error(p.Id, "Revit no pudo crear el material: " + ex.Message);
+        }
+        finally
+        {
+            if (!_cola.IsEmpty) Execute(app);   // Revit junta los Raise pendientes en un solo Execute
         }
     }
 

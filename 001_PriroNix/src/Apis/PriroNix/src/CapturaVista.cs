@@ -28,7 +28,10 @@ namespace PriroNix
             _cola.Enqueue(id);
             var r = Evento.Raise();
             if (r != ExternalEventRequest.Accepted && r != ExternalEventRequest.Pending)
+            {
+                _cola.Clear();   // sin un Execute pendiente nadie la atiende: que no la corra un pedido posterior
                 Responder(id, false, "Revit no aceptó la orden ahora (" + r + "). Termina el comando activo (Esc) y vuelve a intentarlo.");
+            }
         }
 
         public void Execute(UIApplication app)
@@ -85,6 +88,7 @@ namespace PriroNix
             finally
             {
                 try { Directory.Delete(carpeta, true); } catch { }
+                if (!_cola.IsEmpty) Execute(app);   // Revit junta los Raise pendientes en un solo Execute
             }
         }
 
