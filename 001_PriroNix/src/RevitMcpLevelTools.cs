@@ -482,7 +482,8 @@ namespace PriroNix.Ia.Mcp
         }
 
         // Lee una lista de cotas en metros: acepta array JSON ([-0.10, -0.80]) o texto suelto
-        // ("-0.10, -0,80, -1.30"). Ignora lo que no sea un número y las cotas repetidas (±1 mm).
+        // ("-0.10, -0,80, -1.30": la coma entre dos cifras es decimal). Ignora lo que no sea un número y
+        // las cotas repetidas (±1 mm).
         private static List<double> Cotas(JObject a, string key)
         {
             var salida = new List<double>();
@@ -491,7 +492,7 @@ namespace PriroNix.Ia.Mcp
 
             IEnumerable<string> trozos;
             if (t is JArray arr) trozos = arr.Select(x => x.ToString());
-            else trozos = t.ToString().Split(new[] { ',', ';', '\n', '\r', '\t', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            else trozos = System.Text.RegularExpressions.Regex.Split(t.ToString(), @"(?<!\d),|,(?!\d)|[;\n\r\t ]").Where(x => x.Length > 0);
 
             foreach (var trozo in trozos)
             {

@@ -113,7 +113,7 @@ internal static class Firma
     private static readonly ConcurrentDictionary<string, bool> Cache = new(StringComparer.OrdinalIgnoreCase);
     private static readonly Guid AccionVerificar = new("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
 
-    /// <summary>True solo si el ejecutable esta firmado y el firmante menciona a la empresa.</summary>
+    /// <summary>True solo si el ejecutable esta firmado y el firmante (el CN del certificado) es la empresa.</summary>
     public static bool De(string ruta, string empresa)
     {
         try
@@ -128,10 +128,15 @@ internal static class Firma
     private static bool Revisar(string ruta, string empresa)
     {
         bool confiable = Verificar(ruta) == 0;
-        string firmante = "";
-        try { firmante = X509Certificate.CreateFromSignedFile(ruta)?.Subject ?? ""; }
+        string firmante = "", nombre = "";
+        try
+        {
+            var certificado = new X509Certificate2(X509Certificate.CreateFromSignedFile(ruta));
+            firmante = certificado.Subject;
+            nombre = certificado.GetNameInfo(X509NameType.SimpleName, false);
+        }
         catch { }
-        bool ok = confiable && (firmante.IndexOf(empresa, StringComparison.OrdinalIgnoreCase) >= 0);
+        bool ok = confiable && string.Equals(nombre, empresa, StringComparison.OrdinalIgnoreCase);
         if (!ok) Log.Escribir($"[ECOS-IA] Firma NO aceptada ({(confiable ? "firmante inesperado" : "firma inválida o ausente")}): {ruta} · {firmante}");
         return ok;
     }

@@ -344,7 +344,8 @@ namespace PriroNix.Ia.Mcp
             {
                 var existente = new FilteredElementCollector(doc).OfCategoryId(cat.Id)
                     .WhereElementIsElementType()
-                    .FirstOrDefault(t => string.Equals(SafeName(t), nuevo, StringComparison.CurrentCultureIgnoreCase));
+                    .FirstOrDefault(t => string.Equals(SafeName(t), nuevo, StringComparison.CurrentCultureIgnoreCase)
+                                         && (!(tipo is FamilySymbol) || FamiliaDe(t) == FamiliaDe(tipo)));   // el nombre es único en su familia
                 if (existente != null && !yaIncompleta)
                     return new
                     {
@@ -890,7 +891,9 @@ namespace PriroNix.Ia.Mcp
         /// </summary>
         internal static void ApplyValue(Document doc, Parameter p, JToken value)
         {
-            var txt = value.Type == JTokenType.Boolean ? ((bool)value ? "true" : "false") : value.ToString();
+            // Un número JSON va con punto decimal, sea cual sea la cultura de Revit.
+            var txt = value.Type == JTokenType.Boolean ? ((bool)value ? "true" : "false")
+                : value is JValue v ? Convert.ToString(v.Value, CultureInfo.InvariantCulture) : value.ToString();
 
             switch (p.StorageType)
             {

@@ -75,6 +75,16 @@ public class FamilyInstance : Element
     public bool flipFacing() { Voltear(ref _miraVolteada, v => _miraVolteada = v); return true; }
     public bool flipHand() { Voltear(ref _manoVolteada, v => _manoVolteada = v); return true; }
 
+    /// <summary>Gira el ejemplar alrededor de un eje vertical por <paramref name="centro"/>: su punto, su cara y su mano.</summary>
+    internal void Girar(XYZ centro, double angulo)
+    {
+        XYZ G(XYZ v) => new XYZ(v.X * Math.Cos(angulo) - v.Y * Math.Sin(angulo), v.X * Math.Sin(angulo) + v.Y * Math.Cos(angulo), v.Z);
+        var (mira, mano) = (_mira, _mano);
+        Registrar(() => (_mira, _mano) = (mira, mano));
+        (_mira, _mano) = (G(_mira), G(_mano));
+        _punto.Point = centro + G(_punto.Point - centro);
+    }
+
     void Voltear(ref bool campo, Action<bool> poner)
     {
         bool antes = campo;
@@ -118,6 +128,13 @@ public class FamilyInstance : Element
         if (Valores.ContainsKey(BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM)) p.Add(Guardado(BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM));
         Identidad(p);
     }
+}
+
+/// <summary>Giros de elementos: en el sustituto, los de un ejemplar de familia alrededor de un eje vertical.</summary>
+public static class ElementTransformUtils
+{
+    public static void RotateElement(Document doc, ElementId id, Line eje, double angulo) =>
+        ((FamilyInstance)doc.GetElement(id)).Girar(eje.GetEndPoint(0), angulo);
 }
 
 public class ReferencePlane : Element

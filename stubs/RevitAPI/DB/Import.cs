@@ -15,6 +15,9 @@ public class DWGImportOptions
     public bool AutoCorrectAlmostVHLines { get; set; } = true;
 }
 
+/// <summary>Un modelo de Revit vinculado: el sustituto no vincula ninguno.</summary>
+public class RevitLinkInstance : Element { }
+
 /// <summary>Un CAD dentro del modelo: una categoría propia (el nombre del archivo) y una subcategoría por capa.</summary>
 public class ImportInstance : Element
 {

@@ -133,7 +133,11 @@ public class HerramientasEdicionTests
         s.Llamar("fam_add_parameter", """{"name":"Ancho","dataType":"length"}""");
         s.Llamar("fam_add_parameter", """{"name":"Hojas","dataType":"integer","isInstance":true}""");
         Assert.Contains("Ya hay un parámetro", s.Error("fam_add_parameter", """{"name":"Ancho","dataType":"number"}"""));
-        Assert.Equal("Tipo 1", (string)s.Llamar("fam_set_parameter_value", """{"parameter":"Ancho","value":0.9}""")["currentType"]);
+        // El número JSON vale lo mismo con Revit en una cultura de coma decimal.
+        var cultura = System.Globalization.CultureInfo.DefaultThreadCurrentCulture;
+        System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new System.Globalization.CultureInfo("es-ES");
+        try { Assert.Equal("Tipo 1", (string)s.Llamar("fam_set_parameter_value", """{"parameter":"Ancho","value":0.9}""")["currentType"]); }
+        finally { System.Globalization.CultureInfo.DefaultThreadCurrentCulture = cultura; }
         s.Llamar("fam_add_type", """{"name":"120 x 210"}""");
         s.Llamar("fam_set_parameter_value", """{"parameter":"Ancho","value":"1.2"}""");
 

@@ -30,6 +30,9 @@ public class ReglasEdicionTests
         var otra = s.Llamar("create_levels", """{"elevations":"4.0"}""");
         Assert.Equal((0, 1), ((int)otra["niveles"], (int)otra["sinCambio"]));
         Assert.Equal(5, Todos<Level>(s.Doc).Count);
+        // En texto, la coma entre dos cifras es decimal y la que sigue a un espacio separa.
+        var coma = s.Llamar("create_levels", """{"elevations":"4.0, 7,25"}""");
+        Assert.Equal(new[] { 4.0, 7.25 }, coma["detalle"].Select(d => (double)d["cota_m"]));
         var tomado = s.Llamar("create_level", """{"name":"N.P.T. +4.00m","elevation":9}""");
         Assert.Equal(s.El<Level>(tomado["id"]).Name, (string)tomado["nombre"]);
         Assert.NotEqual("N.P.T. +4.00m", (string)tomado["nombre"]);

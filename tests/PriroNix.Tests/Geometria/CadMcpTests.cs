@@ -15,7 +15,7 @@ public class CadMcpTests
     /// <summary>
     /// Dos habitaciones de muros de 15 cm a doble línea (la derecha partida por una divisoria), una
     /// puerta de 90 cm con su hoja y su barrido en el tabique, una ventana de 1.20 m en el muro de
-    /// abajo, un pilar y unas cotas.
+    /// abajo, un pilar de 30 x 60 cm con el lado largo a lo largo de Y y unas cotas.
     /// </summary>
     static Dibujo DosHabitaciones() => new Dibujo()
         .Linea("MUROS", 0, 0, 4000, 0).Linea("MUROS", 4000, 0, 8000, 0).Linea("MUROS", 8000, 0, 8000, 5000)
@@ -24,7 +24,7 @@ public class CadMcpTests
         .Linea("MURO DE HABITACIÓN", 4075, 2500, 7850, 2500)
         .Linea("PUERTAS", 4000, 1000, 4000, 1900).Arco("PUERTAS", 4000, 1000, 900, 0, 90)
         .Rectangulo("VENTANAS", 1500, 40, 2700, 110)
-        .Polilinea("PILARES", 7500, 4500, 7800, 4800)
+        .Polilinea("PILARES", 7500, 4200, 7800, 4800)
         .Linea("COTAS", 0, -500, 8000, -500);
 
     [Fact]
@@ -49,7 +49,7 @@ public class CadMcpTests
         Assert.Equal(7, (int)plan["muros"]["total"]);
         Assert.All(plan["muros"]["lista"], m => Assert.Equal("15 soga (hay que duplicarlo)", m["dibujo_cm"] + " " + m["aparejo"] + " " + m["tipoEnModelo"]));
         Assert.Equal(new[] { "puerta 0.9 4 1.45 Puerta sencilla · 0915 x 2134 mm", "ventana 1.2 2.1 0.075 Ventana fija · 0915 x 1220 mm",
-                             "pilar 0.3 7.65 4.65 Pilar rectangular · 457 x 457 mm" },
+                             "pilar 0.6 7.65 4.5 Pilar rectangular · 457 x 457 mm" },
             plan["bloques"].Select(b => $"{b["rol"]} {b["ancho_m"]} {b["centro"]["x"]} {b["centro"]["y"]} {b["familiaSugerida"]}"));
         Assert.Equal(1, (int)plan["divisiones"]["lineas_divisorias"]);
 
@@ -59,7 +59,7 @@ public class CadMcpTests
         Assert.Equal(3, (int)hecho["suelos"]);
         Assert.Equal(JTokenType.Null, hecho["avisos"].Type);
         Assert.Equal(new[] { "puerta 90 cm (CAD) duplicado de '0915 x 2134 mm' a 90 cm", "ventana 120 cm (CAD) duplicado de '0915 x 1220 mm' a 120 cm",
-                             "pilar 30 cm (CAD) duplicado de '457 x 457 mm' a 30 cm" },
+                             "pilar 60 cm (CAD) duplicado de '457 x 457 mm' a 60 cm" },
             hecho["familias"].Select(f => $"{f["rol"]} {f["tipo"]} {f["como"]}"));
 
         // Los muros caen con su cara sobre las líneas: tipo de 15 cm y ejes entre las dos caras.
@@ -74,11 +74,16 @@ public class CadMcpTests
         Assert.True(puerta.FacingOrientation.IsAlmostEqualTo(XYZ.BasisX));
         Assert.Equal(0.9, puerta.Symbol.LookupParameter("Anchura").AsDouble() * Pie, 9);
 
+        // El pilar gira en su sitio: su anchura (el lado largo) va a lo largo de Y, como en el plano.
+        var pilar = (FamilyInstance)s.Doc.GetElement(new ElementId((long)hecho["familias"][2]["elementId"]));
+        Assert.True(pilar.HandOrientation.IsAlmostEqualTo(XYZ.BasisY) && ((LocationPoint)pilar.Location).Point.IsAlmostEqualTo(new XYZ(7.65 / Pie, 4.5 / Pie, 0)));
+
         // Vinculado y centrado: el centro del dibujo (cotas incluidas) cae en el origen.
         var vinculo = s.Llamar("cad_subir", Args(new { path = plano }));
         Assert.StartsWith("vinculado · centrado", (string)vinculo["entrada"]);
         var centrado = (ImportInstance)s.Doc.GetElement(new ElementId((long)vinculo["cadId"]));
         Assert.True(centrado.IsLinked && centrado.GetTransform().Origin.IsAlmostEqualTo(new XYZ(-4 / Pie, -2.25 / Pie, 0)));
+        Assert.Equal(0, (int)s.Llamar("model_health")["counts"]["linkedModels"]);   // un CAD vinculado no es un modelo de Revit
         Assert.Equal("Hay varios CAD en el modelo: dime cuál con 'id'.", (string)s.Llamar("cad_analizar")["mensaje"]);
 
         s.Modelar(d => d.Delete(new FilteredElementCollector(d).OfClass(typeof(ViewPlan)).ToElementIds()));
@@ -97,10 +102,17 @@ public class CadMcpTests
         s.Servidor.WriteEnabled = true;
         long cad = (long)s.Llamar("cad_subir", Args(new { path = dibujo.Guardar(), colocar = "origen" }))["cadId"];
 
+        // Con la planta de Nivel 2 abierta: la separación va a la planta del nivel de los muros (Nivel 1).
+        s.UiApp.ActiveUIDocument.ActiveView = new FilteredElementCollector(s.Doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>().Single(v => v.GenLevel.Name == "Nivel 2");
         var hecho = s.Llamar("cad_modelar", Args(new { id = cad, floorTypeName = "Genérico", duplicarTiposMuro = true }));
         Assert.Equal((5, 3, 3), ((int)hecho["muros"], (int)hecho["habitaciones"]["creadas"], (int)hecho["suelos"]));
         var areas = new FilteredElementCollector(s.Doc).OfClass(typeof(SpatialElement)).Cast<Room>().Select(r => Math.Round(r.Area * Pie * Pie, 2)).Order();
         Assert.Equal(new[] { 4.72, 4.72, 9.45 }, areas);
+
+        // En Nivel 2 con un tipo de suelo que no existe: habitaciones sí, suelos no, y se avisa.
+        var otro = s.Llamar("cad_modelar", Args(new { id = cad, levelName = "Nivel 2", floorTypeName = "No existe", duplicarTiposMuro = true }));
+        Assert.Equal((3, 0), ((int)otro["habitaciones"]["creadas"], (int)otro["suelos"]));
+        Assert.Contains("suelos SIN crear: no existe el tipo de suelo 'No existe'", otro["avisos"].Select(a => (string)a));
     }
 
     [Fact]

@@ -63,9 +63,19 @@ public class TarrajeoMcpTests
         Assert.Equal("6 1 30.28 1", $"{objetivos["hostSummary"]["count"]} {objetivos["hostSummary"]["curvedCount"]} {objetivos["hostSummary"]["lengthM"]} {objetivos["hostSummary"]["vanos"]}");
         Assert.Equal("Genérico - 200 mm 6", objetivos["wallTypes"][0]["name"] + " " + objetivos["wallTypes"][0]["placedInLevel"]);
 
+        // Y una ventana de 0.9 m de antepecho en el muro de arriba (x = 4.5).
+        s.Modelar(d =>
+        {
+            var arriba = Todos<Wall>(d).Single(w => w.Location is LocationCurve { Curve: Line l } && Math.Round(l.GetEndPoint(0).Y * Pie, 6) == 4 && Math.Round(l.GetEndPoint(1).Y * Pie, 6) == 4);
+            var tipo = Todos<FamilySymbol>(d).Single(t => t.Category.BuiltInCategory == BuiltInCategory.OST_Windows);
+            tipo.Activate();
+            var ventana = d.Create.NewFamilyInstance(new XYZ(4.5 / Pie, 4 / Pie, 0), tipo, arriba, s.Nivel("Nivel 1"), StructuralType.NonStructural);
+            return ventana.get_Parameter(BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM).Set(0.9 / Pie);
+        });
+
         var hecho = s.Llamar("create_tarrajeo_walls", "{\"hostWallType\":\"Genérico\",\"interiorTypeName\":\"Tarrajeo\",\"exteriorTypeName\":\"Tarrajeo\"}");
         Assert.True((bool)hecho["committed"]);
-        Assert.Equal("12 7 5 2", $"{hecho["wallsCreated"]} {hecho["interiorWallsCreated"]} {hecho["exteriorWallsCreated"]} {hecho["openingsCut"]}");
+        Assert.Equal("12 7 5 4", $"{hecho["wallsCreated"]} {hecho["interiorWallsCreated"]} {hecho["exteriorWallsCreated"]} {hecho["openingsCut"]}");
         Assert.Equal(new[] { "muro " + Todos<Wall>(s.Doc).Single(w => w.Location is LocationCurve { Curve: Arc }).Id.Value + ": es curvo, lo dejo fuera." },
             hecho["problems"].Select(p => (string)p));
 
@@ -79,11 +89,13 @@ public class TarrajeoMcpTests
             "x=0.1075 y=0.115..3.885", "x=-0.1075 y=-0.1..4.1",
         });
 
-        // El vano de la puerta (0.915 x 2.134 m) se abre en los dos tarrajeos del muro de abajo que pasan por x = 1.5.
+        // Cada vano se abre en los dos tarrajeos de su muro que pasan por él: la puerta (0.915 x 2.134 m) desde el suelo
+        // en x = 1.5, la ventana (0.915 x 1.22 m) desde su antepecho en x = 4.5. Centro, ancho, cota baja y alta.
         var huecos = new FilteredElementCollector(s.Doc).OfClass(typeof(Opening)).Cast<Opening>().ToList();
-        Assert.Equal(new[] { "y=-0.1075 x=-0.115..6.115", "y=0.1075 x=0.1..2.885" }, huecos.Select(h => Traza((Wall)h.Host)).Order());
-        Assert.All(huecos, h => Assert.Equal("1.5 0.915 2.134", string.Join(" ", new[] { (h.BoundaryRect[0].X + h.BoundaryRect[1].X) / 2,
-            Math.Abs(h.BoundaryRect[1].X - h.BoundaryRect[0].X), h.BoundaryRect[1].Z - h.BoundaryRect[0].Z }.Select(v => Math.Round(v * Pie, 4)))));
+        Assert.Equal(new[] { "y=-0.1075 x=-0.115..6.115 | 1.5 0.915 0 2.134", "y=0.1075 x=0.1..2.885 | 1.5 0.915 0 2.134",
+                             "y=3.8925 x=3.1..5.9 | 4.5 0.915 0.9 2.12", "y=4.1075 x=-0.115..6.115 | 4.5 0.915 0.9 2.12" },
+            huecos.Select(h => Traza((Wall)h.Host) + " | " + string.Join(" ", new[] { (h.BoundaryRect[0].X + h.BoundaryRect[1].X) / 2,
+                Math.Abs(h.BoundaryRect[1].X - h.BoundaryRect[0].X), h.BoundaryRect[0].Z, h.BoundaryRect[1].Z }.Select(v => Math.Round(v * Pie, 4)))).Order());
 
         // Borrar: por ids (solo muros: la puerta se queda) o por tipo en un nivel; nunca a ciegas.
         long puerta = abajo.FindInserts(false, false, false, false).Single().Value;

@@ -170,16 +170,22 @@ namespace PriroNix
 
         private void AlMensajeJs(object s, EventArgs e)
         {
+            // El origen es el del marco que mandó el mensaje, no el de la última página cargada.
             if (Prop(e, "Message") is string json)
-                _ui.InvokeAsync(() => MensajeRecibido?.Invoke(json, _urlActual));
+            {
+                var origen = Prop(Prop(e, "Frame"), "Url") as string ?? "";
+                _ui.InvokeAsync(() => MensajeRecibido?.Invoke(json, origen));
+            }
         }
 
         private void AlMensajeConsola(object s, EventArgs e)
         {
             if (!(Prop(e, "Message") is string m) || !m.StartsWith(Prefijo, StringComparison.Ordinal)) return;
 
+            // El origen es el del script que escribió la línea: el adaptador se inyecta con la dirección de su página.
             var json = m.Substring(Prefijo.Length);
-            _ui.InvokeAsync(() => MensajeRecibido?.Invoke(json, _urlActual));
+            var origen = Prop(e, "Source") as string ?? "";
+            _ui.InvokeAsync(() => MensajeRecibido?.Invoke(json, origen));
         }
 
         private void Cargar(string url)
@@ -205,7 +211,7 @@ namespace PriroNix
                     .Select(t => t.GetMethod("ExecuteJavaScriptAsync", new[] { typeof(string), typeof(string), typeof(int) }))
                     .FirstOrDefault(m => m != null);
 
-                ejecutar?.Invoke(marco, new object[] { js, "about:blank", 1 });
+                ejecutar?.Invoke(marco, new object[] { js, _urlActual, 1 });
             }
             catch (Exception e) { Log.Escribir("CefSharp ExecuteJavaScript: " + e.Message); }
         }

@@ -65,14 +65,14 @@ namespace PriroNix.Ia.Mcp
         // ---- Reemplazo de cota en texto (TextNote / RevisionCloud) ----
         /// <summary>
         /// Sustituye la primera aparición de un valor absoluto en metros por el nuevo, cubriendo
-        /// el signo (+1.12 / -1.12 / −1.12 / ±1.12 / 1.12), siempre que no la siga otra cifra.
+        /// el signo (+1.12 / -1.12 / −1.12 / ±1.12 / 1.12), siempre que no la preceda ni la siga otra cifra.
         /// </summary>
         public static string ReemplazarCota(string text, double oldCotaM, double newCotaM)
         {
             if (string.IsNullOrEmpty(text)) return text;
             string oldAbs = Math.Abs(oldCotaM).ToString("0.00", CultureInfo.InvariantCulture);
             string newAbs = Math.Abs(newCotaM).ToString("0.00", CultureInfo.InvariantCulture);
-            var rx = new Regex("([+\\-−±]?)" + Regex.Escape(oldAbs) + "(?![0-9])");
+            var rx = new Regex("(?<![0-9])([+\\-−±]?)" + Regex.Escape(oldAbs) + "(?![0-9])");
             return rx.Replace(text, m =>
             {
                 string signoViejo = m.Groups[1].Value;

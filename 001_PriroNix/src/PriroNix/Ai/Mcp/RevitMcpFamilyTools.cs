@@ -176,7 +176,9 @@ namespace PriroNix.Ia.Mcp
                 if (fm.Types.IsEmpty) fm.NewType("Tipo 1");                      // debe haber al menos un tipo
                 else if (fm.CurrentType == null) fm.CurrentType = fm.Types.Cast<FamilyType>().First();
 
-                string raw = valTok.Type == JTokenType.Boolean ? ((bool)valTok ? "1" : "0") : valTok.ToString();
+                // Un número JSON se escribe con punto, sea cual sea la cultura de Revit.
+                string raw = valTok.Type == JTokenType.Boolean ? ((bool)valTok ? "1" : "0")
+                    : valTok is JValue v ? Convert.ToString(v.Value, CultureInfo.InvariantCulture) : valTok.ToString();
                 switch (fp.StorageType)
                 {
                     case StorageType.String:

@@ -460,7 +460,7 @@ namespace PriroNix.Ia.Mcp
             {
                 ok = true,
                 nombre = name,
-                tipoDeDato = LabelOf(spec),
+                tipoDeDato = LabelOf(existing.GetDataType()),   // el de la definición asignada, que puede ser anterior
                 ambito = isInstance ? "ejemplar" : "tipo",
                 grupo = LabelOfGroup(group),
                 categorias = catSet.Cast<Category>()
@@ -665,7 +665,9 @@ namespace PriroNix.Ia.Mcp
             // Normalizamos a string y dejamos que Revit lo interprete con su
             // parser de unidades (acepta "3000", "3m", "120.5" ...). Para el
             // resto de tipos intentamos ValueString y, si falla, escritura directa.
-            var s = value.Type == JTokenType.Boolean ? ((bool)value ? "true" : "false") : value.ToString();
+            // (un número JSON, con punto decimal sea cual sea la cultura de Revit)
+            var s = value.Type == JTokenType.Boolean ? ((bool)value ? "true" : "false")
+                : value is JValue v ? Convert.ToString(v.Value, CultureInfo.InvariantCulture) : value.ToString();
 
             switch (p.StorageType)
             {
@@ -808,6 +810,7 @@ namespace PriroNix.Ia.Mcp
             var doc = Doc(app);
             RequireProject(doc);
             var points = PointList(a, "points");
+            if (points.Count > 3 && points[0] == points[^1]) points.RemoveAt(points.Count - 1);   // el contorno ya se cierra solo
             if (points.Count < 3) throw new ArgumentException("'points' necesita al menos 3 puntos.");
 
             var level = ResolveLevel(doc, a);
@@ -974,7 +977,7 @@ namespace PriroNix.Ia.Mcp
                 .OfCategory(BuiltInCategory.OST_TitleBlocks).OfClass(typeof(FamilySymbol))
                 .Cast<FamilySymbol>();
             FamilySymbol tb = !string.IsNullOrWhiteSpace(tbName)
-                ? titleBlocks.FirstOrDefault(s => s.Name.IndexOf(tbName, StringComparison.OrdinalIgnoreCase) >= 0)
+                ? titleBlocks.FirstOrDefault(s => s.Name.IndexOf(tbName, StringComparison.OrdinalIgnoreCase) >= 0) ?? titleBlocks.FirstOrDefault()
                 : titleBlocks.FirstOrDefault();
 
             ElementId tbId = tb?.Id ?? ElementId.InvalidElementId;

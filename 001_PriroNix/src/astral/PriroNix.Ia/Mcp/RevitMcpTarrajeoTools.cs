@@ -270,7 +270,7 @@ internal static partial class RevitMcpTarrajeoTools
         }
 
         // En las esquinas cada tramo se alarga o se recorta hasta la cara del que lo cruza.
-        int derribados = (joinOrder == "none") ? 0 : JuntarEsquinas(tramos);
+        int derribados = (joinOrder == "none") ? 0 : JuntarEsquinas(tramos, joinOrder == "y");
 
         // Los extremos que quedaron sin cerrar.
         var abiertos = tramos.SelectMany(t => new[]
@@ -326,7 +326,7 @@ internal static partial class RevitMcpTarrajeoTools
                 if (fuera || sobrado)
                     fallos.Add(new
                     {
-                        Id = tramo.Host.Id.Value,
+                        Id = ((Element?)tramo.Host ?? tramo.Suelto)!.Id.Value,
                         Cara = tramo.Cara,
                         motivo = fuera ? "se mete dentro del anfitrión" : $"se pasa {Math.Round(extra * FT_TO_M, 3)} m de largo",
                     });
@@ -476,6 +476,9 @@ internal static partial class RevitMcpTarrajeoTools
             try
             {
                 var lvl = el.LevelId;
+                // Sin nivel propio (armazón estructural): el de referencia.
+                if (lvl == null || lvl == ElementId.InvalidElementId)
+                    lvl = el.get_Parameter(BuiltInParameter.INSTANCE_REFERENCE_LEVEL_PARAM)?.AsElementId();
                 if (lvl != null && lvl != ElementId.InvalidElementId && lvl != level.Id) continue;
             }
             catch { }
@@ -660,9 +663,10 @@ internal static partial class RevitMcpTarrajeoTools
 
     /// <summary>
     /// Dentro de cada cara, cada tramo que se cruza con uno perpendicular cerca de sus extremos
-    /// se alarga o se recorta hasta la cara del otro. Devuelve cuántos extremos se movieron.
+    /// se alarga o se recorta hasta la cara del otro: pasan los horizontales o, con
+    /// <paramref name="pasanVerticales"/>, los verticales. Devuelve cuántos extremos se movieron.
     /// </summary>
-    private static int JuntarEsquinas(System.Collections.Generic.List<Tramo> tramos)
+    private static int JuntarEsquinas(System.Collections.Generic.List<Tramo> tramos, bool pasanVerticales)
     {
         int resueltas = 0;
         foreach (var grupo in tramos.GroupBy(t => t.Cara))
@@ -672,7 +676,7 @@ internal static partial class RevitMcpTarrajeoTools
             var ejes = lista.ToDictionary(x => x, x => Desplazar(x.Cara3D, x.Fuera * (x.Grosor / 2)));
             foreach (var t in lista)
             {
-                bool horizontal = t.Horizontal;
+                bool horizontal = t.Horizontal != pasanVerticales;   // el que pasa
                 foreach (var otro in lista)
                 {
                     if (otro == t || otro.Horizontal == t.Horizontal) continue;
@@ -688,12 +692,12 @@ internal static partial class RevitMcpTarrajeoTools
                     if (cercaIni)
                     {
                         double nuevo = sA - medio;
-                        if (nuevo < t.T1 - 0.001) { t.T0 = nuevo; resueltas++; }
+                        if (nuevo < t.T1 - 0.001) { t.T0 = nuevo; t.CerradoIni = true; resueltas++; }
                     }
                     else
                     {
                         double nuevo = sA + medio;
-                        if (nuevo > t.T0 + 0.001) { t.T1 = nuevo; resueltas++; }
+                        if (nuevo > t.T0 + 0.001) { t.T1 = nuevo; t.CerradoFin = true; resueltas++; }
                     }
                 }
             }
@@ -909,7 +913,7 @@ internal static partial class RevitMcpTarrajeoTools
         double alto = MedidaVano(vano, false);
         if (ancho <= 1e-4 || alto <= 1e-4) return false;
 
-        double antepecho = Leer(vano, BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM);
+        double antepecho = Leer(vano, BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM);
 
         var eje = t.Cara3D;
         var dir = eje.Direction;

@@ -139,7 +139,9 @@ namespace PriroNix.Ia.Mcp
             bool vincular = BoolArg(a, "vincular", true);
             Level level  = ResolveLevel(doc, a);
 
-            ViewPlan vista = app.ActiveUIDocument?.ActiveView as ViewPlan
+            // Si se pidió un nivel, la planta activa sirve solo si es de ese nivel.
+            bool pedido = LongArg(a, "levelId", long.MinValue) != long.MinValue || !String.IsNullOrWhiteSpace(StrArg(a, "levelName"));
+            ViewPlan vista = (app.ActiveUIDocument?.ActiveView is ViewPlan activa && (!pedido || activa.GenLevel?.Id == level.Id) ? activa : null)
                           ?? VistaDePlanta(doc, level);
             if (vista == null)
                 throw new InvalidOperationException(
@@ -313,7 +315,8 @@ namespace PriroNix.Ia.Mcp
                 // — Líneas separadoras: parten los recintos en varias habitaciones —
                 if (lectura.Divisiones.Count > 0)
                 {
-                    ViewPlan vista = app.ActiveUIDocument?.ActiveView as ViewPlan
+                    // La planta del nivel de los muros: la activa si es de ese nivel.
+                    ViewPlan vista = (app.ActiveUIDocument?.ActiveView is ViewPlan activa && activa.GenLevel?.Id == level.Id ? activa : null)
                                   ?? VistaDePlanta(doc, level);
                     if (vista == null)
                         avisos.Add("no hay vista de planta para las líneas divisorias");
@@ -770,6 +773,9 @@ namespace PriroNix.Ia.Mcp
             {
                 // Pilares y placas: en planta, a su sitio.
                 fi = doc.Create.NewFamilyInstance(b.Centro, sym, level, StructuralType.NonStructural);
+                // La anchura del tipo es el lado largo: si en el CAD va a lo largo de Y, se gira.
+                if (b.Dir.IsAlmostEqualTo(XYZ.BasisY))
+                    ElementTransformUtils.RotateElement(doc, fi.Id, Line.CreateBound(b.Centro, b.Centro + XYZ.BasisZ), Math.PI / 2);
             }
             else
             {
@@ -1199,7 +1205,7 @@ namespace PriroNix.Ia.Mcp
             return lowest;
         }
 
-        /// <summary>Tipo por nombre; si no, el primero que haya.</summary>
+        /// <summary>Tipo por nombre (null si no hay ninguno con ese nombre); sin nombre, el primero que haya.</summary>
         private static T ResolveType<T>(Document doc, string name) where T : ElementType
         {
             var all = new FilteredElementCollector(doc).OfClass(typeof(T)).Cast<T>();
@@ -1207,7 +1213,7 @@ namespace PriroNix.Ia.Mcp
             {
                 var x = all.FirstOrDefault(t => t.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
                       ?? all.FirstOrDefault(t => t.Name.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0);
-                if (x != null) return x;
+                return x;
             }
             return all.FirstOrDefault();
         }

@@ -355,7 +355,7 @@ namespace PriroNix.Ia.Mcp
                     views = new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>().Count(v => !v.IsTemplate),
                     sheets = new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).GetElementCount(),
                     groups = new FilteredElementCollector(doc).OfClass(typeof(Group)).GetElementCount(),
-                    linkedModels = new FilteredElementCollector(doc).OfClass(typeof(ImportInstance)).GetElementCount(),
+                    linkedModels = new FilteredElementCollector(doc).OfClass(typeof(RevitLinkInstance)).GetElementCount(),
                 },
             };
         }
