@@ -4,7 +4,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
-using PriroNix.Ia.Arbol;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using PriroNix.UI;
 using Autodesk.Revit.UI;
 

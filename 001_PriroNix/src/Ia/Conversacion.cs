@@ -4,7 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using PriroNix.Ia.Arbol;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace PriroNix.Ia;
 

@@ -7,7 +7,8 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using PriroNix.Ia.Arbol;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using PriroNix.Ia.Mcp;
 using Autodesk.Revit.UI;
 

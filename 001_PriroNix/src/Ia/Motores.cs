@@ -6,7 +6,8 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
-using PriroNix.Ia.Arbol;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace PriroNix.Ia;
 

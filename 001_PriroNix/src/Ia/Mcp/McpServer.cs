@@ -6,7 +6,8 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Autodesk.Revit.UI;
-using PriroNix.Ia.Arbol;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace PriroNix.Ia.Mcp
 {

@@ -5,7 +5,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
-using PriroNix.Ia.Arbol;
+using Newtonsoft.Json.Linq;
 
 namespace PriroNix.Ia.Mcp
 {

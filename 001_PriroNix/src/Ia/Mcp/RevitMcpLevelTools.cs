@@ -5,7 +5,7 @@ using System.Globalization;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using PriroNix.Ia.Arbol;
+using Newtonsoft.Json.Linq;
 
 namespace PriroNix.Ia.Mcp
 {

@@ -7,7 +7,7 @@ using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using PriroNix.Ia.Arbol;
+using Newtonsoft.Json.Linq;
 
 namespace PriroNix.Ia.Mcp
 {

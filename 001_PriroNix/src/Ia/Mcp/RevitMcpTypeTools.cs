@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using PriroNix.Ia.Arbol;
+using Newtonsoft.Json.Linq;
 
 // El botón «Tipo» termina en un cuadro rellenable de tipo, calcado al de Revit:
 // aquí están las tools que lo hacen posible.
