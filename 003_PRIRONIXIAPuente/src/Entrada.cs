@@ -52,7 +52,7 @@ namespace TorreDex
         /// <summary>Postea una línea JSON-RPC al MCP de Revit y devuelve su cuerpo una sola línea.</summary>
         private static string Reenviar(string mensaje)
         {
-            var raw = IdDe(mensaje);   // se conserva tal cual llegó, por correlacionar el error
+            var id = IdDe(mensaje);   // se conserva tal cual llegó, por correlacionar el error
 
             string url, clave;
 
@@ -60,7 +60,7 @@ namespace TorreDex
             {
                 if (!LeerConfig(out url, out clave))
                 {
-                    return raw == null ? null : Error(raw,
+                    return id == null ? null : Error(id,
                         "Revit no está abierto con MELVIVIO-BIM (o es anterior a Revit 2025). " +
                         "Abre Revit y vuelve a intentar.");
                 }
@@ -91,19 +91,19 @@ namespace TorreDex
             catch (WebException ex) when (ex.Response is HttpWebResponse http)
             {
                 int codigo = (int)http.StatusCode;
-                Aviso("Revit respondió " + codigo.ToString() + ".");
+                Aviso("Revit respondió " + codigo + ".");
 
                 // Notificaciones no llevan id: nadie las espera, no hay nada que contestar.
-                if (raw == null) return null;
+                if (id == null) return null;
 
-                return Error(raw, codigo == 401
+                return Error(id, codigo == 401
                     ? "La clave de ECOS-IA cambió (¿se reabrió Revit?). Vuelve a enviar el mensaje."
                     : "Revit respondió con el código " + codigo + ".");
             }
             catch (Exception ex)
             {
                 Aviso("Sin conexión con Revit: " + ex.Message);
-                return raw == null ? null : Error(raw,
+                return id == null ? null : Error(id,
                     "No hay conexión con Revit (MELVIVIO-BIM). ¿Está Revit abierto?");
             }
         }
