@@ -6,7 +6,6 @@ using Autodesk.Revit.UI;
 
 namespace PriroNix.Ia.Mcp
 {
-    // --- Extension Methods ---
     internal static class SymbolExt
     {
         public static string Nombre(this FamilySymbol s) => s != null ? s.FamilyName + " · " + s.Name : null;
