@@ -156,14 +156,14 @@ namespace PriroNix.Ia.Mcp
                 AutoCorrectAlmostVHLines = false
             };
 
-            ElementId ids = ElementId.InvalidElementId;
+            ElementId idCad = ElementId.InvalidElementId;
             using (Transaction t = new Transaction(doc, "MCP: meter CAD"))
             {
                 t.Start();
                 bool ok = vincular
-                    ? doc.Link(path, op, vista, out ids)
-                    : doc.Import(path, op, vista, out ids);
-                if (!ok || ids == ElementId.InvalidElementId)
+                    ? doc.Link(path, op, vista, out idCad)
+                    : doc.Import(path, op, vista, out idCad);
+                if (!ok || idCad == ElementId.InvalidElementId)
                 {
                     t.RollBack();
                     throw new InvalidOperationException(
@@ -174,7 +174,7 @@ namespace PriroNix.Ia.Mcp
 
             comoEntro = $"{(vincular ? "vinculado" : "importado")} · {(centro ? "centrado" : "en el origen")} " +
                         $"· vista '{vista.Name}'";
-            return doc.GetElement(ids) as ImportInstance
+            return doc.GetElement(idCad) as ImportInstance
                 ?? throw new InvalidOperationException("El CAD entró pero Revit no devolvió su instancia.");
         }
 
@@ -720,13 +720,13 @@ namespace PriroNix.Ia.Mcp
             }
 
             // Con arco (barrido de la hoja), la caja se mide solo con el resto de curvas.
-            List<XYZ> datos = arco == null
+            List<XYZ> puntosCaja = arco == null
                 ? puntos
                 : grupo.Where(c => !(c is Arc)).SelectMany(c => new[] { c.GetEndPoint(0), c.GetEndPoint(1) }).ToList();
-            if (datos.Count < 2) datos = puntos;
+            if (puntosCaja.Count < 2) puntosCaja = puntos;
 
-            double minX = datos.Min(p => p.X), maxX = datos.Max(p => p.X);
-            double minY = datos.Min(p => p.Y), maxY = datos.Max(p => p.Y);
+            double minX = puntosCaja.Min(p => p.X), maxX = puntosCaja.Max(p => p.X);
+            double minY = puntosCaja.Min(p => p.Y), maxY = puntosCaja.Max(p => p.Y);
             double w = maxX - minX, h = maxY - minY;
             XYZ dir = w >= h ? XYZ.BasisX : XYZ.BasisY;
 
@@ -741,14 +741,14 @@ namespace PriroNix.Ia.Mcp
                 // La hoja es el extremo del arco más alejado de la caja.
                 Hoja = arco == null ? null
                     : Plano(arco.GetEndPoint(0).DistanceTo(arco.Center) > 0 &&
-                       DistanciaAlSegmento(arco.GetEndPoint(0), minX, maxX, minY, maxY)
-                         > DistanciaAlSegmento(arco.GetEndPoint(1), minX, maxX, minY, maxY)
+                       DistanciaALaCaja(arco.GetEndPoint(0), minX, maxX, minY, maxY)
+                         > DistanciaALaCaja(arco.GetEndPoint(1), minX, maxX, minY, maxY)
                         ? arco.GetEndPoint(0) : arco.GetEndPoint(1))
             };
         }
 
         /// <summary>Lo lejos que está un punto de la caja de la puerta (0 si cae dentro).</summary>
-        private static double DistanciaAlSegmento(XYZ p, double minX, double maxX, double minY, double maxY)
+        private static double DistanciaALaCaja(XYZ p, double minX, double maxX, double minY, double maxY)
         {
             double dx = Math.Max(Math.Max(minX - p.X, p.X - maxX), 0);
             double dy = Math.Max(Math.Max(minY - p.Y, p.Y - maxY), 0);
@@ -1211,9 +1211,8 @@ namespace PriroNix.Ia.Mcp
             var all = new FilteredElementCollector(doc).OfClass(typeof(T)).Cast<T>();
             if (!string.IsNullOrWhiteSpace(name))
             {
-                var x = all.FirstOrDefault(t => t.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
-                      ?? all.FirstOrDefault(t => t.Name.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0);
-                return x;
+                return all.FirstOrDefault(t => t.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
+                     ?? all.FirstOrDefault(t => t.Name.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0);
             }
             return all.FirstOrDefault();
         }
