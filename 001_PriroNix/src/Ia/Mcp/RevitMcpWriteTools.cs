@@ -422,12 +422,12 @@ namespace PriroNix.Ia.Mcp
             // Si ya estaba asignado, conservar sus categorías actuales y añadir las nuevas.
             bool yaAsignado = false;
             string ambitoActual = null;
-            var map = doc.ParameterBindings[existing] as ElementBinding;
-            if (map != null)
+            var bindingActual = doc.ParameterBindings[existing] as ElementBinding;
+            if (bindingActual != null)
             {
                 yaAsignado = true;
-                ambitoActual = map is InstanceBinding ? "ejemplar" : "tipo";
-                foreach (Category c in map.Categories)
+                ambitoActual = bindingActual is InstanceBinding ? "ejemplar" : "tipo";
+                foreach (Category c in bindingActual.Categories)
                     if (!catSet.Contains(c)) catSet.Insert(c);
             }
 
