@@ -94,7 +94,7 @@ namespace PriroNix.Ia.Mcp
                     {
                         unit = "und",
                         available = elementos.Count > 0,
-                        source = (string)"(contar elementos)",
+                        source = "(contar elementos)",
                         sample = (double?)elementos.Count
                     });
                     continue;
@@ -129,11 +129,11 @@ namespace PriroNix.Ia.Mcp
                 foreach (var par in ParametrosDe(doc, e, conTipo))
                 {
                     Parameter p = par.p;
-                    string norm = p.Definition?.Name;
-                    if (string.IsNullOrEmpty(norm) || norm == "Tipo" || norm == "Nivel") continue;
+                    string nombre = p.Definition?.Name;
+                    if (string.IsNullOrEmpty(nombre) || nombre == "Tipo" || nombre == "Nivel") continue;
                     if (p.StorageType == StorageType.Double) continue; // medidas: no se agrupan
-                    Apunta(contadores, norm, Clase(p), par.esDeTipo);
-                    Suma(contadores, norm, Texto(doc, p));
+                    Apunta(contadores, nombre, Clase(p), par.esDeTipo);
+                    Suma(contadores, nombre, Texto(doc, p));
                 }
             }
 
