@@ -184,7 +184,7 @@ namespace PriroNix.Ia.Mcp
             // sección no se deja aplicar a una vista de planta, Revit da error).
             var todas = new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>()
                         .Where(v => v.IsTemplate).OrderBy(v => v.Name).ToList();
-            var plantilla = todas.Where(EsPlanta).ToList();
+            var plantillasDePlanta = todas.Where(EsPlanta).ToList();
             var otrasTemplates = todas.Where(v => !EsPlanta(v)).ToList();
 
             // Tipos de vista de planta: planta arquitectura, planta estructural y cielo raso.
@@ -199,7 +199,7 @@ namespace PriroNix.Ia.Mcp
 
             // Frase ya redactada para el asistente, según haya plantillas de planta, de otro tipo o ninguna.
             string mensaje;
-            if (plantilla.Count > 0)
+            if (plantillasDePlanta.Count > 0)
                 mensaje = "Enséñale las de viewTemplates como lista numerada (1) 2) 3)…), añade una última " +
                           "opción «Sin plantilla» y acaba preguntando cuál aplica: así le salen como botones. " +
                           "Si hay otherTemplates, menciona en una línea que existen pero son de alzado/sección " +
@@ -215,7 +215,7 @@ namespace PriroNix.Ia.Mcp
             return new
             {
                 ok = true,
-                viewTemplates = plantilla.Select((v, i) => new { numero = i + 1, id = v.Id.Value, nombre = v.Name, tipo = v.ViewType.ToString() }).ToList(),
+                viewTemplates = plantillasDePlanta.Select((v, i) => new { numero = i + 1, id = v.Id.Value, nombre = v.Name, tipo = v.ViewType.ToString() }).ToList(),
                 planViewTypes = tipos.Select(v => new { id = v.Id.Value, nombre = v.Name, familia = FamiliaTxt(v.ViewFamily) }).ToList(),
                 otherTemplates = otrasTemplates.Select(v => new { id = v.Id.Value, nombre = v.Name, tipo = v.ViewType.ToString() }).ToList(),
                 levels = niveles.Select(l => new { id = l.Id.Value, nombre = l.Name, cota_m = Math.Round(l.Elevation * FT, 3) }).ToList(),
