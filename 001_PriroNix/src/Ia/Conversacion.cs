@@ -96,7 +96,7 @@ internal sealed class Conversacion
                 // --ignore-user-config → no lee el config.toml del usuario.
                 // --disable …          → apaga las características que ejecutan en la PC o no sirven para Revit.
                 string quitar = string.Join(" ", CodexApagadas.Select(f => "--disable " + f));
-                string rev = Motores.Unir(
+                string opciones = Motores.Unir(
                     "--json --skip-git-repo-check --ignore-user-config", quitar,
                     "-c", Motores.Q("web_search=\"disabled\""),
                     "-c", Motores.Q("tools.web_search=false"),
@@ -109,8 +109,8 @@ internal sealed class Conversacion
                     "-c", Motores.Q("sandbox_mode=\"read-only\""),
                     "-c", Motores.Q("approval_policy=\"never\""));
                 args = _hiloCodex != null
-                    ? Motores.Unir(lanzador.Previos, "exec resume", rev, Motores.Q(_hiloCodex), "-")
-                    : Motores.Unir(lanzador.Previos, "exec", rev, "-");
+                    ? Motores.Unir(lanzador.Previos, "exec resume", opciones, Motores.Q(_hiloCodex), "-")
+                    : Motores.Unir(lanzador.Previos, "exec", opciones, "-");
                 break;
 
             default:   // Gemini CLI
