@@ -28,7 +28,7 @@ namespace PriroNix.Ia
         private static bool ConfirmarInstalacion(Motor m)
         {
             string origen = m.Clase == ClaseMotor.Claude ? "el instalador oficial de Anthropic (claude.ai/install.ps1)"
-                : $"el registro oficial de npm (paquete {m.Paquete}), versión publicada hace {7} días o más";
+                : $"el registro oficial de npm (paquete {m.Paquete}), versión publicada hace {Motores.DiasDeEspera} días o más";
             var respuesta = MaqAviso.Info("ECOS-IA", "Instalar " + m.Nombre)
                 .ConMensaje($"ECOS-IA va a instalar {m.Nombre} desde {origen}, solo para tu usuario y sin permisos de administrador."
                     + (m.Clase != ClaseMotor.Claude && Motores.Node() == null ? "\n\nTambién descargará Node.js oficial (nodejs.org), verificado con su firma SHA-256." : "")

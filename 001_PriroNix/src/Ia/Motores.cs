@@ -23,7 +23,7 @@ namespace PriroNix.Ia;
 /// </summary>
 internal static class Motores
 {
-    private const int DiasDeEspera = 7;   // de npm, solo versiones publicadas hace 7 días o más
+    internal const int DiasDeEspera = 7;   // de npm, solo versiones publicadas hace 7 días o más
     private const string DistNode = "https://nodejs.org/dist/latest-v22.x/";
     private const string InstaladorClaude = "https://claude.ai/install.ps1";
 
