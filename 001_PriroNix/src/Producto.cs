@@ -234,8 +234,8 @@ namespace PriroNix
                 string ruta = Path.Combine(carpeta, nombreSeguro);
 
                 // Con varios componentes de una categoría en el panel, el plugin puede descargar a la vez; serializarlo evita leer una familia a medio escribir.
-                var descargada = await Descargar(uri, ruta);
-                if (descargada != null) { Responder("error", id, descargada); return; }
+                var error = await Descargar(uri, ruta);
+                if (error != null) { Responder("error", id, error); return; }
 
                 // Con la plantilla el comandito sigue girando hasta que el proyecto o familia está abierto y visible en Revit.
                 if (!nuevoProyecto) Responder("colocando", id);
