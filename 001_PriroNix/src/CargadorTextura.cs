@@ -154,7 +154,7 @@ internal sealed class CargadorTextura : IExternalEventHandler
             var doc = uidoc.Document;
             var nombreMat = "EcosFlip · " + p.Nombre;
 
-            // Todo el paquete entra en UN solo aciete + UN solo material.
+            // Todo el paquete entra en UN solo asset + UN solo material.
             int actualizados = 0, caras = 0;
             string detalle;
             using (var t = new Transaction(doc, "PRIRONIX: textura " + p.Nombre))
@@ -162,20 +162,20 @@ internal sealed class CargadorTextura : IExternalEventHandler
                 t.Start();
 
                 var mat = new FilteredElementCollector(doc).OfClass(typeof(Material)).Cast<Material>()
-                    .FirstOrDefault(x => x.Name == nombreMat) as Material
+                    .FirstOrDefault(x => x.Name == nombreMat)
                     ?? doc.GetElement(Material.Create(doc, nombreMat)) as Material;
 
                 Apariencia(app, doc, mat, p);
                 mat.UseRenderAppearanceForShading = true;
 
                 // pintar lo que ya esté seleccionado, si hay algo
-                var visor = new Options { ComputeReferences = true, IncludeNonVisibleObjects = false };
+                var opciones = new Options { ComputeReferences = true, IncludeNonVisibleObjects = false };
                 foreach (var eid in uidoc.Selection.GetElementIds())
                 {
                     var e = doc.GetElement(eid);
                     if (e == null) continue;
                     var antes = caras;
-                    foreach (var s in Solidos(e.get_Geometry(visor)))
+                    foreach (var s in Solidos(e.get_Geometry(opciones)))
                         foreach (Face f in s.Faces)
                         {
                             try { doc.Paint(eid, f, mat.Id); caras++; }
@@ -204,7 +204,7 @@ internal sealed class CargadorTextura : IExternalEventHandler
         }
     }
 
-    // ---------------- apariencia (el shader del aciete) ----------------
+    // ---------------- apariencia (el shader del asset) ----------------
 
     /// <summary>
     /// Si el paquete trae Roughness, Normal o Metallic se intenta una apariencia
@@ -252,7 +252,7 @@ internal sealed class CargadorTextura : IExternalEventHandler
         catch (Exception ex)
         {
             // Si la apariencia física no se pudo editar, se descarta para no
-            // dejar acietes huérfanos en el proyecto y se usa la Genérica.
+            // dejar assets huérfanos en el proyecto y se usa la Genérica.
             Log.Escribir("Textura PBR: no se pudo armar la apariencia física, se usa Genérico. " + ex.Message);
             try { if (aplicado != null && doc.GetElement(aplicado.Id) != null) doc.Delete(aplicado.Id); } catch { }
             return false;
@@ -287,18 +287,18 @@ internal sealed class CargadorTextura : IExternalEventHandler
 
         if (apariencia == null || apariencia.GetRenderingAsset()?.FindByName("generic_diffuse") == null)
         {
-            // duplicar el aciete Genérico del proyecto si lo hay
+            // duplicar el asset Genérico del proyecto si lo hay
             var existente = new FilteredElementCollector(doc).OfClass(typeof(AppearanceAssetElement))
                 .Cast<AppearanceAssetElement>()
                 .FirstOrDefault(a => a.GetRenderingAsset()?.FindByName("generic_diffuse") != null);
-            var nombreAciete = Unico(doc, mat.Name);
-            if (existente != null) apariencia = existente.Duplicate(nombreAciete);
+            var nombreAsset = Unico(doc, mat.Name);
+            if (existente != null) apariencia = existente.Duplicate(nombreAsset);
             else
             {
                 var plantilla = app.Application.GetAssets(AssetType.Appearance)
                     .FirstOrDefault(a => a.FindByName("generic_diffuse") != null)
                     ?? throw new InvalidOperationException("no hay ninguna apariencia «Genérico» disponible");
-                apariencia = AppearanceAssetElement.Create(doc, nombreAciete, plantilla);
+                apariencia = AppearanceAssetElement.Create(doc, nombreAsset, plantilla);
             }
             mat.AppearanceAssetId = apariencia.Id;
         }
@@ -332,7 +332,7 @@ internal sealed class CargadorTextura : IExternalEventHandler
     }
 
     /// <summary>
-    /// Conecta un mapa al UnifiedBitmap del aciete y fija su escala real.
+    /// Conecta un mapa al UnifiedBitmap del asset y fija su escala real.
     /// </summary>
     private static void Bitmap(AssetProperty? prop, string ruta)
     {
