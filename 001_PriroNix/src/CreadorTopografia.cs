@@ -263,7 +263,7 @@ internal sealed class CreadorTopografia : IExternalEventHandler
     {
         var niveles = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>();
         return (niveles.OrderBy(l => Math.Abs(l.Elevation)).FirstOrDefault()
-                ?? (Element)Level.Create(doc, 0)).Id;
+                ?? Level.Create(doc, 0)).Id;
     }
 
     // Caras trianguladas del editor (metros, Z arriba) → forma directa en la
@@ -358,13 +358,13 @@ internal sealed class CreadorTopografia : IExternalEventHandler
             else if (capas.Count == 1)
             {
                 double grosor = capas[0].Width;                 // pies
-                double herbal = Math.Min(0.15 / Pie, grosor / 3); // el grueso del pasto: 15 cm como máximo
+                double grosorPasto = Math.Min(0.15 / Pie, grosor / 3); // el grueso del pasto: 15 cm como máximo
                 try
                 {
                     var nueva = CompoundStructure.CreateSimpleCompoundStructure(new List<CompoundStructureLayer>
                     {
-                        new CompoundStructureLayer(herbal, MaterialFunctionAssignment.Finish1, pasto),
-                        new CompoundStructureLayer(grosor - herbal, MaterialFunctionAssignment.Structure, tierra),
+                        new CompoundStructureLayer(grosorPasto, MaterialFunctionAssignment.Finish1, pasto),
+                        new CompoundStructureLayer(grosor - grosorPasto, MaterialFunctionAssignment.Structure, tierra),
                     });
                     nueva.SetNumberOfShellLayers(ShellLayerType.Exterior, 1);
                     nueva.StructuralMaterialIndex = 1;          // el cuerpo, tierra
@@ -406,16 +406,16 @@ internal sealed class CreadorTopografia : IExternalEventHandler
         if (cerrada && pts.Count > 2 && pts[0].DistanceTo(pts[^1]) < 0.02) pts.RemoveAt(pts.Count - 1);
         if (pts.Count < 2) return 0;
 
-        long ycota = (long)Math.Round(zPies * 1000);
-        if (!planos.TryGetValue(ycota, out var plano))
-            planos[ycota] = plano = SketchPlane.Create(doc, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, new XYZ(0, 0, zPies)));
+        long claveCota = (long)Math.Round(zPies * 1000);
+        if (!planos.TryGetValue(claveCota, out var plano))
+            planos[claveCota] = plano = SketchPlane.Create(doc, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, new XYZ(0, 0, zPies)));
 
         if (suavizar && pts.Count >= 3)
         {
             try
             {
                 var hs = HermiteSpline.Create(pts, cerrada);
-                var curva = (CurveElement)doc.Create.NewModelCurve(hs, plano);
+                var curva = doc.Create.NewModelCurve(hs, plano);
                 curva.LineStyle = estilo;
                 return 1;
             }
@@ -429,7 +429,7 @@ internal sealed class CreadorTopografia : IExternalEventHandler
             var a = pts[i];
             var b = pts[(i + 1) % pts.Count];
             if (a.DistanceTo(b) < doc.Application.ShortCurveTolerance) continue;
-            var curva = (CurveElement)doc.Create.NewModelCurve(Line.CreateBound(a, b), plano);
+            var curva = doc.Create.NewModelCurve(Line.CreateBound(a, b), plano);
             curva.LineStyle = estilo;
             n++;
         }
