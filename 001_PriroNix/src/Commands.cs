@@ -26,7 +26,7 @@ public class CmdFamilias : IExternalCommand
                     .ConBoton("Descargar WebView2", "bajar", primario: true)
                     .ConBoton("Cerrar", "ok");
                 if (aviso.Ver(App.VentanaRevit) == "bajar")
-                    Rutas.Abrir("https://go.microsoft.com/fwlink/p/?LinkId=2124703");
+                    Rutas.Abrir(PanelFamilias.UrlDescargaRuntime);
                 return Result.Succeeded;
             }
             data.Application.GetDockablePane(App.PanelId).Show();
@@ -57,7 +57,7 @@ public class CmdEcosIa : IExternalCommand
                     .ConBoton("Descargar WebView2", "bajar", primario: true)
                     .ConBoton("Cerrar", "ok");
                 if (aviso.Ver(App.VentanaRevit) == "bajar")
-                    Rutas.Abrir("https://go.microsoft.com/fwlink/p/?LinkId=2124703");
+                    Rutas.Abrir(PanelFamilias.UrlDescargaRuntime);
                 return Result.Succeeded;
             }
             if (!Ia.IaHost.Disponible)
@@ -97,7 +97,7 @@ public class CmdTopografia : IExternalCommand
                     .ConBoton("Descargar WebView2", "bajar", primario: true)
                     .ConBoton("Cerrar", "ok");
                 if (aviso.Ver(App.VentanaRevit) == "bajar")
-                    Rutas.Abrir("https://go.microsoft.com/fwlink/p/?LinkId=2124703");
+                    Rutas.Abrir(PanelFamilias.UrlDescargaRuntime);
                 return Result.Succeeded;
             }
             VentanaTopografia.Mostrar();

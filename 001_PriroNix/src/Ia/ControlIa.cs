@@ -217,7 +217,7 @@ namespace PriroNix.Ia
         }
 
         // Los clics rápidos de "Instalar" lanzaban un estado por cada uno: cada uno disparaba 3 comandos de
-        // PowerShell y los 3 acababan escribiendo el mismo %LOCALAPPDATA%\TorroTor\ia-estado.json a la vez. PowerShell
+        // PowerShell y los 3 acababan escribiendo el mismo %LOCALAPPDATA%\PRIRONIX\ia-estado.json a la vez. PowerShell
         // con -p lo abre en FileMode.Create con compartición Read, así que el bloqueo de la escritura no se compartía con
         // nadie y las demás reventaban con IOException "está siendo utilizado por otro proceso". El panel se quedaba en
         // "Cargando estado… 0%". Aquí se comparte un único viaje en curso a PowerShell. lock y no SemaphoreSlim:

@@ -1,4 +1,4 @@
-// Parte del sustituto de la API de Revit: la apariencia de los materiales (acietes de render y su
+// Parte del sustituto de la API de Revit: la apariencia de los materiales (assets de render y su
 // edición), el color de sombreado y la pintura de caras.
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Visual;
@@ -7,7 +7,7 @@ namespace Autodesk.Revit.DB.Visual
 {
     public enum AssetType { Appearance = 4 }
 
-    /// <summary>Una propiedad de un aciete; puede tener conectado otro aciete (un mapa de bits, un relieve).</summary>
+    /// <summary>Una propiedad de un asset; puede tener conectado otro asset (un mapa de bits, un relieve).</summary>
     public class AssetProperty
     {
         Asset _conectado;
@@ -17,16 +17,16 @@ namespace Autodesk.Revit.DB.Visual
         public int NumberOfConnectedProperties => _conectado == null ? 0 : 1;
         public Asset GetSingleConnectedAsset() => _conectado;
 
-        /// <summary>Conecta un aciete nuevo del esquema dado: "UnifiedBitmapSchema" o "BumpMapSchema".</summary>
+        /// <summary>Conecta un asset nuevo del esquema dado: "UnifiedBitmapSchema" o "BumpMapSchema".</summary>
         public void AddConnectedAsset(string schemaId)
         {
-            if (_conectado != null) throw new InvalidOperationException("La propiedad ya tiene un aciete conectado.");
+            if (_conectado != null) throw new InvalidOperationException("La propiedad ya tiene un asset conectado.");
             var escala = new[] { new AssetPropertyDistance("texture_RealWorldScaleX", 1), new AssetPropertyDistance("texture_RealWorldScaleY", 1) };
             _conectado = schemaId switch
             {
                 "UnifiedBitmapSchema" => new Asset(schemaId, new AssetProperty[] { new AssetPropertyString("unifiedbitmap_Bitmap", "") }.Concat(escala)),
                 "BumpMapSchema" => new Asset(schemaId, new AssetProperty[] { new AssetPropertyString("bumpmap_Bitmap", ""), new AssetPropertyInteger("bumpmap_Type", 0) }.Concat(escala)),
-                _ => throw new ArgumentException("Esquema de aciete desconocido: " + schemaId),
+                _ => throw new ArgumentException("Esquema de asset desconocido: " + schemaId),
             };
         }
 
@@ -98,7 +98,7 @@ namespace Autodesk.Revit.DB.Visual
         {
             if (_elemento != null) throw new InvalidOperationException("La edición ya está empezada.");
             _elemento = _doc.GetElement(elementId) as AppearanceAssetElement ?? throw new ArgumentException("El elemento no es una apariencia.");
-            return _editable = (Asset)_elemento.Aciete.Copia();
+            return _editable = (Asset)_elemento.Asset.Copia();
         }
 
         public void Commit(bool updateAssetToLatestVersion)
@@ -114,23 +114,23 @@ namespace Autodesk.Revit.DB.Visual
 
 namespace Autodesk.Revit.DB
 {
-    /// <summary>Una apariencia (aciete de render) guardada en el proyecto.</summary>
+    /// <summary>Una apariencia (asset de render) guardada en el proyecto.</summary>
     public class AppearanceAssetElement : Element
     {
-        internal Asset Aciete;
-        AppearanceAssetElement(string nombre, Asset aciete) { Name = nombre; Aciete = aciete; }
+        internal Asset Asset;
+        AppearanceAssetElement(string nombre, Asset asset) { Name = nombre; Asset = asset; }
 
         public static AppearanceAssetElement Create(Document document, string name, Asset asset) =>
             document.Agregar(new AppearanceAssetElement(name, (Asset)asset.Copia()));
 
-        public Asset GetRenderingAsset() => (Asset)Aciete.Copia();
-        public AppearanceAssetElement Duplicate(string name) => Create(Document, name, Aciete);
+        public Asset GetRenderingAsset() => (Asset)Asset.Copia();
+        public AppearanceAssetElement Duplicate(string name) => Create(Document, name, Asset);
 
-        internal void Poner(Asset aciete)
+        internal void Poner(Asset asset)
         {
-            var antes = Aciete;
-            Registrar(() => Aciete = antes);
-            Aciete = aciete;
+            var antes = Asset;
+            Registrar(() => Asset = antes);
+            Asset = asset;
         }
 
         internal override bool CompiteEnNombre(Element otro) => otro is AppearanceAssetElement;

@@ -256,7 +256,6 @@ namespace PriroNix.Ia.Mcp
             {
                 if (!System.IO.File.Exists(path))
                     throw new System.IO.FileNotFoundException("No encuentro el archivo: " + path);
-                string _;
                 imp = MeterCad(doc, app, path, a, out _);
             }
             else
