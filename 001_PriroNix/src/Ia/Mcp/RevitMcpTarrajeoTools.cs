@@ -234,11 +234,10 @@ internal static partial class RevitMcpTarrajeoTools
             throw new InvalidOperationException(
                 $"Ningún elemento de «{category}» en {level.Name} pasa ese filtro. No hay nada que revestir.");
 
-        var host = anfitriones;
         var problemas = new System.Collections.Generic.List<string>();
 
         var tramos = new System.Collections.Generic.List<Tramo>();
-        foreach (var el in host)
+        foreach (var el in anfitriones)
         {
             if (el is Wall w)
             {
@@ -270,7 +269,7 @@ internal static partial class RevitMcpTarrajeoTools
         }
 
         // En las esquinas cada tramo se alarga o se recorta hasta la cara del que lo cruza.
-        int derribados = (joinOrder == "none") ? 0 : JuntarEsquinas(tramos, joinOrder == "y");
+        int esquinasResueltas = (joinOrder == "none") ? 0 : JuntarEsquinas(tramos, joinOrder == "y");
 
         // Los extremos que quedaron sin cerrar.
         var abiertos = tramos.SelectMany(t => new[]
@@ -351,14 +350,14 @@ internal static partial class RevitMcpTarrajeoTools
                 "la operación entera. El modelo está como estaba.",
             level = level.Name,
             hostWallType = hostType,
-            targetsHostMatched = host.Count,
+            targetsHostMatched = anfitriones.Count,
             wallsCreated = creadosAhora.Count,
             interiorWallsCreated = creadosAhora.Count(x => x.Cara.StartsWith("interior", StringComparison.Ordinal)),
             exteriorWallsCreated = creadosAhora.Count(x => x.Cara.StartsWith("exterior", StringComparison.Ordinal)),
             interiorWallType = tipoInterior?.Name,
             exteriorWallType = tipoExterior?.Name,
             joinOrder,
-            junctionsResolved = derribados,
+            junctionsResolved = esquinasResueltas,
             junctionsUnresolved = abiertos,
             openingsCut = recortados,
             junctionsConventionSatisfied = creadosAhora.Count(x => x.ConvencionOk),
@@ -676,7 +675,7 @@ internal static partial class RevitMcpTarrajeoTools
             var ejes = lista.ToDictionary(x => x, x => Desplazar(x.Cara3D, x.Fuera * (x.Grosor / 2)));
             foreach (var t in lista)
             {
-                bool horizontal = t.Horizontal != pasanVerticales;   // el que pasa
+                bool pasa = t.Horizontal != pasanVerticales;   // el que pasa
                 foreach (var otro in lista)
                 {
                     if (otro == t || otro.Horizontal == t.Horizontal) continue;
@@ -688,7 +687,7 @@ internal static partial class RevitMcpTarrajeoTools
                     if (!(Math.Abs(sB - otro.O0) <= alcance || Math.Abs(sB - otro.O1) <= alcance)) continue;
                     if (!cercaIni && !cercaFin) continue;
 
-                    double medio = horizontal ? otro.Grosor / 2 : -otro.Grosor / 2;
+                    double medio = pasa ? otro.Grosor / 2 : -otro.Grosor / 2;
                     if (cercaIni)
                     {
                         double nuevo = sA - medio;
@@ -1061,8 +1060,8 @@ internal static partial class RevitMcpTarrajeoTools
             if (tipos.Count == 0)
                 throw new ArgumentException(
                     "Sin 'ids', dime 'typeNames': qué tipos de tarrajeo hay que quitar. No borro muros a ciegas.");
-            var node = Nivel(doc, a!);
-            aBorrar.AddRange(MurosDe(doc, node).Where(w => tipos.Any(tp => EsTipo(w, tp))));
+            var level = Nivel(doc, a!);
+            aBorrar.AddRange(MurosDe(doc, level).Where(w => tipos.Any(tp => EsTipo(w, tp))));
         }
 
         if (aBorrar.Count == 0) return new { deleted = 0, note = "No había nada que quitar." };
