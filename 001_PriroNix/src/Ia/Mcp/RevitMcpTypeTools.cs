@@ -262,12 +262,12 @@ namespace PriroNix.Ia.Mcp
             var doc = Doc(app);
             RequireProject(doc);
 
-            var bus = StrArg(a, "category");
-            if (string.IsNullOrWhiteSpace(bus)) throw new ArgumentException(
+            var catTxt = StrArg(a, "category");
+            if (string.IsNullOrWhiteSpace(catTxt)) throw new ArgumentException(
                 "Falta 'category': la categoría cuyos tipos quieres ver (la da list_type_categories).");
-            var cat = BuscarCategoria(doc, bus);
+            var cat = BuscarCategoria(doc, catTxt);
             if (cat == null) throw new ArgumentException(
-                $"No encuentro la categoría «{bus}» en este modelo. Llama a list_type_categories y usa uno de esos nombres.");
+                $"No encuentro la categoría «{catTxt}» en este modelo. Llama a list_type_categories y usa uno de esos nombres.");
 
             var filtro = StrArg(a, "filter");
             var limit = (int)Math.Min(Math.Max(LongArg(a, "limit", 200), 1), 2000);
@@ -339,14 +339,14 @@ namespace PriroNix.Ia.Mcp
             var cat = tipo.Category;
 
             // si ya hay un tipo con ese nombre, Duplicate lanza error: avisamos antes
-            var yaIncompleta = BoolArg(a, "useExisting", false);
+            var usarExistente = BoolArg(a, "useExisting", false);
             if (cat != null)
             {
                 var existente = new FilteredElementCollector(doc).OfCategoryId(cat.Id)
                     .WhereElementIsElementType()
                     .FirstOrDefault(t => string.Equals(SafeName(t), nuevo, StringComparison.CurrentCultureIgnoreCase)
                                          && (!(tipo is FamilySymbol) || FamiliaDe(t) == FamiliaDe(tipo)));   // el nombre es único en su familia
-                if (existente != null && !yaIncompleta)
+                if (existente != null && !usarExistente)
                     return new
                     {
                         ok = false,
@@ -415,7 +415,7 @@ namespace PriroNix.Ia.Mcp
 
             var orden = new List<string>();
             var porCarpeta = new Dictionary<string, List<object>>();
-            int ocultosSoloLectura = 0, ocultosVacios = 0;
+            int ocultosSoloLectura = 0, ocultosConValor = 0;
 
             foreach (var p in parametros)
             {
@@ -428,7 +428,7 @@ namespace PriroNix.Ia.Mcp
                 var vacio = string.IsNullOrWhiteSpace(valor) || valor == "0" || valor == "-1";
 
                 if (onlyEditable && soloLectura) { ocultosSoloLectura++; continue; }
-                if (onlyEmpty && !vacio) { ocultosVacios++; continue; }
+                if (onlyEmpty && !vacio) { ocultosConValor++; continue; }
 
                 if (!porCarpeta.TryGetValue(carpeta, out var lista))
                 {
@@ -461,9 +461,9 @@ namespace PriroNix.Ia.Mcp
                 numeroDeCarpetas = carpetas.Count,
                 numeroDeParametros = carpetas.Sum(g => g.count),
                 ocultosSoloLectura = ocultosSoloLectura,
-                ocultosQueYaTienenValor = ocultosVacios,
+                ocultosQueYaTienenValor = ocultosConValor,
                 carpetas,
-                compoundStructure = cs == null ? null : (object)ResumenCapas(doc, cs),
+                compoundStructure = cs == null ? null : ResumenCapas(doc, cs),
                 notaEspesor = cs == null ? null :
                     "El espesor («Anchura»/«Grosor») es de SOLO LECTURA: sale de las capas. Para cambiarlo usa set_compound_structure, no set_type_parameters."
             };
@@ -483,7 +483,7 @@ namespace PriroNix.Ia.Mcp
             if ((valores == null || !valores.Properties().Any()) && string.IsNullOrWhiteSpace(nuevoNombre))
                 throw new ArgumentException("Falta 'values': un objeto {\"parámetro\": valor, …} con lo que hay que rellenar.");
 
-            var pararDondeToque = BoolArg(a, "ignoreMissing", true);
+            var seguirSiFalla = BoolArg(a, "ignoreMissing", true);
             var resultados = new List<object>();
             string resultNombre = SafeName(tipo);
 
@@ -498,7 +498,7 @@ namespace PriroNix.Ia.Mcp
                     catch (Exception e)
                     {
                         resultados.Add(new { parametro = "(nombre de tipo)", ok = false, motivo = e.Message });
-                        if (!pararDondeToque) { tx.RollBack(); return new { ok = false, typeId = tipo.Id.Value, detalle = resultados }; }
+                        if (!seguirSiFalla) { tx.RollBack(); return new { ok = false, typeId = tipo.Id.Value, detalle = resultados }; }
                     }
                 }
 
@@ -510,14 +510,14 @@ namespace PriroNix.Ia.Mcp
                     if (p == null)
                     {
                         resultados.Add(new { parametro = nombre, ok = false, motivo = "no existe en este tipo" });
-                        if (pararDondeToque) continue;
+                        if (seguirSiFalla) continue;
                         tx.RollBack();
                         return new { ok = false, typeId = tipo.Id.Value, detalle = resultados };
                     }
                     if (p.IsReadOnly)
                     {
                         resultados.Add(new { parametro = nombre, ok = false, motivo = "de solo lectura (Revit no deja escribirlo)" });
-                        if (pararDondeToque) continue;
+                        if (seguirSiFalla) continue;
                         tx.RollBack();
                         return new { ok = false, typeId = tipo.Id.Value, detalle = resultados };
                     }
@@ -529,7 +529,7 @@ namespace PriroNix.Ia.Mcp
                     catch (Exception e)
                     {
                         resultados.Add(new { parametro = nombre, ok = false, motivo = e.Message });
-                        if (!pararDondeToque) { tx.RollBack(); return new { ok = false, typeId = tipo.Id.Value, detalle = resultados }; }
+                        if (!seguirSiFalla) { tx.RollBack(); return new { ok = false, typeId = tipo.Id.Value, detalle = resultados }; }
                     }
                 }
 
@@ -765,8 +765,8 @@ namespace PriroNix.Ia.Mcp
             if (string.IsNullOrWhiteSpace(nombre)) return null;
 
             var mats = new FilteredElementCollector(doc).OfClass(typeof(Material)).Cast<Material>().ToList();
-            var m = (Element)mats.FirstOrDefault(x => string.Equals(x.Name, nombre, StringComparison.CurrentCultureIgnoreCase))
-                 ?? (Element)mats.FirstOrDefault(x => Contiene(x.Name, nombre));
+            var m = mats.FirstOrDefault(x => string.Equals(x.Name, nombre, StringComparison.CurrentCultureIgnoreCase))
+                 ?? mats.FirstOrDefault(x => Contiene(x.Name, nombre));
             if (m == null)
                 throw new ArgumentException($"No hay ningún material llamado «{nombre}» en el modelo. Enséñale al usuario list_materials y que elija uno.");
             return m.Id;
@@ -874,7 +874,7 @@ namespace PriroNix.Ia.Mcp
             try
             {
                 if (p.Definition is InternalDefinition idef && (long)idef.BuiltInParameter != -1)
-                { var b = idef.BuiltInParameter; return b.ToString(); }
+                { return idef.BuiltInParameter.ToString(); }
             }
             catch { }
             return null;
@@ -1024,9 +1024,9 @@ namespace PriroNix.Ia.Mcp
 
         private static JObject Schema(string[] required, params JProperty[] props)
         {
-            var props_ = new JObject();
-            foreach (var p in props) props_.Add(p);
-            var obj = new JObject { ["type"] = "object", ["properties"] = props_ };
+            var properties = new JObject();
+            foreach (var p in props) properties.Add(p);
+            var obj = new JObject { ["type"] = "object", ["properties"] = properties };
             if (required != null && required.Length > 0)
                 obj["required"] = new JArray(required);
             return obj;
