@@ -352,11 +352,4 @@ namespace PriroNix
             return b;
         }
     }
-
-    // =====================================================================
-    //  PUENTE BELVOFEN ⇄ REVIT
-    //  Recibe el mensaje «cargar-familia» de la página, descarga el .rfa y lo
-    //  carga en el documento activo por medio de un ExternalEvent (toda la API
-    //  de Revit se usa siempre desde el hilo principal).
-    // =====================================================================
 }

@@ -37,7 +37,12 @@ namespace PriroNix
         }
     }
 
-
+    // =====================================================================
+    //  PUENTE BELVOFEN ⇄ REVIT
+    //  Recibe el mensaje «cargar-familia» de la página, descarga el .rfa y lo
+    //  carga en el documento activo por medio de un ExternalEvent (toda la API
+    //  de Revit se usa siempre desde el hilo principal).
+    // =====================================================================
     internal sealed class Puente
     {
         private readonly string _version;
